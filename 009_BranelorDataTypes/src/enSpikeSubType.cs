@@ -1,0 +1,10 @@
+namespace Branelor.DataTypes
+{
+    /// <summary>
+    /// Kind of a spike stream.
+    /// </summary>
+    public enum enSpikeSubType
+    {
+        Spike
+    }
+}
