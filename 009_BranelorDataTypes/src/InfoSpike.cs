@@ -81,6 +81,7 @@ namespace Branelor.DataTypes
         /// </summary>
         /// <param name="info">The information.</param>
         public void Copy( InfoSpike info ) {
+            this.ID = info.ID; this.GroupID = info.GroupID; this.Label = info.Label;
             this.Tick = info.Tick;
             this.PreInterval = info.PreInterval;
             this.PostInterval = info.PostInterval;

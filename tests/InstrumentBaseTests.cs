@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using Branelor.DataStream;
+using Branelor.InstrumentBase;
+using Xunit;
+using BConvert = Branelor.InstrumentBase.Convert;
+
+namespace Branelor.Tests
+{
+  public class InstrumentBaseTests
+  {
+    // A caller's instrument: records the packets it is handed and the thread it runs on.
+    class Recorder : Instrument<short>
+    {
+      public readonly List<long> Seen = new List<long>();
+      public readonly HashSet<int> Threads = new HashSet<int>();
+      public ManualResetEventSlim Gate = new ManualResetEventSlim(true);
+      public ManualResetEventSlim Entered = new ManualResetEventSlim(false);
+      public int Initialized;
+
+      public Recorder(bool asynchron) : base(7, "recorder", asynchron) { }
+
+      public override void Initialize() { Initialized++; }
+
+      public override void DoWork(Dictionary<int, RawDataPacket<short>> packets)
+      {
+        Entered.Set();
+        Gate.Wait(5000);
+        lock (Seen)
+        {
+          Seen.Add(packets[0].From);
+          Threads.Add(Thread.CurrentThread.ManagedThreadId);
+        }
+      }
+    }
+
+    static Dictionary<int, RawDataPacket<short>> Packet(long from)
+    {
+      var chunk = new DataChunk<short>(0, from, false, new short[] { 1, 2, 3 });
+      return new Dictionary<int, RawDataPacket<short>> { { 0, new RawDataPacket<short>(from, from + 3, new Dictionary<int, DataChunk<short>> { { 0, chunk } }) } };
+    }
+
+    static List<Recorder.enState> WatchStates(Recorder r, ManualResetEventSlim finished)
+    {
+      var states = new List<Recorder.enState>();
+      r.EvtState += (s, e) =>
+      {
+        lock (states) states.Add(e.State);
+        if (e.State == Recorder.enState.DataQueueFinished) finished.Set();
+      };
+      return states;
+    }
+
+    [Fact]
+    public void Instrument_SynchronousWork_RunsDoWorkOnCallersThread()
+    {
+      var r = new Recorder(false);
+      r.Start();
+      r.Work(Packet(10));
+      r.Work(Packet(20));
+      Assert.Equal(1, r.Initialized);
+      Assert.Equal(new long[] { 10, 20 }, r.Seen);
+      Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, r.Threads);
+    }
+
+    [Fact]
+    public void Instrument_AsynchronousWork_PassesPacketsInOrderThroughTheQueue()
+    {
+      var r = new Recorder(true);
+      var finished = new ManualResetEventSlim();
+      var states = WatchStates(r, finished);
+      r.Start();
+      for (int i = 0; i < 200; i++) r.Work(Packet(i));
+      r.Finish();
+
+      Assert.True(finished.Wait(5000));
+      Assert.Equal(200, r.Seen.Count);
+      for (int i = 0; i < 200; i++) Assert.Equal(i, r.Seen[i]);
+      Assert.DoesNotContain(Thread.CurrentThread.ManagedThreadId, r.Threads);
+      Assert.Equal("DataQueueStarted,DataQueueFinished", string.Join(",", states));
+    }
+
+    [Fact]
+    public void Instrument_Break_DropsQueuedPackets()
+    {
+      var r = new Recorder(true) { Gate = new ManualResetEventSlim(false) };
+      var finished = new ManualResetEventSlim();
+      WatchStates(r, finished);
+      r.Start();
+      for (int i = 0; i < 20; i++) r.Work(Packet(i));
+      Assert.True(r.Entered.Wait(5000));
+      r.Break();
+      r.Gate.Set();
+
+      Assert.True(finished.Wait(5000));
+      Assert.Equal(new long[] { 0 }, r.Seen);
+    }
+
+    [Fact]
+    public void Instrument_QueueLimit_WatchdogReportsAndClearsTheQueue()
+    {
+      var r = new Recorder(true) { Gate = new ManualResetEventSlim(false) };
+      var finished = new ManualResetEventSlim();
+      var states = WatchStates(r, finished);
+      QueueLimitEventArgsProbe limit = null;
+      r.EvtQueueLimit += e => limit = new QueueLimitEventArgsProbe { Limited = e.DataQueueLimited, Max = e.DataQueueMaxSize };
+      var reported = new List<long>();
+      var cleared = new ManualResetEventSlim();
+      r.EvtWatchdog += e => { lock (reported) reported.Add(e.DataQueueSize); };
+      r.EvtState += (s, e) => { if (e.State == Recorder.enState.DataQueueCleared) cleared.Set(); };
+
+      r.SetDataQueueLimit(true, 5);
+      r.Start();
+      for (int i = 0; i < 30; i++) r.Work(Packet(i));
+
+      Assert.True(cleared.Wait(5000));
+      r.Gate.Set();
+      r.Finish();
+      Assert.True(finished.Wait(5000));
+
+      Assert.True(limit.Limited);
+      Assert.Equal(5, limit.Max);
+      lock (reported) Assert.Contains(29L, reported);
+      Assert.True(r.Seen.Count < 30);
+      Assert.Contains(Recorder.enState.DataQueueCleared, states);
+    }
+
+    class QueueLimitEventArgsProbe
+    {
+      public bool Limited;
+      public long Max;
+    }
+
+    [Fact]
+    public void Convert_UnitStringsToNumbersAndBack()
+    {
+      Assert.Equal(450000, BConvert.Distance("45 cm"));
+      Assert.Equal("45 cm", BConvert.Distance(450000));
+      Assert.Equal("3 mm", BConvert.Distance(3000));
+      Assert.Equal("1500 \u00b5m", BConvert.Distance(1500));
+      Assert.Equal(10000, BConvert.Frequency("10 kHz"));
+      Assert.Equal("10 kHz", BConvert.Frequency(10000));
+      Assert.Equal(2100000000L, BConvert.Time("35 min"));
+      Assert.Equal("35 min", BConvert.Time(2100000000L));
+      Assert.Equal("1500 ms", BConvert.Time(1500000L));
+      Assert.Equal("2 s", BConvert.Time(2999999L, "s"));
+      Assert.Equal(45000000L, BConvert.Voltage("45 mV"));
+      Assert.Equal("-2 mV", BConvert.Voltage(-2000000L));
+      Assert.Equal("45 \u00b5V", BConvert.Voltage(45999L, "\u00b5V"));
+      Assert.Equal(3000L, BConvert.Current("3 \u00b5A"));
+      Assert.Equal("3 A", BConvert.Current(3000000000L));
+      Assert.Equal("7 mA", BConvert.Current(7000000L, "mA"));
+    }
+
+    [Fact]
+    public void Convert_ToleranceDoublesAndMalformedTextThrows()
+    {
+      Assert.Equal(10000L, BConvert.Time("\u00b1 5 ms"));
+      Assert.Equal(2000L, BConvert.Voltage("\u00b1 1 \u00b5V"));
+      Assert.Throws<ArgumentException>(() => BConvert.Distance("450\u00b5m"));
+      Assert.Throws<ArgumentException>(() => BConvert.Voltage("45 kV"));
+      Assert.Throws<ArgumentException>(() => BConvert.Frequency(1000000));
+      Assert.Throws<ArgumentException>(() => BConvert.Time(5L, "h"));
+    }
+
+    // A caller's grid that hands mouse input to the control as WinForms would.
+    class Grid : SelectionGrid
+    {
+      public void Press(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+      public void Move(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, y, 0)); }
+      public void Release(int x, int y) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+    }
+
+    [Fact]
+    public void SelectionGrid_ClickAndDragRaiseEvtSelectWithOneBasedCells()
+    {
+      using (var form = new Form())
+      {
+        var grid = new Grid { EnableSelection = true };
+        form.Controls.Add(grid);
+        grid.CreateGrid(8, 6, new Size(10, 10), SelectionGrid.enStyle.Rectangles);
+        var selections = new List<SelectionGrid.SelectEventArgs>();
+        grid.EvtSelect += e => selections.Add(e);
+
+        // cell (3, 2) spans pixels 21..30 × 11..20
+        grid.Press(25, 15);
+        grid.Release(25, 15);
+        // drag from cell (2, 2) to cell (5, 4)
+        grid.Press(15, 15);
+        grid.Move(45, 35);
+        grid.Release(45, 35);
+
+        Assert.Equal(80, grid.Width);
+        Assert.Equal(2, selections.Count);
+        Assert.Equal(new[] { 3, 2, 3, 2 }, new[] { selections[0].Left, selections[0].Top, selections[0].Right, selections[0].Bottom });
+        Assert.Equal(new[] { 2, 2, 5, 4 }, new[] { selections[1].Left, selections[1].Top, selections[1].Right, selections[1].Bottom });
+        Assert.Equal(SelectionGrid.enType.GridElement, selections[1].Type);
+      }
+    }
+  }
+}
