@@ -1119,9 +1119,10 @@ namespace Branelor.RawDataFileIO
 			{
 				for (int j = 0; j < k; j++)
 				{
-					dataChunk = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
-					if (dataChunk == null)
+					DataChunk<T> next = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
+					if (next == null)
 						break;
+					dataChunk = next;
 					data.Add(j, dataChunk);
 				}
 				rawDataPacket = new RawDataPacket<T>(from, dataChunk.TimeStamp, data);

@@ -423,6 +423,7 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
+                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -475,6 +476,7 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
+                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -543,6 +545,7 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "LowPassFilterCutOffFrequency", frame2.LowPassFilterCutOffFrequency.ToString());
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
+                    hdr.EntitySizes[num] = 0L;
                     // Frame entities are indexed ten times more sparsely than the other kinds.
                     this.indexInterval.Add(num, 100);
                 }
@@ -598,6 +601,7 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
+                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -651,6 +655,7 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
+                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
