@@ -572,7 +572,9 @@ namespace Branelor.CMOS.DeviceSettings
                 }
             }
 
+            string layout = Layout;
             Reset(Type, ChipName, SerialNumber);
+            Layout = layout;
 
             Notify = true;
 
@@ -630,7 +632,9 @@ namespace Branelor.CMOS.DeviceSettings
             BathVoltage = reader.ReadInt32();
             GateVoltage = reader.ReadInt32();
 
+            string layout = Layout;
             Reset(Type, ChipName, SerialNumber);
+            Layout = layout;
 
             Notify = true;
 
