@@ -366,6 +366,8 @@ namespace Branelor.MeaTrace
 		public void Copy(MeaTraceSettings source)
 		{
 			Notify = false;
+			SignalExponent = source.SignalExponent;
+			DisplayMode = source.DisplayMode;
 			YAxisUnit = source.YAxisUnit;
 			// New AxisRange objects are made so later edits to the source ranges do not reach this
 			// instance.

@@ -94,6 +94,7 @@ namespace Branelor.MeaTrace
                 // timestamps that never decrease.
                 while (yData.Count > 0 && (CurrentTime - yData.Peek().Timestamp) > OverlayBufferTime)
                     yData.Dequeue();
+                ScaleY();
             }
         }
 
