@@ -88,9 +88,9 @@ namespace Branelor.CMOS.StreamIO
             {
                 cancellationTokenSource = new CancellationTokenSource();
 
-                // All users have control access to the pipe
-                PipeSecurity pipeSecurity = new PipeSecurity();
-                pipeSecurity.AddAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.FullControl, AccessControlType.Allow));
+                // All users have control access to the pipe (where the platform supports pipe security)
+                PipeSecurity pipeSecurity = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
+                pipeSecurity?.AddAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.FullControl, AccessControlType.Allow));
 
                 // Create server
                 server = new NamedPipeServerStream(
