@@ -212,8 +212,9 @@ namespace Branelor.Tests
 
       // sensor index 2 of each frame, in time order
       var sensor = r.GetFrameChannelData<short>(Rec, F, 1, 2);
-      Assert.Equal(new short[] { 20, 21, 22 }, sensor.OrderBy(b => b.Key).SelectMany(b => b.Value));
-      Assert.Equal(0, sensor.Keys.Min());
+      // contiguous frames form one block starting at the first frame
+      Assert.Equal(new long[] { 0 }, sensor.Keys);
+      Assert.Equal(new short[] { 20, 21, 22 }, sensor[0]);
       r.FileClose();
     }
 

@@ -1164,7 +1164,7 @@ namespace Branelor.RawDataFileIO
 			{
 				tArray.Add(data.Data[frameChannelIndex]);
 
-				tickTo = data.TimeStamp;
+				tickTo = data.TimeStamp + info.Tick;
 
 				data = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
 				if (data == null)
