@@ -1136,8 +1136,8 @@ namespace Branelor.RawDataFileIO
 		}
 
 		/// <summary>
-		/// Extracts one sensor value per frame. A new run starts whenever consecutive frames have
-		/// different timestamps. Reading stops once a frame is at or after to, or the data ends.
+		/// Extracts one sensor value per frame. A new run starts where a frame does not follow the
+		/// previous one by one tick. Reading stops once a frame is at or after to, or the data ends.
 		/// </summary>
 		public Dictionary<long, T[]> GetFrameChannelData<T>(int recording, Guid stream, int frameID, int frameChannelIndex, long from, long to) where T : struct
 		{
