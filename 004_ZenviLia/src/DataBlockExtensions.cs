@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Branelor.DataStream;
-using CreateFilter;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using CreateFilter;
 using Branelor.DataStream;
 using System;
 

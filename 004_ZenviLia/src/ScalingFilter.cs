@@ -1,5 +1,4 @@
 using Branelor.DataStream;
-using CreateFilter;
 using System;
 
 namespace ZenviLia

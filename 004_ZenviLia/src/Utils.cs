@@ -25,7 +25,7 @@ namespace ZenviLia
             for (var i = 0; i < kernel.GetLength(0); i++)
                 for (var j = 0; j < kernel.GetLength(1); j++)
                     for (var k = 0; k < dim0; k++)
-                        data[k * dim1 * dim2 + (i + 5) * dim1 + (j + 5)] += 10 * kernel[i, j] * baselineNoise;
+                        data[k * dim1 * dim2 + (i + 5) * dim2 + (j + 5)] += 10 * kernel[i, j] * baselineNoise;
 
             var source = new DataBlock<double>(ref data, new[] { dim0, dim1, dim2 }, new DataBlockMeta {Tick = 40});
 

@@ -17,12 +17,14 @@ namespace ZenviLia.TimeAggregation
             var result = new bool[source.Dims[1], source.Dims[2]];
 
             var tempStd = _timeStd.Apply(source);
-            // The threshold is measured against the spread of all channel stds, not their mean.
+            // A channel is flagged when its std exceeds the mean of all channel stds by more than
+            // threshold times their spread.
             var stdTotal = FilterMath.Std(FilterMath.Flatten(tempStd));
+            var limit = FilterMath.Mean(tempStd) + _threshold*stdTotal;
 
             for(var i = 0; i < source.Dims[1]; i++)
             for(var j = 0; j < source.Dims[2]; j++)
-                result[i, j] = (tempStd[i, j] > _threshold*stdTotal);
+                result[i, j] = (tempStd[i, j] > limit);
             return result;
         }
     }
