@@ -119,7 +119,6 @@ namespace Branelor.Hdf5.FileIO
 
                 var offset = new ulong[] { 0, (ulong)((from - From) / tick) };
                 var block = new ulong[] { dataset.FileSpace.Dims[0], (ulong)((to - from) / tick) };
-                Array.Copy(dataset.FileSpace.Dims, block, dataset.FileSpace.Rank);
 
                 var packet = dataset.ReadRegion<T>(offset, block);
                 if (packet != null)

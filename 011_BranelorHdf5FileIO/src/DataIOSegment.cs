@@ -22,12 +22,38 @@ namespace Branelor.Hdf5.FileIO
 
 		internal override void CreateDataset(Hdf5Group group, string name, Dictionary<Filter.TypeId, Filter> filterPipeline)
 		{
+			// One element per segment, as ToArray lays it out: the time stamp, then per source
+			// channel its ID and its samples, of the sample type of the source.
+			var source = (InfoBaseAnalog)infoEntity.SourceFrame;
+			sizeT = source.RawDataBytes;
+			long samples = (infoEntity.PreInterval + infoEntity.PostInterval) / source.Tick;
+			var dataType = new List<Tuple<string, enRawDataType>>() { Tuple.Create("TimeStamp", enRawDataType.RawInt64) };
+			foreach (int channelID in infoEntity.SourceChannels.Keys)
+			{
+				dataType.Add(Tuple.Create("ChannelID " + channelID, enRawDataType.RawInt32));
+				for (int i = 1; i <= samples; i++)
+				{
+					dataType.Add(Tuple.Create("Sample " + channelID + "." + i, source.RawDataType));
+				}
+			}
+
+			ulong[] chunk = { 100 };
+			identifier = new Identifier()
+			{
+				Instance = name,
+				InstanceID = Guid.NewGuid(),
+				Type = BaseH5IO.TypeSegmentEntityData,
+				TypeID = BaseH5IO.TypeIDSegmentEntityData
+			};
+
+			dataset = group.Datasets.Add(identifier.Instance);
+			dataset.Initialize(filterPipeline, dataType, chunk, new ulong[] { ulong.MaxValue }, chunk);
+			identifier.Write(dataset);
+			dataset.Attributes.Add("Version", Version);
 		}
 
         internal void Write<T>(Branelor.DataStream.DataSegment<T> segment) where T : struct
         {
-			// The sizeT field is never assigned here, so it stays 0 and no snippet bytes are
-			// written; only timestamp and channel IDs go out.
 			dataset.WriteToBuffer(ToArray(segment, sizeT), 1);
 		}
 
@@ -116,9 +142,8 @@ namespace Branelor.Hdf5.FileIO
             p += 8;
 
 			Dictionary<int, T[]> segments = new Dictionary<int, T[]>();
-            // The loop is bounded by segmentSize, not by the array length, so the number of
-            // channels read depends on that bound.
-            while (p < segmentSize)
+            // One ID and one snippet per channel until the end of the element.
+            while (p < array.Length)
             {
                 int signalID = System.BitConverter.ToInt32(array, p);
                 p += 4;

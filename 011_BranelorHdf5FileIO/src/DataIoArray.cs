@@ -41,7 +41,7 @@ namespace Branelor.Hdf5.FileIO
 
 			// The frame axis is given as ulong.MaxValue, which is HDF5's unlimited size.
 			ulong[] dims = new ulong[] { ulong.MaxValue, (ulong)Meta.Frame.Width, (ulong)Meta.Frame.Height };
-			ulong[] chunks = new ulong[] { chunkFrameItems, chunkColItems, chunkRowItems };
+			ulong[] chunks = new ulong[] { chunkFrameItems, Math.Min(chunkColItems, (ulong)Meta.Frame.Width), Math.Min(chunkRowItems, (ulong)Meta.Frame.Height) };
 
 			identifier = new Identifier()
 			{
@@ -159,6 +159,7 @@ namespace Branelor.Hdf5.FileIO
 						for (var j = 0; j < (int)meta.Region.Height; j++)
 						{
 							meta.ConversionFactor[i, j] = Meta.GetSensorConversionFactor(region.Left + i, region.Top + j);
+							meta.SensorID[i, j] = (region.Left + i - 1) * Meta.ReferenceFrame.Height + region.Top + j;
 						}
 					}
 
@@ -222,6 +223,7 @@ namespace Branelor.Hdf5.FileIO
 						for (var j = 0; j < (int)meta.Region.Height; j++)
 						{
 							meta.ConversionFactor[i, j] = Meta.GetSensorConversionFactor(region.Left + i, region.Top + j);
+							meta.SensorID[i, j] = (region.Left + i - 1) * Meta.ReferenceFrame.Height + region.Top + j;
 						}
 					}
 

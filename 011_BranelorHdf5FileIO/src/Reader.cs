@@ -137,7 +137,7 @@ namespace Branelor.Hdf5.FileIO
                 // After a failure part way through loading, File may already be marked open and
                 // partly filled; only the HDF5 file is closed here, and the method then returns
                 // false.
-                h5File.Close();
+                h5File?.Close();
             }
             finally
             {
@@ -228,6 +228,10 @@ namespace Branelor.Hdf5.FileIO
                 var _newEntity = RetrieveSpikeStream(group);
                 File.Acquisition.SpikeData.Add(entity.InstanceID, _newEntity);
 
+            }
+            else if (entity.TypeID == TypeIDSegmentStream)
+            {
+                RetrieveSegmentData(group);
             }
             else
             {
@@ -529,9 +533,69 @@ namespace Branelor.Hdf5.FileIO
             return stream;
         }
 
+        /// <summary>
+        /// Same record layout as the sensor meta, read from datasets of the segment meta type.
+        /// </summary>
+        private Dictionary<int, InfoSegment> ReadSegmentMeta(Hdf5Group group)
+        {
+            Dictionary<int, InfoSegment> sourceInfo = new Dictionary<int, InfoSegment>();
+
+            for (int i = 0; i < group.Datasets.Count; i++)
+            {
+                Hdf5Dataset dataset = group.Datasets[i];
+
+                Identifier datasetEntity = new Identifier();
+                datasetEntity.Read(dataset);
+                if (datasetEntity.TypeID == TypeIDSegmentEntityMeta)
+                {
+                    dataset.Open();
+                    DatasetPacket<byte> data = dataset.ReadByteArray();
+                    int position = 0;
+                    int size = dataset.DataType.Size;
+                    byte[] buffer = new byte[size];
+                    int version = (int)dataset.Attributes["Version"].Value;
+                    for (ulong idx = 0; idx < data.Dims[0]; idx++)
+                    {
+                        Buffer.BlockCopy(data.Data, position, buffer, 0, size);
+                        InfoSegment info = new InfoSegment();
+                        info.ToObject(buffer, version);
+                        sourceInfo.Add(info.ID, info);
+                        position += size;
+                    }
+                }
+            }
+
+            return sourceInfo;
+        }
+
+        /// <summary>
+        /// Adds the segment stream of the group to the acquisition and returns its Guid. Its data
+        /// belong to the first entity, as Writer.AddStream laid them out.
+        /// </summary>
         private Guid RetrieveSegmentData(Hdf5Group group)
         {
-            return Guid.Empty;
+            var entity = new Identifier();
+            entity.Read(group);
+            SegmentStream stream = new SegmentStream((enSegmentSubType)Enum.Parse(typeof(enSegmentSubType), (string)group.Attributes[StreamSubType].Value));
+
+            var sourceInfo = ReadSegmentMeta(group);
+
+            for (int i = 0; i < group.Datasets.Count; i++)
+            {
+                var dataset = group.Datasets[i];
+
+                var datasetEntity = new Identifier();
+                datasetEntity.Read(dataset);
+                if (datasetEntity.TypeID == TypeIDSegmentEntityData)
+                {
+                    dataset.Open();
+                    stream.DataIO = new DataIOSegment(new List<InfoSegment>(sourceInfo.Values)[0]);
+                    stream.DataIO.SetDataset(dataset);
+                }
+            }
+
+            File.Acquisition.SegmentData.Add(entity.InstanceID, stream);
+            return entity.InstanceID;
         }
 
         #endregion

@@ -186,7 +186,7 @@ namespace Branelor.Hdf5.FileIO
             currentDataChunkID[infoStream.Stream]++;
 
             // add channel data io
-            DataIOChannels dio = new DataIOChannels(infoStream.Entities.GetItems());
+            DataIOChannels dio = new DataIOChannels(infoStream, currentDataChunkID[infoStream.Stream]);
             // All channels of an analog stream share one dataset per chunk, so only the chunk
             // number is added to the name.
             dio.CreateDataset(streamGroup, TypeChannelEntityData + " " + currentDataChunkID[infoStream.Stream], filterPipeline);
@@ -269,8 +269,34 @@ namespace Branelor.Hdf5.FileIO
             }
         }
 
+        /// <summary>
+        /// Segment streams, like event streams, write into a single dataset, laid out for the
+        /// first entity of the stream.
+        /// </summary>
         public void AddStream(Hdf5Group group, InfoStreamSegment infoStream)
         {
+            Identifier id = new Identifier()
+            {
+                Instance = infoStream.Label,
+                InstanceID = infoStream.Stream,
+                Type = TypeSegmentStream,
+                TypeID = TypeIDSegmentStream
+            };
+
+            var grp = group.Groups.Add(id.Instance);
+            id.Write(grp);
+            SetAttribute(grp, enRawDataType.Text, StreamSubType, infoStream.DataSubType.ToString());
+            DataStreamExtensions.WriteMetaDataset(grp, infoStream.Entities.GetItems());
+
+            // add segment data io
+            DataIOSegment dio = new DataIOSegment(infoStream.Entities.GetItem(infoStream.Entities.GetIDs()[0]));
+            dio.CreateDataset(grp, TypeSegmentEntityData, filterPipeline);
+
+            if (!File.Acquisition.SegmentData.ContainsKey(infoStream.Stream))
+            {
+                File.Acquisition.SegmentData.Add(infoStream.Stream, new SegmentStream(infoStream.DataSubType));
+                File.Acquisition.SegmentData[infoStream.Stream].DataIO = dio;
+            }
         }
 
         /// <summary>
