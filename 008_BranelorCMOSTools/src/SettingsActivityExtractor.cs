@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Xml;
 using Branelor.CMOS.Base;
 using Branelor.DataStream;
@@ -220,6 +223,65 @@ namespace Branelor.CMOS.Tools
             SpikeDetectionDeadTime = source.SpikeDetectionDeadTime;
 
             Notify = true;
+        }
+
+        public override void Copy(SettingsBase copyFrom)
+        {
+            if (copyFrom is SettingsActivityExtractor)
+            {
+                SettingsActivityExtractor settings = copyFrom as SettingsActivityExtractor;
+
+                Copy(settings);
+                MaxSamplingTick = settings.MaxSamplingTick;
+
+                NotifyReset();
+            }
+        }
+
+        public override byte[] ToArray()
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(ms);
+
+            bw.Write(Marshal.StringToHGlobalAnsi(ActivityType.ToString().Trim()).ToInt64());
+            bw.Write(UpdateWindow);
+            bw.Write(AccumulateWindow);
+            bw.Write(MeasureStdDevWindow);
+            bw.Write(MeasureStdDevWindowOffset);
+            bw.Write((double)ActivityThresholdFactor);
+            bw.Write(MaxSamplingTick);
+            bw.Write(SpikeDetectionDeadTime);
+
+            return ms.ToArray();
+        }
+
+        public override void ToObject(byte[] buffer, int version)
+        {
+            BinaryReader br = new BinaryReader(new MemoryStream(buffer));
+
+            ActivityType = (enActivityType)Enum.Parse(typeof(enActivityType), Marshal.PtrToStringAnsi((IntPtr)br.ReadInt64()));
+            UpdateWindow = br.ReadInt64();
+            AccumulateWindow = br.ReadInt64();
+            MeasureStdDevWindow = br.ReadInt64();
+            MeasureStdDevWindowOffset = br.ReadInt64();
+            ActivityThresholdFactor = (decimal)br.ReadDouble();
+            MaxSamplingTick = br.ReadInt64();
+            SpikeDetectionDeadTime = br.ReadInt64();
+        }
+
+        public override List<Tuple<string, enRawDataType>> GetH5DataType()
+        {
+            return new List<Tuple<string, enRawDataType>>
+            {
+                new Tuple<string, enRawDataType>("ActivityType", enRawDataType.String),
+                new Tuple<string, enRawDataType>("UpdateWindow", enRawDataType.Int64),
+                new Tuple<string, enRawDataType>("AccumulateWindow", enRawDataType.Int64),
+                new Tuple<string, enRawDataType>("MeasureStdDevWindow", enRawDataType.Int64),
+                new Tuple<string, enRawDataType>("MeasureStdDevWindowOffset", enRawDataType.Int64),
+                new Tuple<string, enRawDataType>("ActivityThresholdFactor", enRawDataType.Double),
+                new Tuple<string, enRawDataType>("MaxSamplingTick", enRawDataType.Int64),
+                new Tuple<string, enRawDataType>("SpikeDetectionDeadTime", enRawDataType.Int64)
+            };
         }
 
         public void Write(XmlWriter writer)

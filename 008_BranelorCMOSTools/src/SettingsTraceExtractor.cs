@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Branelor.CMOS.Base;
+using Branelor.DataStream;
 
 namespace Branelor.CMOS.Tools
 {
@@ -38,6 +39,42 @@ namespace Branelor.CMOS.Tools
 		public event Action<PlotEventArgs> EvtRoiAdded;
 		public event Action<PlotEventArgs> EvtRoiChanged;
 		public event Action<PlotEventArgs> EvtRoiRemoved;
+
+		public override void Copy(SettingsBase copyFrom)
+		{
+			if (copyFrom is SettingsTraceExtractor)
+			{
+				SettingsTraceExtractor settings = copyFrom as SettingsTraceExtractor;
+
+				lock (UpdateSettings)
+				{
+					Rois.Clear();
+					foreach (int id in settings.Rois.Keys)
+					{
+						Rois.Add(id, new List<InfoSensor>(settings.Rois[id]));
+					}
+				}
+
+				NotifyReset();
+			}
+		}
+
+		/// <summary>
+		/// The ROIs are the only state and are set at run time, so the HDF5 row has no fields.
+		/// </summary>
+		public override byte[] ToArray()
+		{
+			return new byte[0];
+		}
+
+		public override void ToObject(byte[] buffer, int version)
+		{
+		}
+
+		public override List<Tuple<string, enRawDataType>> GetH5DataType()
+		{
+			return new List<Tuple<string, enRawDataType>>();
+		}
 
 		public void RemoveRois()
 		{

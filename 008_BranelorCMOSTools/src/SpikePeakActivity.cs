@@ -10,7 +10,7 @@ using Branelor.InstrumentBase;
 
 namespace Branelor.CMOS.Tools
 {
-	public enum enActivityType { MaxAmplitude, MeanAmplitude, SpikeCount }
+	public enum enActivityType { MaxAmplitude, MeanAmplitude, SpikeCount, offline }
 
 	public enum enExtractMethod { SpatialFilter }
 
@@ -49,7 +49,7 @@ namespace Branelor.CMOS.Tools
 				if (Settings.SpatialFilterSmoothing > 0) // apply Gaussian Filter
 				{
 					smoothed = new DataBlock<double>(activityMap);
-					SpaceFilter.Gaussian.ApplyStatic(smoothed, (double)Settings.SpatialFilterSmoothing, BorderHandlingMethod.Nearest);
+					ZenviLia.SpaceFilter.Gaussian.ApplyStatic(smoothed, (double)Settings.SpatialFilterSmoothing, BorderHandlingMethod.Nearest);
 				}
 
 				var localMax = FilterMath.FindLocalMax(smoothed.Get2D(0));
