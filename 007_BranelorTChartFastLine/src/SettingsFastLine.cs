@@ -699,18 +699,18 @@ namespace Branelor.TChart.FastLine
           }
           else if ("SignalTimeUnitExponent" == reader.Name)
           {
-            SignalTimeUnit.Exponent = Int32.Parse(reader.ReadString());
+            SignalTimeUnit = new Unit(SignalTimeUnit.Type, Int32.Parse(reader.ReadString()));
           }
           #endregion
           #region XAxesUnit
           else if ("XAxesUnit" == reader.Name)
           {
-            // Changed in place, so XAxisUnitFactor keeps the value computed before reading.
+            // The type is changed in place; the exponent goes through the setter, which recomputes XAxisUnitFactor.
             XAxesUnit.Type = (enUnit)Enum.Parse(typeof(enUnit), reader.ReadString());
           }
           else if ("XAxesUnitExponent" == reader.Name)
           {
-            XAxesUnit.Exponent = Int32.Parse(reader.ReadString());
+            XAxesUnit = new Unit(XAxesUnit.Type, Int32.Parse(reader.ReadString()));
           }
           #endregion
           #region XAxesSpan

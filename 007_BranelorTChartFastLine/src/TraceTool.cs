@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Linq;
 using Steema.TeeChart;
 using Steema.TeeChart.Styles;
+using Tools = Steema.TeeChart.Tools;
 using System.Threading;
 
 namespace Branelor.TChart.FastLine
