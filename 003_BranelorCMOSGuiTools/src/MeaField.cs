@@ -157,7 +157,7 @@ namespace Branelor.CMOS.GuiTools
         private Roi visibleChipRegion;
 
         readonly Dictionary<int, RoiCursor> roiCursors = new Dictionary<int, RoiCursor>();
-        readonly Dictionary<int, Branelor.CMOS.Base.SensorSelectionRect> sensorSelectionRetcs = new Dictionary<int, Branelor.CMOS.Base.SensorSelectionRect>();
+        readonly Dictionary<int, SensorSelectionRect> sensorSelectionRetcs = new Dictionary<int, SensorSelectionRect>();
 
 
         private enSelectionMode selectionMode;
@@ -682,6 +682,7 @@ namespace Branelor.CMOS.GuiTools
             // Cursors are updated through the Settings events, not here.
             if (SelectionMode == enSelectionMode.SingleSensors)
             {
+                moveROI = false;
                 if (EnableMultibleRois)
                 {
                     Boolean hitTest = false;

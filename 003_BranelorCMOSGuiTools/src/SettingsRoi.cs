@@ -38,6 +38,7 @@ namespace Branelor.CMOS.GuiTools
         public SettingsRoi()
         {
             base.Version = 1;
+            ID = new Identifier(Type, TypeID, "", Guid.NewGuid());
             RoiType = enRoiType.TraceRoi;
             base.Notify = false;
             RoiID = -1;
@@ -57,6 +58,7 @@ namespace Branelor.CMOS.GuiTools
         public SettingsRoi(enRoiType type)
         {
             base.Version = 1;
+            ID = new Identifier(Type, TypeID, "", Guid.NewGuid());
             RoiType = type;
             base.Notify = false;
             RoiID = -1;
