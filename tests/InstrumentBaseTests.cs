@@ -177,28 +177,31 @@ namespace Branelor.Tests
     [Fact]
     public void SelectionGrid_ClickAndDragRaiseEvtSelectWithOneBasedCells()
     {
-      using (var form = new Form())
+      Gui.Run(() =>
       {
-        var grid = new Grid { EnableSelection = true };
-        form.Controls.Add(grid);
-        grid.CreateGrid(8, 6, new Size(10, 10), SelectionGrid.enStyle.Rectangles);
-        var selections = new List<SelectionGrid.SelectEventArgs>();
-        grid.EvtSelect += e => selections.Add(e);
+        using (var form = new Form())
+        {
+          var grid = new Grid { EnableSelection = true };
+          form.Controls.Add(grid);
+          grid.CreateGrid(8, 6, new Size(10, 10), SelectionGrid.enStyle.Rectangles);
+          var selections = new List<SelectionGrid.SelectEventArgs>();
+          grid.EvtSelect += e => selections.Add(e);
 
-        // cell (3, 2) spans pixels 21..30 × 11..20
-        grid.Press(25, 15);
-        grid.Release(25, 15);
-        // drag from cell (2, 2) to cell (5, 4)
-        grid.Press(15, 15);
-        grid.Move(45, 35);
-        grid.Release(45, 35);
+          // cell (3, 2) spans pixels 21..30 × 11..20
+          grid.Press(25, 15);
+          grid.Release(25, 15);
+          // drag from cell (2, 2) to cell (5, 4)
+          grid.Press(15, 15);
+          grid.Move(45, 35);
+          grid.Release(45, 35);
 
-        Assert.Equal(80, grid.Width);
-        Assert.Equal(2, selections.Count);
-        Assert.Equal(new[] { 3, 2, 3, 2 }, new[] { selections[0].Left, selections[0].Top, selections[0].Right, selections[0].Bottom });
-        Assert.Equal(new[] { 2, 2, 5, 4 }, new[] { selections[1].Left, selections[1].Top, selections[1].Right, selections[1].Bottom });
-        Assert.Equal(SelectionGrid.enType.GridElement, selections[1].Type);
-      }
+          Assert.Equal(80, grid.Width);
+          Assert.Equal(2, selections.Count);
+          Assert.Equal(new[] { 3, 2, 3, 2 }, new[] { selections[0].Left, selections[0].Top, selections[0].Right, selections[0].Bottom });
+          Assert.Equal(new[] { 2, 2, 5, 4 }, new[] { selections[1].Left, selections[1].Top, selections[1].Right, selections[1].Bottom });
+          Assert.Equal(SelectionGrid.enType.GridElement, selections[1].Type);
+        }
+      });
     }
   }
 }

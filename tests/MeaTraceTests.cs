@@ -64,137 +64,149 @@ namespace Branelor.Tests
     [Fact]
     public void ContinuousTracesScrollWithMarkersAndDurations()
     {
-      PanelGrid panel;
-      using (NewPanel(out panel))
+      Gui.Run(() =>
       {
-        PlotRawData plot = panel.Grid[1].ContinuousPlot;
-        Assert.Equal(new Rectangle(200, 0, 200, 200), plot.Bounds);
-        Assert.True(plot.Visible);
-        // 1000 samples (100 columns) at 250, converted to 500 (row 50), then 1000 at -250 (row 150).
-        plot.ExtractDisplayData(Flat(1000, 250), 0);
-        plot.NewMarker(75000);          // first sample of column 150
-        plot.NewDuration(55000, 70000); // columns 110 to 140
-        plot.ExtractDisplayData(Flat(1000, -250), 50000);
-        using (var b = Shot(plot))
+        PanelGrid panel;
+        using (NewPanel(out panel))
         {
-          Assert.True(Is(b, 50, 50, Color.Blue));
-          Assert.True(Is(b, 150, 150, Color.Blue));
-          Assert.False(Is(b, 150, 50, Color.Blue));
-          Assert.True(Is(b, 150, 196, Color.Red));
-          Assert.True(Is(b, 125, 189, Color.Red));
-          Assert.False(Is(b, 100, 196, Color.Red));
-        }
-        Assert.Equal(-500, panel.Grid[1].ConvertedYMin);
-        Assert.Equal(500, panel.Grid[1].ConvertedYMax);
+          PlotRawData plot = panel.Grid[1].ContinuousPlot;
+          Assert.Equal(new Rectangle(200, 0, 200, 200), plot.Bounds);
+          Assert.True(plot.Visible);
+          // 1000 samples (100 columns) at 250, converted to 500 (row 50), then 1000 at -250 (row 150).
+          plot.ExtractDisplayData(Flat(1000, 250), 0);
+          plot.NewMarker(75000);          // first sample of column 150
+          plot.NewDuration(55000, 70000); // columns 110 to 140
+          plot.ExtractDisplayData(Flat(1000, -250), 50000);
+          using (var b = Shot(plot))
+          {
+            Assert.True(Is(b, 50, 50, Color.Blue));
+            Assert.True(Is(b, 150, 150, Color.Blue));
+            Assert.False(Is(b, 150, 50, Color.Blue));
+            Assert.True(Is(b, 150, 196, Color.Red));
+            Assert.True(Is(b, 125, 189, Color.Red));
+            Assert.False(Is(b, 100, 196, Color.Red));
+          }
+          Assert.Equal(-500, panel.Grid[1].ConvertedYMin);
+          Assert.Equal(500, panel.Grid[1].ConvertedYMax);
 
-        // 100 more columns at 150 (row 85) push the first block out and move the marker left.
-        plot.ExtractDisplayData(Flat(1000, 75), 100000);
-        using (var b = Shot(plot))
-        {
-          Assert.False(Is(b, 50, 50, Color.Blue));
-          Assert.True(Is(b, 50, 150, Color.Blue));
-          Assert.True(Is(b, 150, 85, Color.Blue));
-          Assert.True(Is(b, 50, 196, Color.Red));
-          Assert.False(Is(b, 150, 196, Color.Red));
+          // 100 more columns at 150 (row 85) push the first block out and move the marker left.
+          plot.ExtractDisplayData(Flat(1000, 75), 100000);
+          using (var b = Shot(plot))
+          {
+            Assert.False(Is(b, 50, 50, Color.Blue));
+            Assert.True(Is(b, 50, 150, Color.Blue));
+            Assert.True(Is(b, 150, 85, Color.Blue));
+            Assert.True(Is(b, 50, 196, Color.Red));
+            Assert.False(Is(b, 150, 196, Color.Red));
+          }
+          Assert.Equal(150, panel.Grid[1].ConvertedYMax);
         }
-        Assert.Equal(150, panel.Grid[1].ConvertedYMax);
-      }
+      });
     }
 
     [Fact]
     public void OverlayCutoutsExpireAndAreCounted()
     {
-      PanelGrid panel;
-      using (NewPanel(out panel))
+      Gui.Run(() =>
       {
-        panel.Grid.SetDisplayMode(MeaTraceSettings.enDisplayMode.Overlay);
-        Plots ch = panel.Grid[0];
-        Assert.False(ch.ContinuousPlot.Visible);
-        Assert.True(ch.OverlayPlot.Visible);
-        PlotOverlay plot = ch.OverlayPlot;
-        plot.DisplaySampleCount = true;
-        plot.OverlayBufferTime = 100000;
-        // 3 ms cutouts of 60 samples, 3 px per sample, centred: x from 11 to 188.
-        plot.AddDisplayData(Flat(60, 250), 0, true);
-        plot.AddDisplayDataList(new[] { Flat(60, -250), Flat(60, 0) }, 50000, Color.Green, true);
-        Assert.Equal("n=3", plot.LabelAddOn);
-        using (var b = Shot(plot))
+        PanelGrid panel;
+        using (NewPanel(out panel))
         {
-          Assert.True(Is(b, 100, 50, Color.Blue));
-          Assert.True(Is(b, 100, 150, Color.Green));
-          Assert.True(Is(b, 100, 100, Color.Green));
-          Assert.False(Is(b, 5, 100, Color.Green));
+          panel.Grid.SetDisplayMode(MeaTraceSettings.enDisplayMode.Overlay);
+          Plots ch = panel.Grid[0];
+          Assert.False(ch.ContinuousPlot.Visible);
+          Assert.True(ch.OverlayPlot.Visible);
+          PlotOverlay plot = ch.OverlayPlot;
+          plot.DisplaySampleCount = true;
+          plot.OverlayBufferTime = 100000;
+          // 3 ms cutouts of 60 samples, 3 px per sample, centred: x from 11 to 188.
+          plot.AddDisplayData(Flat(60, 250), 0, true);
+          plot.AddDisplayDataList(new[] { Flat(60, -250), Flat(60, 0) }, 50000, Color.Green, true);
+          Assert.Equal("n=3", plot.LabelAddOn);
+          using (var b = Shot(plot))
+          {
+            Assert.True(Is(b, 100, 50, Color.Blue));
+            Assert.True(Is(b, 100, 150, Color.Green));
+            Assert.True(Is(b, 100, 100, Color.Green));
+            Assert.False(Is(b, 5, 100, Color.Green));
+          }
+          // The first cutout is now older than the 100 ms buffer time.
+          plot.SetCurrentTime(120000);
+          Assert.Equal("n=2", plot.LabelAddOn);
+          using (var b = Shot(plot))
+          {
+            Assert.False(Is(b, 100, 50, Color.Blue));
+            Assert.True(Is(b, 100, 150, Color.Green));
+          }
+          plot.SetCurrentTime(200000);
+          Assert.Equal("", plot.LabelAddOn);
         }
-        // The first cutout is now older than the 100 ms buffer time.
-        plot.SetCurrentTime(120000);
-        Assert.Equal("n=2", plot.LabelAddOn);
-        using (var b = Shot(plot))
-        {
-          Assert.False(Is(b, 100, 50, Color.Blue));
-          Assert.True(Is(b, 100, 150, Color.Green));
-        }
-        plot.SetCurrentTime(200000);
-        Assert.Equal("", plot.LabelAddOn);
-      }
+      });
     }
 
     [Fact]
     public void ClickOnPlotRaisesChannelId()
     {
-      PanelGrid panel;
-      using (NewPanel(out panel))
+      Gui.Run(() =>
       {
-        object sender = null;
-        int chId = -1;
-        panel.Grid[1].EvtMouseClick += (s, e) => { sender = s; chId = e.ChID; };
-        // A left button press and release at (20, 30), delivered as the window system does.
-        Control plot = panel.Grid[1].ContinuousPlot;
-        MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        IntPtr pos = (IntPtr)((30 << 16) | 20);
-        foreach (int msg in new[] { 0x201, 0x202 })
-          wndProc.Invoke(plot, new object[] { Message.Create(plot.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), pos) });
-        Application.DoEvents();
-        Assert.Same(panel.Grid[1], sender);
-        Assert.Equal(1, chId);
-      }
+        PanelGrid panel;
+        using (NewPanel(out panel))
+        {
+          object sender = null;
+          int chId = -1;
+          panel.Grid[1].EvtMouseClick += (s, e) => { sender = s; chId = e.ChID; };
+          // A left button press and release at (20, 30), delivered as the window system does.
+          Control plot = panel.Grid[1].ContinuousPlot;
+          MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+          IntPtr pos = (IntPtr)((30 << 16) | 20);
+          foreach (int msg in new[] { 0x201, 0x202 })
+            wndProc.Invoke(plot, new object[] { Message.Create(plot.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), pos) });
+          Application.DoEvents();
+          Assert.Same(panel.Grid[1], sender);
+          Assert.Equal(1, chId);
+        }
+      });
     }
 
     [Fact]
     public void SettingsSurviveXmlAndCopy()
     {
-      var s = new MeaTraceSettings();
-      s.SignalExponent = -6;
-      s.YAxisUnit = "mV";
-      s.XAxisRange = new MeaTraceSettings.AxisRange(100, 2000000);
-      s.YAxisRange = new MeaTraceSettings.AxisRange(-300, 700);
-      s.OverlayInterval = 5000;
-      s.OverlayBufferTime = 250000;
-      var sb = new StringBuilder();
-      using (var w = XmlWriter.Create(sb))
-        s.Write(w);
-      var r = new MeaTraceSettings();
-      int resets = 0;
-      r.EvtReset += e => resets++;
-      // As saved by a trace panel in overlay mode (DisplayMode is set only by reading).
-      sb.Replace(">Continuous<", ">Overlay<");
-      using (var x = XmlReader.Create(new StringReader(sb.ToString())))
-        r.Read(x);
-      var c = new MeaTraceSettings();
-      c.Copy(r);
-      foreach (var t in new[] { r, c })
+      Gui.Run(() =>
       {
-        Assert.Equal(-6, t.SignalExponent);
-        Assert.Equal("mV", t.YAxisUnit);
-        Assert.Equal(100, t.XAxisRange.Min);
-        Assert.Equal(2000000, t.XAxisRange.Max);
-        Assert.Equal(-300, t.YAxisRange.Min);
-        Assert.Equal(700, t.YAxisRange.Max);
-        Assert.Equal(MeaTraceSettings.enDisplayMode.Overlay, t.DisplayMode);
-        Assert.Equal(5000, t.OverlayInterval);
-        Assert.Equal(250000, t.OverlayBufferTime);
-      }
-      Assert.Equal(1, resets);
-      Assert.NotSame(r.YAxisRange, c.YAxisRange);
+        var s = new MeaTraceSettings();
+        s.SignalExponent = -6;
+        s.YAxisUnit = "mV";
+        s.XAxisRange = new MeaTraceSettings.AxisRange(100, 2000000);
+        s.YAxisRange = new MeaTraceSettings.AxisRange(-300, 700);
+        s.OverlayInterval = 5000;
+        s.OverlayBufferTime = 250000;
+        var sb = new StringBuilder();
+        using (var w = XmlWriter.Create(sb))
+          s.Write(w);
+        var r = new MeaTraceSettings();
+        int resets = 0;
+        r.EvtReset += e => resets++;
+        // As saved by a trace panel in overlay mode (DisplayMode is set only by reading).
+        sb.Replace(">Continuous<", ">Overlay<");
+        using (var x = XmlReader.Create(new StringReader(sb.ToString())))
+          r.Read(x);
+        var c = new MeaTraceSettings();
+        c.Copy(r);
+        foreach (var t in new[] { r, c })
+        {
+          Assert.Equal(-6, t.SignalExponent);
+          Assert.Equal("mV", t.YAxisUnit);
+          Assert.Equal(100, t.XAxisRange.Min);
+          Assert.Equal(2000000, t.XAxisRange.Max);
+          Assert.Equal(-300, t.YAxisRange.Min);
+          Assert.Equal(700, t.YAxisRange.Max);
+          Assert.Equal(MeaTraceSettings.enDisplayMode.Overlay, t.DisplayMode);
+          Assert.Equal(5000, t.OverlayInterval);
+          Assert.Equal(250000, t.OverlayBufferTime);
+        }
+        Assert.Equal(1, resets);
+        Assert.NotSame(r.YAxisRange, c.YAxisRange);
+      });
     }
   }
 }
