@@ -105,8 +105,8 @@ namespace Branelor.Tests
       var r = new Recorder(true) { Gate = new ManualResetEventSlim(false) };
       var finished = new ManualResetEventSlim();
       var states = WatchStates(r, finished);
-      QueueLimitEventArgsProbe limit = null;
-      r.EvtQueueLimit += e => limit = new QueueLimitEventArgsProbe { Limited = e.DataQueueLimited, Max = e.DataQueueMaxSize };
+      Recorder.QueueLimitEventArgs limit = null;
+      r.EvtQueueLimit += e => limit = e;
       var reported = new List<long>();
       var cleared = new ManualResetEventSlim();
       r.EvtWatchdog += e => { lock (reported) reported.Add(e.DataQueueSize); };
@@ -121,17 +121,11 @@ namespace Branelor.Tests
       r.Finish();
       Assert.True(finished.Wait(5000));
 
-      Assert.True(limit.Limited);
-      Assert.Equal(5, limit.Max);
+      Assert.True(limit.DataQueueLimited);
+      Assert.Equal(5, limit.DataQueueMaxSize);
       lock (reported) Assert.Contains(29L, reported);
       Assert.True(r.Seen.Count < 30);
       Assert.Contains(Recorder.enState.DataQueueCleared, states);
-    }
-
-    class QueueLimitEventArgsProbe
-    {
-      public bool Limited;
-      public long Max;
     }
 
     [Fact]
