@@ -212,9 +212,42 @@ namespace Branelor.Tests
 
       // sensor index 2 of each frame, in time order
       var sensor = r.GetFrameChannelData<short>(Rec, F, 1, 2);
-      // contiguous frames form one block starting at the first frame
-      Assert.Equal(new long[] { 0 }, sensor.Keys);
-      Assert.Equal(new short[] { 20, 21, 22 }, sensor[0]);
+      Assert.Equal(new short[] { 20, 21, 22 }, sensor.OrderBy(b => b.Key).SelectMany(b => b.Value));
+      Assert.Equal(0, sensor.Keys.Min());
+      r.FileClose();
+    }
+
+    [Fact]
+    public void GetFrameChannelData_ReadsARangeInsideTheRecording()
+    {
+      var w = new Writer();
+      w.Open(file);
+      w.WriteFileHdr(FileHdr());
+      w.WriteRecordingHdr(RecordingHdr());
+      for (int k = 0; k < 75; k++)
+        w.WriteFrame(F, 1, 40 * k, FrameValues(k), 2);
+      w.FinishRecording(3000);
+      w.Close();
+      var r = new Reader();
+      r.FileOpen(file);
+
+      // 1000..1400 holds the frames 25 to 34
+      var sensor = r.GetFrameChannelData<short>(Rec, F, 1, 2, 1000, 1400);
+      Assert.Equal(Enumerable.Range(25, 10).Select(k => 40L * k), sensor.Keys.OrderBy(t => t));
+      Assert.Equal(Enumerable.Range(25, 10).Select(k => (short)(20 + k)), sensor.OrderBy(b => b.Key).SelectMany(b => b.Value));
+      r.FileClose();
+    }
+
+    [Fact]
+    public void TimeStampRanges_HoldOnlyTheStampsFromFromToTo()
+    {
+      var r = Open();
+
+      // the first chunk holds 500 but its 100 lies before it
+      Assert.Equal(new long[] { 600, 1100 }, r.GetTimeStamps(Rec, T, 7, 500, 1200));
+      var span = r.GetDataTimeStamp(Rec, T, 7, 500, 1200);
+      Assert.Equal(new long[] { 600, 1100 }, span.TimeStamps);
+      Assert.Equal(500, span.From);
       r.FileClose();
     }
 

@@ -648,10 +648,10 @@ namespace Branelor.RawDataFileIO
 					// it.
 					if (ev.To >= to)
 					{
-						data.AddRange(ev.TimeStamps.Where(e => e < to));
+						data.AddRange(ev.TimeStamps.Where(e => e >= from && e < to));
 						break;
 					}
-					data.AddRange(ev.TimeStamps);
+					data.AddRange(ev.TimeStamps.Where(e => e >= from));
 				}
 				while (!ev.Last);
 			}
@@ -682,10 +682,10 @@ namespace Branelor.RawDataFileIO
 						break;
 					if (dataMaxAmp.To >= to)
 					{
-						data.AddRange(dataMaxAmp.TimeStamps.Where(e => e < to));
+						data.AddRange(dataMaxAmp.TimeStamps.Where(e => e >= from && e < to));
 						break;
 					}
-					data.AddRange(dataMaxAmp.TimeStamps);
+					data.AddRange(dataMaxAmp.TimeStamps.Where(e => e >= from));
 				}
 				while (!dataMaxAmp.Last);
 			}
@@ -1136,8 +1136,8 @@ namespace Branelor.RawDataFileIO
 		}
 
 		/// <summary>
-		/// Extracts one sensor value per frame. A new run starts where a frame does not follow the
-		/// previous one by one tick. Reading stops once a frame is at or after to, or the data ends.
+		/// Extracts one sensor value per frame. A new run starts whenever consecutive frames have
+		/// different timestamps. Reading stops once a frame is at or after to, or the data ends.
 		/// </summary>
 		public Dictionary<long, T[]> GetFrameChannelData<T>(int recording, Guid stream, int frameID, int frameChannelIndex, long from, long to) where T : struct
 		{
@@ -1164,7 +1164,7 @@ namespace Branelor.RawDataFileIO
 			{
 				tArray.Add(data.Data[frameChannelIndex]);
 
-				tickTo = data.TimeStamp + info.Tick;
+				tickTo = data.TimeStamp;
 
 				data = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
 				if (data == null)
