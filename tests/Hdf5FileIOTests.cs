@@ -267,6 +267,62 @@ namespace Branelor.Tests
       }
     }
 
+    // Four events without info and four spikes without waveform; the elements still hold them.
+    Reader RecordWithoutOptionalParts()
+    {
+      string path = Path.Combine(dir, "bare.h5");
+      var writer = new Writer();
+      writer.Open(path, new FileMeta(), new LabBook());
+      var acquisition = writer.AddAcquisition("Acquisition", new DataSourceMeta());
+      var eventStream = new InfoStreamEvent { Stream = events, Label = "Events", DataSubType = enEventSubType.DigitalEvent };
+      eventStream.Entities.Add(new InfoEvent { ID = 5, RawDataType = enRawDataType.Int32 });
+      writer.AddStream(acquisition, eventStream);
+      var spikeStream = new InfoStreamSpike { Stream = spikes, Label = "Spikes", DataSubType = enSpikeSubType.Spike };
+      spikeStream.Entities.Add(new InfoSpike { ID = 1, Tick = 1000, PreInterval = 1000, PostInterval = 2000, DataType = enRawDataType.Double });
+      writer.AddStream(acquisition, spikeStream);
+      for (int i = 0; i < 4; i++)
+      {
+        writer.WriteEvent<int>(events, 5, 100 * (i + 1), 10 + i);
+        writer.WriteSpike<double>(spikes, 200 + i, 50 + 10 * i);
+      }
+      writer.UpdateAcquisitionDuration(2000);
+      writer.Close();
+      var reader = new Reader();
+      Assert.True(reader.Open(path));
+      return reader;
+    }
+
+    [Fact]
+    public async Task EventsWrittenWithoutInfo_ReadBackWithTheirTimeStamps()
+    {
+      var reader = RecordWithoutOptionalParts();
+      try
+      {
+        var evts = await reader.ReadEventsAsync<int>(events);
+        Assert.Equal(new[] { 5 }, evts.Keys);
+        Assert.Equal(new[] { (100L, 10L), (200L, 11L), (300L, 12L), (400L, 13L) }, evts[5].Select(e => (e.TimeStamp, e.Duration)));
+      }
+      finally
+      {
+        reader.Close();
+      }
+    }
+
+    [Fact]
+    public async Task SpikesWrittenWithoutWaveform_ReadBackWithTheirSensorsAndTimeStamps()
+    {
+      var reader = RecordWithoutOptionalParts();
+      try
+      {
+        var spks = await reader.ReadSpikesAsync(spikes);
+        Assert.Equal(new[] { (200, 50L), (201, 60L), (202, 70L), (203, 80L) }, spks.OrderBy(s => s.Key).Select(s => (s.Key, s.Value.Single().TimeStamp)));
+      }
+      finally
+      {
+        reader.Close();
+      }
+    }
+
     [Fact]
     public void Reader_Open_MissingFileOrFileWithoutIdentifier_ReturnsFalse()
     {
