@@ -236,17 +236,47 @@ namespace Branelor.Tests
       });
     }
 
+    [Fact]
+    public void SpanSetBeforeTheData_ShowsDataFromTimeZero_OnceScrolledTheNewestStaysInView()
+    {
+      Gui.Run(() =>
+      {
+        using (var fl = new FastLine(FastLine.enStyle.FastLine))
+        {
+          fl.Settings.XAxesSpan = 1000000;   // 1 s
+          fl.Traces.AddTrace(1);
+          fl.AddData(1, 0, 10000, new double[50]);
+          var bottom = fl.tChart.Axes.Bottom;
+          Assert.Equal((0.0, 1.0), (bottom.Minimum, bottom.Maximum));
+
+          fl.AddData(1, 2500000, 10000, new double[50]);
+          fl.Settings.XAxesSpan = 2000000;
+          Assert.Equal(0.99, bottom.Minimum, 6);
+          Assert.Equal(2.99, bottom.Maximum, 6);
+        }
+        using (var fl = new FastLine(FastLine.enStyle.Raster))
+        {
+          fl.Settings.XAxesSpan = 1000000;
+          var raster = (RasterTrace)fl.Traces;
+          raster.AddTrace(7);
+          raster.AddRasterTimeStamps(new Dictionary<int, List<long>> { { 7, new List<long> { 200000, 600000 } } });
+          Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return fl.tChart.AutoRepaint; }, 5000));
+          Assert.Equal((0.0, 1.0), (fl.tChart.Axes.Bottom.Minimum, fl.tChart.Axes.Bottom.Maximum));
+        }
+      });
+    }
+
     static string Write(SettingsFastLine settings)
     {
       var sb = new StringBuilder();
-      using (var writer = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true }))
+      using (var writer = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true, ConformanceLevel = ConformanceLevel.Fragment }))
         settings.Write(writer);
       return sb.ToString();
     }
 
     static void Read(SettingsFastLine settings, string xml)
     {
-      using (var reader = XmlReader.Create(new StringReader(xml)))
+      using (var reader = XmlReader.Create(new StringReader(xml), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment }))
         settings.Read(reader);
     }
 
@@ -286,6 +316,31 @@ namespace Branelor.Tests
           Assert.Equal("Time [ms]", fl.tChart.Axes.Bottom.Title.Text);
         }
       });
+    }
+
+    static object RasterFields(SettingsRasterTrace s)
+    {
+      return (s.TraceDistance, s.StackDirection, s.YAxisAdjustMode, s.ShowTraceLabels, s.MaximumLinesPerTrace, s.SelectOnLabelClick,
+        s.SelectedTraceLabelColor.ToArgb(), s.SelectedTraceBackColor.ToArgb(), s.SelectedTraceColorBandRatio, s.XAxesSpan);
+    }
+
+    [Fact]
+    public void RasterSettings_WriteThenReadAndCopyKeepEveryField()
+    {
+      var source = new SettingsRasterTrace
+      {
+        TraceDistance = 2.5, StackDirection = SettingsRasterTrace.enStackDirection.TopToBottom,
+        YAxisAdjustMode = SettingsRasterTrace.enYAxisAdjustMode.Manual, ShowTraceLabels = true, MaximumLinesPerTrace = 77,
+        SelectOnLabelClick = true, SelectedTraceLabelColor = Color.Red, SelectedTraceBackColor = Color.FromArgb(10, 20, 30),
+        SelectedTraceColorBandRatio = 0.35, XAxesSpan = 3000000
+      };
+      var read = new SettingsRasterTrace();
+      Read(read, Write(source));
+      Assert.Equal(RasterFields(source), RasterFields(read));
+
+      var copy = new SettingsRasterTrace();
+      copy.Copy(source);
+      Assert.Equal(RasterFields(source), RasterFields(copy));
     }
   }
 }

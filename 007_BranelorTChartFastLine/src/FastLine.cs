@@ -215,7 +215,8 @@ namespace Branelor.TChart.FastLine
         }
 
         /// <summary>
-        /// Shows the X span in its box and keeps the X axis end, moving its start.
+        /// Shows the X span in its box. Until data has scrolled the X axis past its start at 0, the
+        /// start stays and the end moves; after that the end (the newest data) stays.
         /// </summary>
         private void ApplyXSpan()
         {
@@ -227,9 +228,14 @@ namespace Branelor.TChart.FastLine
             }
             toolStripNumericUpDownXSpan.Value = value;
 
+            double min = tChart.Axes.Bottom.Minimum;
             double max = tChart.Axes.Bottom.Maximum;
-            tChart.Axes.Bottom.SetMinMax(max - span, max);
-            Zoom.ModifyLastXAxis(max - span, max);
+            if (min > 0)
+                min = max - span;
+            else
+                max = min + span;
+            tChart.Axes.Bottom.SetMinMax(min, max);
+            Zoom.ModifyLastXAxis(min, max);
         }
         #endregion
 

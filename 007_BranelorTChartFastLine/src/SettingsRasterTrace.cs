@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Xml;
 using System.Drawing;
 
@@ -81,16 +83,79 @@ namespace Branelor.TChart.FastLine
         public override void Copy(SettingsFastLine source)
         {
             base.Copy(source);
+            SettingsRasterTrace raster = source as SettingsRasterTrace;
+            if (raster != null)
+            {
+                TraceDistance = raster.TraceDistance;
+                StackDirection = raster.StackDirection;
+                YAxisAdjustMode = raster.YAxisAdjustMode;
+                ShowTraceLabels = raster.ShowTraceLabels;
+                MaximumLinesPerTrace = raster.MaximumLinesPerTrace;
+                SelectOnLabelClick = raster.SelectOnLabelClick;
+                SelectedTraceLabelColor = raster.SelectedTraceLabelColor;
+                SelectedTraceBackColor = raster.SelectedTraceBackColor;
+                SelectedTraceColorBandRatio = raster.SelectedTraceColorBandRatio;
+            }
         }
 
+        /// <summary>
+        /// Writes the base element, then this class's own element after it.
+        /// </summary>
         public override void Write(XmlWriter writer)
         {
             base.Write(writer);
+
+            writer.WriteStartElement(name);
+            writer.WriteAttributeString("Version", writeVersion.ToString());
+            writer.WriteElementString("TraceDistance", TraceDistance.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("StackDirection", StackDirection.ToString());
+            writer.WriteElementString("YAxisAdjustMode", YAxisAdjustMode.ToString());
+            writer.WriteElementString("ShowTraceLabels", ShowTraceLabels.ToString());
+            writer.WriteElementString("MaximumLinesPerTrace", MaximumLinesPerTrace.ToString());
+            writer.WriteElementString("SelectOnLabelClick", SelectOnLabelClick.ToString());
+            writer.WriteElementString("SelectedTraceLabelColor", SelectedTraceLabelColor.ToArgb().ToString());
+            writer.WriteElementString("SelectedTraceBackColor", SelectedTraceBackColor.ToArgb().ToString());
+            writer.WriteElementString("SelectedTraceColorBandRatio", SelectedTraceColorBandRatio.ToString(CultureInfo.InvariantCulture));
+            writer.WriteEndElement();
         }
 
+        /// <summary>
+        /// Reads the base element, then this class's own element, which must follow it.
+        /// </summary>
         public override void Read(XmlReader reader)
         {
             base.Read(reader);
+
+            reader.Read(); reader.IsStartElement();
+            if (name != reader.Name)
+                throw new FieldAccessException("Cannot read " + name);
+
+            while (reader.Read())
+            {
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == name)
+                    break;
+                else if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
+                {
+                    if ("TraceDistance" == reader.Name)
+                        TraceDistance = Double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                    else if ("StackDirection" == reader.Name)
+                        StackDirection = (enStackDirection)Enum.Parse(typeof(enStackDirection), reader.ReadString());
+                    else if ("YAxisAdjustMode" == reader.Name)
+                        YAxisAdjustMode = (enYAxisAdjustMode)Enum.Parse(typeof(enYAxisAdjustMode), reader.ReadString());
+                    else if ("ShowTraceLabels" == reader.Name)
+                        ShowTraceLabels = bool.Parse(reader.ReadString());
+                    else if ("MaximumLinesPerTrace" == reader.Name)
+                        MaximumLinesPerTrace = Int32.Parse(reader.ReadString());
+                    else if ("SelectOnLabelClick" == reader.Name)
+                        SelectOnLabelClick = bool.Parse(reader.ReadString());
+                    else if ("SelectedTraceLabelColor" == reader.Name)
+                        SelectedTraceLabelColor = Color.FromArgb(Int32.Parse(reader.ReadString()));
+                    else if ("SelectedTraceBackColor" == reader.Name)
+                        SelectedTraceBackColor = Color.FromArgb(Int32.Parse(reader.ReadString()));
+                    else if ("SelectedTraceColorBandRatio" == reader.Name)
+                        SelectedTraceColorBandRatio = Double.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
+                }
+            }
         }
     }
 }
