@@ -190,6 +190,49 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void MeaField_DragUpOrLeftCoversThePressedAndThePointersSensor()
+    {
+      Gui.Run(() =>
+      {
+        SensorArrayView view;
+        MeaField field;
+        using (NewView(out view, out field))
+        {
+          int s = SensorSize(field);
+          Func<int, int> px = sensor => (sensor - 1) * s + s / 2;
+          var added = new List<int[]>();
+          view.EvtRoiCursorAdd += e => added.Add(Box(e.SensorRegion));
+          view.RoiSelectionMode = MeaField.enSelectionMode.MultipleSensors;
+          Drag(field, px(30), px(30), px(25), px(20));
+          view.RoiSelectionMode = MeaField.enSelectionMode.MultipleSensors;
+          Drag(field, px(40), px(50), px(39), px(49));
+          Assert.Equal(new[] { new[] { 25, 20, 6, 11 }, new[] { 39, 49, 2, 2 } }, added.ToArray());
+        }
+      });
+    }
+
+    [Fact]
+    public void MeaField_ARoiChangedThroughItsSettingsIsReportedAsThatRoi()
+    {
+      Gui.Run(() =>
+      {
+        SensorArrayView view;
+        MeaField field;
+        using (NewView(out view, out field))
+        {
+          view.SettingsRois.AddRoi(SettingsRoi.enRoiType.TraceRoi, new Roi(5, 5, 2, 2));
+          view.SettingsRois.AddRoi(SettingsRoi.enRoiType.TraceRoi, new Roi(20, 20, 3, 3));
+          Assert.Equal(2, field.SelectedROICursorID);
+          var events = new List<string>();
+          field.EvtROICursorPos += e => events.Add("pos " + e.ID + ": " + string.Join(",", Box(e.SensorRegion)));
+          field.EvtROICursorSize += e => events.Add("size " + e.ID + ": " + string.Join(",", Box(e.SensorRegion)));
+          view.SettingsRois.GetRoi(1).SensorRegion = new Roi(8, 9, 4, 3);
+          Assert.Equal(new[] { "pos 1: 8,9,2,2", "size 1: 8,9,4,3" }, events.ToArray());
+        }
+      });
+    }
+
+    [Fact]
     public void SettingsRois_RaiseEventsAndRoundTripXml()
     {
       Gui.Run(() =>

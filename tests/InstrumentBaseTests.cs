@@ -150,6 +150,14 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void Convert_TimeOfWholeThousandsOfSecondsTakesTheLargestFittingUnit()
+    {
+      Assert.Equal("50 min", BConvert.Time(3000000000L));
+      Assert.Equal("1000 s", BConvert.Time(1000000000L));
+      Assert.Equal("60 h", BConvert.Time(216000000000L));
+    }
+
+    [Fact]
     public void Convert_ToleranceDoublesAndMalformedTextThrows()
     {
       Assert.Equal(10000L, BConvert.Time("\u00b1 5 ms"));

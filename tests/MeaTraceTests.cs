@@ -105,6 +105,27 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void DurationBarsSitWhereTheirSamplesAreDrawnWhenSamplesAreFewerThanPixels()
+    {
+      Gui.Run(() =>
+      {
+        PanelGrid panel;
+        using (NewPanel(out panel))
+        {
+          panel.Grid[1].AxisXContinuousSpan = 5000;   // 100 samples over 200 px: 2 px per sample
+          PlotRawData plot = panel.Grid[1].ContinuousPlot;
+          plot.NewDuration(2500, 5000);                // samples 50 to 100, pixels 100 to 200
+          plot.ExtractDisplayData(Flat(100, 250), 0);
+          using (var b = Shot(plot))
+          {
+            Assert.True(Is(b, 150, 189, Color.Red));
+            Assert.False(Is(b, 75, 189, Color.Red));
+          }
+        }
+      });
+    }
+
+    [Fact]
     public void OverlayCutoutsExpireAndAreCounted()
     {
       Gui.Run(() =>

@@ -439,10 +439,10 @@ namespace Branelor.CMOS.GuiTools
                     roiCursors[roi.RoiID].PixelRegion.Left = pixelRegion.Left;
                     roiCursors[roi.RoiID].PixelRegion.Top = pixelRegion.Top;
 
-                    Roi sensorRegion = Pixel2Sensor(roiCursors[SelectedROICursorID].PixelRegion);
+                    Roi sensorRegion = Pixel2Sensor(roiCursors[roi.RoiID].PixelRegion);
 
                     if (EvtROICursorPos != null) 
-                        EvtROICursorPos(new RoiCursorEventArgs(SelectedROICursorID, sensorRegion));
+                        EvtROICursorPos(new RoiCursorEventArgs(roi.RoiID, sensorRegion));
                 }
 
                 if (pixelRegion.Width != roiCursors[roi.RoiID].PixelRegion.Width || pixelRegion.Height != roiCursors[roi.RoiID].PixelRegion.Height)
@@ -450,10 +450,10 @@ namespace Branelor.CMOS.GuiTools
                     roiCursors[roi.RoiID].PixelRegion.Width = pixelRegion.Width;
                     roiCursors[roi.RoiID].PixelRegion.Height = pixelRegion.Height;
 
-                    Roi sensorRegion = Pixel2Sensor(roiCursors[SelectedROICursorID].PixelRegion);
+                    Roi sensorRegion = Pixel2Sensor(roiCursors[roi.RoiID].PixelRegion);
                     
                     if (EvtROICursorSize != null) 
-                        EvtROICursorSize(new RoiCursorEventArgs(SelectedROICursorID, sensorRegion));
+                        EvtROICursorSize(new RoiCursorEventArgs(roi.RoiID, sensorRegion));
                 }
 
                 roiCursors[roi.RoiID].Color = roi.Color;
@@ -617,8 +617,8 @@ namespace Branelor.CMOS.GuiTools
             else if (SelectionMode == enSelectionMode.MultipleSensors || SelectionMode == enSelectionMode.SensorArray)
             {
                 // The origin is snapped down to the start of the pressed cell. Together with the
-                // rounding up in OnMouseMove, this makes the band cover whole sensors from the
-                // press cell to the pointer cell.
+                // rounding up in OnMouseMove, GetSensorRegion makes the band cover whole sensors
+                // from the press cell to the pointer cell in every direction.
                 rubberBandOrigin.X = e.X - e.X % sensorSize.Width;
                 rubberBandOrigin.Y = e.Y - e.Y % sensorSize.Height;               
             }
@@ -798,7 +798,8 @@ namespace Branelor.CMOS.GuiTools
                     // The band grows only while its sensor count fits the default cursor's
                     // MaxSensorsPerRoi. Otherwise the last allowed corner is kept and the band
                     // stops following the pointer.
-                    if (Settings.DefaultRoiCursor.MaxSensorsPerRoi >= CalculateSensorsPerRoi(Math.Abs(rubberBandOrigin.X - x), Math.Abs(rubberBandOrigin.Y - y), sensorSize))
+                    Roi band = GetSensorRegion(new Point(x, y));
+                    if (Settings.DefaultRoiCursor.MaxSensorsPerRoi >= band.Width * band.Height)
                     {
                         rubberBandCurrent.X = x;
                         rubberBandCurrent.Y = y;
@@ -992,34 +993,22 @@ namespace Branelor.CMOS.GuiTools
             return id;
         }
 
-        /// <summary>
-        /// Turns the two rubber-band corners into a normalized rectangle. A band dragged up or left
-        /// therefore gives the same region as one dragged down or right. The result is in 1-based
-        /// sensor coordinates.
-        /// </summary>
         private Roi GetSensorRegion()
         {
-            int x = 0;
-            int y = 0;
+            return GetSensorRegion(rubberBandCurrent);
+        }
 
-            int w = Math.Abs(rubberBandOrigin.X - rubberBandCurrent.X);
-            int h = Math.Abs(rubberBandOrigin.Y - rubberBandCurrent.Y);
-            if (rubberBandOrigin.X < rubberBandCurrent.X)
-            {
-                x = rubberBandOrigin.X;
-            }
-            else
-            {
-                x = rubberBandCurrent.X;
-            }
-            if (rubberBandOrigin.Y < rubberBandCurrent.Y)
-            {
-                y = rubberBandOrigin.Y;
-            }
-            else
-            {
-                y = rubberBandCurrent.Y;
-            }
+        /// <summary>
+        /// The rectangle from the pressed sensor (the origin, its cell's start) to the pointer's
+        /// sensor (current, its cell's far edge), both included whichever way the band is dragged.
+        /// The result is in 1-based sensor coordinates.
+        /// </summary>
+        private Roi GetSensorRegion(Point current)
+        {
+            int x = Math.Min(rubberBandOrigin.X, Math.Max(0, current.X - sensorSize.Width));
+            int y = Math.Min(rubberBandOrigin.Y, Math.Max(0, current.Y - sensorSize.Height));
+            int w = Math.Max(rubberBandOrigin.X + sensorSize.Width, current.X) - x;
+            int h = Math.Max(rubberBandOrigin.Y + sensorSize.Height, current.Y) - y;
 
             return Pixel2Sensor(new Roi(x, y, w, h));
         }
@@ -1075,8 +1064,10 @@ namespace Branelor.CMOS.GuiTools
             if (drawRubberBand)
             {
                 Rectangle rubberBandRectangle = new Rectangle();
-                Point p1 = rubberBandOrigin;
-                Point p2 = rubberBandCurrent;
+                // The band shows the region that the release adds.
+                Roi band = Sensor2Pixel(GetSensorRegion());
+                Point p1 = new Point(band.Left, band.Top);
+                Point p2 = new Point(band.Right, band.Bottom);
 
                 if (p1.X < p2.X)
                 {

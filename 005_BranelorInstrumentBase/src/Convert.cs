@@ -338,9 +338,8 @@ namespace Branelor.InstrumentBase
             long timems = value;
             int loopCount = 0;
             // Divides by 1000 while the value stays exact; loopCount counts the steps. 0 = µs, 1 =
-            // ms, 2 = s. A third step is possible, but loopCount 3 matches no branch below and the
-            // result is an empty string (e.g. 1000000000 µs).
-            while (timems >= 1000 && loopCount < 3)
+            // ms, 2 = s; larger units come from seconds below.
+            while (timems >= 1000 && loopCount < 2)
             {
                 // Stopping at the first remainder keeps the text exact: 1500000 µs prints as "1500
                 // ms", not a rounded value.
@@ -368,7 +367,7 @@ namespace Branelor.InstrumentBase
                 loopCount = 0;
                 // No comparison with Math.Abs here, so negative values never enter these loops and
                 // stay in µs.
-                while (timems >= 60 && loopCount < 3)
+                while (timems >= 60 && loopCount < 2)
                 {
                     if (timems % 60 != 0)
                     {

@@ -295,7 +295,7 @@ namespace Branelor.MeaTrace
                     RemoveUnusedDurations();
                 }
                 // This runs even with no data, and in that case each duration spans 0 to 0.
-                ExtractDurationPixels();
+                ExtractDurationPixels(pixelIncrement);
             }
         }
 
@@ -322,7 +322,7 @@ namespace Branelor.MeaTrace
             }
         }
 
-        private void ExtractDurationPixels()
+        private void ExtractDurationPixels(int pixelIncrement)
         {
             foreach (KeyValuePair<long, long> segment in durations)
             {
@@ -352,13 +352,13 @@ namespace Branelor.MeaTrace
                 {
                     if (yData[pos].Timestamp >= segment.Value)
                     {
-                        // The bar ends on the first column at or after the end time. These are
-                        // column indexes, not multiplied by pixelIncrement.
+                        // The bar ends on the first column at or after the end time.
                         visibile.Y = pos;
                         break;
                     }
                 }
-                durationPixel.Add(visibile);
+                // Placed as the markers are: column index times pixelIncrement.
+                durationPixel.Add(new Point(visibile.X * pixelIncrement, visibile.Y * pixelIncrement));
             }
         }
 
