@@ -1063,33 +1063,9 @@ namespace Branelor.CMOS.GuiTools
 
             if (drawRubberBand)
             {
-                Rectangle rubberBandRectangle = new Rectangle();
                 // The band shows the region that the release adds.
                 Roi band = Sensor2Pixel(GetSensorRegion());
-                Point p1 = new Point(band.Left, band.Top);
-                Point p2 = new Point(band.Right, band.Bottom);
-
-                if (p1.X < p2.X)
-                {
-                    rubberBandRectangle.X = p1.X;
-                    rubberBandRectangle.Width = p2.X - p1.X;
-                }
-                else
-                {
-                    rubberBandRectangle.X = p2.X;
-                    rubberBandRectangle.Width = p1.X - p2.X;
-                }
-
-                if (p1.Y < p2.Y)
-                {
-                    rubberBandRectangle.Y = p1.Y;
-                    rubberBandRectangle.Height = p2.Y - p1.Y;
-                }
-                else
-                {
-                    rubberBandRectangle.Y = p2.Y;
-                    rubberBandRectangle.Height = p1.Y - p2.Y;
-                }
+                Rectangle rubberBandRectangle = new Rectangle(band.Left, band.Top, band.Width, band.Height);
 
                 if (selectionMode == enSelectionMode.MultipleSensors)
                 {
