@@ -116,7 +116,7 @@ namespace Branelor.Hdf5.FileIO
 
         /// <summary>
         /// Layout: 4-byte eventID, 8-byte timeStamp, 8-byte duration, then info values, 20 bytes
-        /// before any info; without info, zeros fill the record to the element size.
+        /// before any info.
         /// </summary>
         private byte[] ToArray<T>(int eventID, long timeStamp, long duration, T[] info = null) where T :struct
 		{
@@ -132,7 +132,6 @@ namespace Branelor.Hdf5.FileIO
                 System.Buffer.BlockCopy(info, 0, infoBuffer, 0, infoBuffer.Length); // first part is of mandatory bytes, the rest of eventdata which can vary in length for each event
                 list.AddRange(infoBuffer);
             }
-            list.AddRange(new byte[System.Math.Max(0, dataset.DataType.Size - list.Count)]);
 
             return list.ToArray();
 		}

@@ -99,7 +99,6 @@ namespace Branelor.Hdf5.FileIO
                 Buffer.BlockCopy(waveform, 0, waveformBytes, 0, waveformBytes.Length);
                 spike.AddRange(waveformBytes);
             }
-            spike.AddRange(new byte[Math.Max(0, dataset.DataType.Size - spike.Count)]);
             return spike.ToArray();
         }
     }

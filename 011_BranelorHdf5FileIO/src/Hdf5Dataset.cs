@@ -245,12 +245,15 @@ namespace Branelor.Hdf5.FileIO
         {
             // Data must fit in the space left in the buffer, otherwise an exception is thrown.
             // chunkItems is counted along the growing dimension and should match the number of
-            // items in data.
-            if (bufferIndex + data.Length <= dataBuffer.Length)
+            // items in data. Data shorter than chunkItems elements (a record written without its
+            // optional part) is filled with zeros, so the next record starts at its element.
+            int length = Math.Max(data.Length, (int)chunkItems * DataType.Size);
+            if (bufferIndex + length <= dataBuffer.Length)
             {
                 Buffer.BlockCopy(data, 0, dataBuffer, bufferIndex, data.Length);
+                Array.Clear(dataBuffer, bufferIndex + data.Length, length - data.Length);
                 bufferedItems += chunkItems;
-                bufferIndex += data.Length;
+                bufferIndex += length;
 
                 // The flush only triggers on exact equality. If bufferedItems jumps past the
                 // buffer length, it never flushes here, only at Close.
