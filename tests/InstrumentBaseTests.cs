@@ -100,6 +100,26 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void Instrument_StartedAgainBeforeTheQueueEnds_KeepsWorking()
+    {
+      var r = new Recorder(true) { Gate = new ManualResetEventSlim(false) };
+      var finished = new ManualResetEventSlim();
+      WatchStates(r, finished);
+      r.Start();
+      r.Work(Packet(0));
+      Assert.True(r.Entered.Wait(5000));
+      r.Finish();
+      r.Start();
+      r.Gate.Set();
+      Assert.False(finished.Wait(300));
+      r.Work(Packet(1));
+      r.Finish();
+
+      Assert.True(finished.Wait(5000));
+      Assert.Equal(new long[] { 0, 1 }, r.Seen);
+    }
+
+    [Fact]
     public void Instrument_QueueLimit_WatchdogReportsAndClearsTheQueue()
     {
       var r = new Recorder(true) { Gate = new ManualResetEventSlim(false) };

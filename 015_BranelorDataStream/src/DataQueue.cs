@@ -81,18 +81,19 @@ namespace Branelor.DataStream
         }
 
         /// <summary>
-        /// Starts the worker thread (nothing happens while it runs).
+        /// Starts the worker thread. While it still runs (a Finish or Break not yet reached), it
+        /// is kept and goes on.
         /// </summary>
         public void Start()
         {
             lock (sync)
             {
+                finishRequested = false;
+                breakRequested = false;
                 if (worker != null)
                 {
                     return;
                 }
-                finishRequested = false;
-                breakRequested = false;
                 worker = new Thread(Run) { IsBackground = true, Name = Name };
                 watchdog = new Timer(OnWatchdog, null, watchdogPeriod, watchdogPeriod);
                 worker.Start();
