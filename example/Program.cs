@@ -96,11 +96,6 @@ namespace Branelor.Example
             writer.Close();
         }
 
-        class NoProgress : IProgress<int>
-        {
-            public void Report(int value) { }
-        }
-
         /// <summary>
         /// Reads the recording back block by block, high-pass filters it (the filter state carries
         /// over the blocks) and detects spikes. The filtered traces of the neurons' sensors are kept.
@@ -123,7 +118,7 @@ namespace Branelor.Example
                 var data = raw.Data.Select(x => (double)x).ToArray();
                 var block = new DataBlock<double>(ref data, raw.Dims, raw.Meta);
                 filters.ApplyInplace(block);
-                foreach (var found in detector.Process(new Dictionary<int, DataBlock<double>> { { 1, block } }, CancellationToken.None, new NoProgress()))
+                foreach (var found in detector.Process(new Dictionary<int, DataBlock<double>> { { 1, block } }, CancellationToken.None, new Progress<int>()))
                 {
                     if (!spikes.ContainsKey(found.Key))
                     {

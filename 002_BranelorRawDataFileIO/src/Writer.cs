@@ -372,6 +372,11 @@ namespace Branelor.RawDataFileIO
                 this.WriteRecordingHeaderEventStreams(hdr);
                 this.WriteRecordingHeaderSegmentStreams(hdr);
                 this.WriteRecordingHeaderTimeStampStreams(hdr);
+                // Each entity's size starts at 0; every data chunk written for it adds to it.
+                foreach (int num2 in this.index.Keys)
+                {
+                    hdr.EntitySizes[num2] = 0L;
+                }
                 this.WriteField(fieldCommentSize, "Comment", hdr.Comment);
             }
         }
@@ -423,7 +428,6 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
-                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -476,7 +480,6 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
-                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -545,7 +548,6 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "LowPassFilterCutOffFrequency", frame2.LowPassFilterCutOffFrequency.ToString());
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
-                    hdr.EntitySizes[num] = 0L;
                     // Frame entities are indexed ten times more sparsely than the other kinds.
                     this.indexInterval.Add(num, 100);
                 }
@@ -601,7 +603,6 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
-                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }
@@ -655,7 +656,6 @@ namespace Branelor.RawDataFileIO
                     }
                     this.index.Add(num, new List<long>());
                     this.indexCount.Add(num, 0);
-                    hdr.EntitySizes[num] = 0L;
                     this.indexInterval.Add(num, 10);
                 }
             }

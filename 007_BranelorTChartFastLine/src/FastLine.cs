@@ -80,10 +80,6 @@ namespace Branelor.TChart.FastLine
             {
                 tChart.Axes.Bottom.SetMinMax(-(double)toolStripNumericUpDownPre.Value, (double)toolStripNumericUpDownPost.Value);
             }
-            else
-            {
-                tChart.Axes.Bottom.SetMinMax(0, Settings.XAxesSpan * Settings.XAxisUnitFactor);
-            }
             ApplySettings();
             Zoom.ResetZoomHistory(true);
         }
@@ -154,9 +150,12 @@ namespace Branelor.TChart.FastLine
                 double newest = (timeStamp + (data.Length - 1) * tick) * Settings.XAxisUnitFactor;
                 if (newest > tChart.Axes.Bottom.Maximum)
                 {
+                    // Under the paint's mutex, as RasterTrace scrolls.
+                    paintRemoveMutex.WaitOne();
                     double oldest = newest - Settings.XAxesSpan * Settings.XAxisUnitFactor;
                     tChart.Axes.Bottom.SetMinMax(oldest, newest);
                     Zoom.ModifyLastXAxis(oldest, newest);
+                    paintRemoveMutex.ReleaseMutex();
                 }
             }
 
@@ -198,13 +197,18 @@ namespace Branelor.TChart.FastLine
         private void ApplySettings()
         {
             SetCaptions();
+            ApplyYRange();
+            ApplyXSpan();
+        }
+
+        /// <summary>
+        /// Shows the Y range of the settings; raster rows keep their own.
+        /// </summary>
+        private void ApplyYRange()
+        {
             if (Style != enStyle.Raster)
             {
                 SetYAxisMinMax(Settings.YAxesMin * Settings.YAxisUnitFactor, Settings.YAxesMax * Settings.YAxisUnitFactor);
-            }
-            if (Style != enStyle.FastLinePrePost)
-            {
-                ApplyXSpan();
             }
         }
 
@@ -216,10 +220,14 @@ namespace Branelor.TChart.FastLine
 
         /// <summary>
         /// Shows the X span in its box. Until data has scrolled the X axis past its start at 0, the
-        /// start stays and the end moves; after that the end (the newest data) stays.
+        /// start stays and the end moves; after that the end (the newest data) stays. The pre/post
+        /// style keeps its own X range.
         /// </summary>
         private void ApplyXSpan()
         {
+            if (Style == enStyle.FastLinePrePost)
+                return;
+
             double span = Settings.XAxesSpan * Settings.XAxisUnitFactor;
             decimal value = Math.Max(toolStripNumericUpDownXSpan.Minimum, (decimal)span);
             if (value > toolStripNumericUpDownXSpan.Maximum)
@@ -254,18 +262,12 @@ namespace Branelor.TChart.FastLine
 
         private void OnSettingsXAxesSpan(SettingsFastLine.ResetEventArgs e)
         {
-            if (Style != enStyle.FastLinePrePost)
-            {
-                ApplyXSpan();
-            }
+            ApplyXSpan();
         }
 
         private void OnSettingsYAxesMinMax(SettingsFastLine.ResetEventArgs e)
         {
-            if (Style != enStyle.Raster)
-            {
-                SetYAxisMinMax(Settings.YAxesMin * Settings.YAxisUnitFactor, Settings.YAxesMax * Settings.YAxisUnitFactor);
-            }
+            ApplyYRange();
         }
 
         private void OnSettingsUnit(SettingsFastLine.ResetEventArgs e)

@@ -80,9 +80,11 @@ namespace Branelor.TChart.FastLine
         /// </summary>
         public double SelectedTraceColorBandRatio { get; set; }
 
+        /// <summary>
+        /// The raster fields are copied first, so that the base's EvtReset finds them.
+        /// </summary>
         public override void Copy(SettingsFastLine source)
         {
-            base.Copy(source);
             SettingsRasterTrace raster = source as SettingsRasterTrace;
             if (raster != null)
             {
@@ -96,6 +98,7 @@ namespace Branelor.TChart.FastLine
                 SelectedTraceBackColor = raster.SelectedTraceBackColor;
                 SelectedTraceColorBandRatio = raster.SelectedTraceColorBandRatio;
             }
+            base.Copy(source);
         }
 
         /// <summary>

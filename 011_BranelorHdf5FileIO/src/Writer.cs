@@ -283,8 +283,7 @@ namespace Branelor.Hdf5.FileIO
                 TypeID = TypeIDSegmentStream
             };
 
-            var grp = group.Groups.Add(id.Instance);
-            id.Write(grp);
+            var grp = AddGroup(group, id);
             SetAttribute(grp, enRawDataType.Text, StreamSubType, infoStream.DataSubType.ToString());
             DataStreamExtensions.WriteMetaDataset(grp, infoStream.Entities.GetItems());
 

@@ -68,7 +68,7 @@ namespace Branelor.MathTools.MathNetHelpers
     /// <param name="center">Whether the column means are removed before whitening.</param>
     public static Matrix<double> WhiteningAlongColumn(this Matrix<double> matrix, out Matrix<double> K, bool center)
     {
-      var data = center ? matrix.CenterByColumn() : matrix.Clone();
+      var data = center ? matrix.CenterByColumn() : matrix;
       var cov = data.TransposeThisAndMultiply(data).Divide(Math.Max(1, data.RowCount - 1));
       var evd = cov.Evd(Symmetricity.Symmetric);
       var e = evd.EigenVectors;
@@ -92,7 +92,7 @@ namespace Branelor.MathTools.MathNetHelpers
       var svd = matrix.Svd(true);
       var k = Math.Min(matrix.RowCount, matrix.ColumnCount);
       U = svd.U.SubMatrix(0, matrix.RowCount, 0, k);
-      s = svd.S.SubVector(0, k);
+      s = svd.S;
     }
   }
 }

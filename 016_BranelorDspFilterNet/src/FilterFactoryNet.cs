@@ -12,19 +12,29 @@ namespace Branelor.DspFilterNet
     public static class FilterFactoryNet
     {
         /// <summary>
-        /// NWaves finds the Bessel prototype poles by iterative root finding, about 0.1 s per call;
-        /// callers create one filter per channel, so the poles are kept per order. Read only.
+        /// Callers create one filter per channel with the same parameters, and NWaves finds the
+        /// Bessel prototype poles by iterative root finding, about 0.1 s per call; so each design's
+        /// sections are kept and shared by its filters, which only read them.
         /// </summary>
-        private static readonly ConcurrentDictionary<int, Complex[]> besselPoles = new ConcurrentDictionary<int, Complex[]>();
+        private static readonly ConcurrentDictionary<Tuple<FamilyType, FilterType, int, double, double, double>, double[][]> designs = new ConcurrentDictionary<Tuple<FamilyType, FilterType, int, double, double, double>, double[][]>();
+
+        /// <summary>
+        /// A filter with its own state over the design of these parameters.
+        /// </summary>
+        public static FilterNet CreateFilter(FamilyType family, FilterType type, ParamsNet param)
+        {
+            var key = Tuple.Create(family, type, param.Order, param.Frequency, param.BandwidthHz, param.SampleRate);
+            return new FilterNet(designs.GetOrAdd(key, k => Design(family, type, param)));
+        }
 
         /// <summary>
         /// Designs the filter with NWaves (analog prototype poles, bilinear transform, frequencies
         /// normalised to the sample rate) and splits it into second-order sections. The gain is unity
         /// at DC for a low pass, at Nyquist for a high pass and at Frequency for a band pass.
         /// </summary>
-        public static FilterNet CreateFilter(FamilyType family, FilterType type, ParamsNet param)
+        private static double[][] Design(FamilyType family, FilterType type, ParamsNet param)
         {
-            var poles = family == FamilyType.Bessel ? besselPoles.GetOrAdd(param.Order, PrototypeBessel.Poles) : PrototypeButterworth.Poles(param.Order);
+            var poles = family == FamilyType.Bessel ? PrototypeBessel.Poles(param.Order) : PrototypeButterworth.Poles(param.Order);
             var f = param.Frequency / param.SampleRate;
             TransferFunction tf;
             double w;
@@ -67,7 +77,7 @@ namespace Branelor.DspFilterNet
             {
                 sections[0][k] /= h.Magnitude;
             }
-            return new FilterNet(sections);
+            return sections;
         }
     }
 }

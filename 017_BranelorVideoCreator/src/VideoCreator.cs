@@ -64,6 +64,11 @@ namespace BranelorVideoCreator
         /// </summary>
         public void Add(Bitmap bm)
         {
+            long copies = OutputFramesBefore(inputFrames + 1) - OutputFramesBefore(inputFrames);
+            inputFrames++;
+            if (copies == 0)
+                return;
+
             byte[] jpeg;
             using (MemoryStream ms = new MemoryStream())
             {
@@ -79,8 +84,6 @@ namespace BranelorVideoCreator
                 jpeg = ms.ToArray();
             }
 
-            long copies = OutputFramesBefore(inputFrames + 1) - OutputFramesBefore(inputFrames);
-            inputFrames++;
             for (long i = 0; i < copies; i++)
             {
                 index.Add(new KeyValuePair<int, int>((int)(writer.BaseStream.Position - moviTagPosition), jpeg.Length));

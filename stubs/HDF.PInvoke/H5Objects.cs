@@ -46,9 +46,6 @@ namespace HDF.PInvoke
         [DllImport(Native.Lib, EntryPoint = "H5Aget_type", CallingConvention = CallingConvention.Cdecl)]
         public static extern long get_type(long attr_id);
 
-        [DllImport(Native.Lib, EntryPoint = "H5Aget_space", CallingConvention = CallingConvention.Cdecl)]
-        public static extern long get_space(long attr_id);
-
         [DllImport(Native.Lib, EntryPoint = "H5Aiterate2", CallingConvention = CallingConvention.Cdecl)]
         public static extern int iterate(long obj_id, H5.index_t idx_type, H5.iter_order_t order, ref ulong n, operator_t op, IntPtr op_data);
     }

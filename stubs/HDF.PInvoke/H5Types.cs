@@ -135,16 +135,7 @@ namespace HDF.PInvoke
         [DllImport(Native.Lib, EntryPoint = "H5Tget_member_type", CallingConvention = CallingConvention.Cdecl)]
         public static extern long get_member_type(long type_id, uint membno);
 
-        [DllImport(Native.Lib, EntryPoint = "H5Tget_member_offset", CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr get_member_offset(long type_id, uint membno);
-
         [DllImport(Native.Lib, EntryPoint = "H5Tis_variable_str", CallingConvention = CallingConvention.Cdecl)]
         public static extern int is_variable_str(long type_id);
-
-        [DllImport(Native.Lib, EntryPoint = "H5Tget_cset", CallingConvention = CallingConvention.Cdecl)]
-        public static extern cset_t get_cset(long type_id);
-
-        [DllImport(Native.Lib, EntryPoint = "H5Tset_cset", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int set_cset(long type_id, cset_t cset);
     }
 }
