@@ -18,7 +18,6 @@ namespace Branelor.Tests
     {
       public readonly List<int> Seen = new List<int>();
       public ManualResetEventSlim Gate = new ManualResetEventSlim(true);
-      public ManualResetEventSlim Entered = new ManualResetEventSlim(false);
       public int Initialized;
 
       public Stage(bool asynchron) : base(3, "stage", Guid.NewGuid(), asynchron) { }
@@ -27,7 +26,6 @@ namespace Branelor.Tests
 
       protected override void HandleData(int packet)
       {
-        Entered.Set();
         Gate.Wait(5000);
         lock (Seen) Seen.Add(packet);
       }

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
-using System.Xml;
 using Branelor.DataStream;
 using Branelor.DataTypes;
 using Branelor.DataTypes.Sorter;
@@ -12,21 +9,6 @@ namespace Branelor.Tests
 {
   public class DataTypesTests
   {
-    static string Xml(System.Action<XmlWriter> write)
-    {
-      var text = new StringBuilder();
-      using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
-      {
-        write(writer);
-      }
-      return text.ToString();
-    }
-
-    static XmlReader Reader(string xml)
-    {
-      return XmlReader.Create(new StringReader(xml), new XmlReaderSettings { IgnoreWhitespace = true });
-    }
-
     [Fact]
     public void Spike_ToBytesAndBack()
     {
@@ -55,7 +37,7 @@ namespace Branelor.Tests
       }
 
       var back = new InfoStreamSpike();
-      back.Read(Reader(Xml(stream.Write)));
+      back.Read(CMOSDeviceSettingsTests.Reader(CMOSDeviceSettingsTests.Xml(stream.Write)));
 
       Assert.Equal(stream.Stream, back.Stream);
       Assert.Equal(stream.SourceStream, back.SourceStream);
@@ -91,9 +73,9 @@ namespace Branelor.Tests
     public void NeuronUnit_XmlWriteThenRead()
     {
       var unit = Unit();
-      var xml = Xml(w => unit.Write(w).Wait());
+      var xml = CMOSDeviceSettingsTests.Xml(w => unit.Write(w).Wait());
       var back = new NeuronUnit();
-      back.Read(Reader(xml));
+      back.Read(CMOSDeviceSettingsTests.Reader(xml));
 
       Assert.Equal(unit.ID, back.ID);
       Assert.Equal(new object[] { 1.25, 3.5, 12, 3, 5, 8.75, 17, true, 25L, 50L, 4, NeuronUnit.enState.Single },

@@ -76,15 +76,9 @@ namespace Branelor.Tests
       writer.WriteChannel(analog, 0, new RawDataPacket<short>(0, 1000, chunks));
       writer.WriteChannel(analog, 1000, new[] { 1, 2 }.ToDictionary(c => c, c => Samples(c, 20, 20)));
 
-      var eventStream = new InfoStreamEvent { Stream = events, Label = "Events", DataSubType = enEventSubType.DigitalEvent };
-      eventStream.Entities.Add(new InfoEvent { ID = 5, RawDataType = enRawDataType.Int32 });
-      writer.AddStream(acquisition, eventStream);
+      AddEventAndSpikeStreams(writer, acquisition);
       writer.WriteEvent(events, new DataEvent<int>(5, 100, 20, false, new[] { 42 }));
       writer.WriteEvent(events, 5, 300, 10, new[] { 43 });
-
-      var spikeStream = new InfoStreamSpike { Stream = spikes, Label = "Spikes", DataSubType = enSpikeSubType.Spike };
-      spikeStream.Entities.Add(new InfoSpike { ID = 1, Tick = 1000, PreInterval = 1000, PostInterval = 2000, DataType = enRawDataType.Double });
-      writer.AddStream(acquisition, spikeStream);
       writer.WriteSpike(spikes, 130, 5000, new[] { 1.0, 2.0, 3.0 });
       writer.WriteSpike(spikes, 131, 6000, new[] { 4.0, 5.0, 6.0 });
 
@@ -267,6 +261,17 @@ namespace Branelor.Tests
       }
     }
 
+    // The event stream (entity 5, one Int32 of info) and the spike stream (three samples a spike).
+    void AddEventAndSpikeStreams(Writer writer, Hdf5Group acquisition)
+    {
+      var eventStream = new InfoStreamEvent { Stream = events, Label = "Events", DataSubType = enEventSubType.DigitalEvent };
+      eventStream.Entities.Add(new InfoEvent { ID = 5, RawDataType = enRawDataType.Int32 });
+      writer.AddStream(acquisition, eventStream);
+      var spikeStream = new InfoStreamSpike { Stream = spikes, Label = "Spikes", DataSubType = enSpikeSubType.Spike };
+      spikeStream.Entities.Add(new InfoSpike { ID = 1, Tick = 1000, PreInterval = 1000, PostInterval = 2000, DataType = enRawDataType.Double });
+      writer.AddStream(acquisition, spikeStream);
+    }
+
     // Four events without info and four spikes without waveform; the elements still hold them.
     Reader RecordWithoutOptionalParts()
     {
@@ -274,12 +279,7 @@ namespace Branelor.Tests
       var writer = new Writer();
       writer.Open(path, new FileMeta(), new LabBook());
       var acquisition = writer.AddAcquisition("Acquisition", new DataSourceMeta());
-      var eventStream = new InfoStreamEvent { Stream = events, Label = "Events", DataSubType = enEventSubType.DigitalEvent };
-      eventStream.Entities.Add(new InfoEvent { ID = 5, RawDataType = enRawDataType.Int32 });
-      writer.AddStream(acquisition, eventStream);
-      var spikeStream = new InfoStreamSpike { Stream = spikes, Label = "Spikes", DataSubType = enSpikeSubType.Spike };
-      spikeStream.Entities.Add(new InfoSpike { ID = 1, Tick = 1000, PreInterval = 1000, PostInterval = 2000, DataType = enRawDataType.Double });
-      writer.AddStream(acquisition, spikeStream);
+      AddEventAndSpikeStreams(writer, acquisition);
       for (int i = 0; i < 4; i++)
       {
         writer.WriteEvent<int>(events, 5, 100 * (i + 1), 10 + i);

@@ -12,8 +12,7 @@ namespace Branelor.Tests
 {
   public class MathToolsAnalysisTests
   {
-    // 300 observations of 3 correlated variables.
-
+    // Observations of 3 correlated variables.
     static Matrix<double> CorrelatedData(int rows, int seed)
     {
       var rnd = new Random(seed);
@@ -28,11 +27,15 @@ namespace Branelor.Tests
       return m;
     }
 
-    static Matrix<double> Covariance(Matrix<double> data, Vector<double> mean)
+    // The analysis of the data's own mean and sample covariance, computed.
+    static PrincipalComponentAnalysis Pca(Matrix<double> data)
     {
+      var mean = data.ColumnSums() / data.RowCount;
       var c = data.Clone();
       for (int j = 0; j < c.ColumnCount; j++) c.SetColumn(j, c.Column(j) - mean[j]);
-      return c.TransposeThisAndMultiply(c) / (data.RowCount - 1);
+      var pca = PrincipalComponentAnalysis.FromCovarianceMatrix(mean, c.TransposeThisAndMultiply(c) / (data.RowCount - 1));
+      pca.Compute();
+      return pca;
     }
 
     static void SameDirection(Vector<double> expected, Vector<double> actual, double tol)
@@ -45,9 +48,7 @@ namespace Branelor.Tests
     public void PcaFromCovariance_SortsComponentsAndRevertsTransform()
     {
       var data = CorrelatedData(300, 1);
-      var mean = data.ColumnSums() / data.RowCount;
-      var pca = PrincipalComponentAnalysis.FromCovarianceMatrix(mean, Covariance(data, mean));
-      pca.Compute();
+      var pca = Pca(data);
 
       Assert.True(pca.Eigenvalues[0] >= pca.Eigenvalues[1] && pca.Eigenvalues[1] >= pca.Eigenvalues[2]);
       Assert.Equal(1.0, pca.ComponentProportions.Sum(), 9);
@@ -66,9 +67,7 @@ namespace Branelor.Tests
     public void IncrementalPca_BatchesGiveComponentsOfWholeData()
     {
       var data = CorrelatedData(400, 2);
-      var mean = data.ColumnSums() / data.RowCount;
-      var full = PrincipalComponentAnalysis.FromCovarianceMatrix(mean, Covariance(data, mean));
-      full.Compute();
+      var full = Pca(data);
 
       foreach (IIncrementalPCA ipca in new IIncrementalPCA[] { new IncrementalPCAFromCovarianceEVD(), new IncrementalPCAFromSVD() })
       {
