@@ -23,9 +23,8 @@ namespace Branelor.Hdf5.FileIO
             var dataType = AnalogDataType();
             dataType.AddRange(Members("Left,Top,Right,Bottom,ReferenceLeft,ReferenceTop,ReferenceRight,ReferenceBottom,ConversionFactors",
                 Int, Int, Int, Int, Int, Int, Int, Int, Text));
-            WriteMetaDataset(group, BaseH5IO.TypeSensorEntityMeta, BaseH5IO.TypeIDSensorEntityMeta, dataType, entities, info =>
+            WriteMetaDataset(group, BaseH5IO.TypeSensorEntityMeta, BaseH5IO.TypeIDSensorEntityMeta, dataType, entities, (record, info) =>
             {
-                var record = new BinaryWriter(new MemoryStream());
                 WriteAnalog(record, info);
                 // An entity without a reference frame is taken as the whole chip.
                 var reference = info.ReferenceFrame ?? info.Frame;
@@ -37,7 +36,6 @@ namespace Branelor.Hdf5.FileIO
                     record.Write(frame.Bottom);
                 }
                 record.Write(ToPointer(string.Join(",", info.SensorConversionFactors.Cast<long>())));
-                return ((MemoryStream)record.BaseStream).ToArray();
             });
         }
 
@@ -59,12 +57,10 @@ namespace Branelor.Hdf5.FileIO
         {
             var dataType = AnalogDataType();
             dataType.AddRange(Members("ConversionFactor", Long));
-            WriteMetaDataset(group, BaseH5IO.TypeChannelEntityMeta, BaseH5IO.TypeIDChannelEntityMeta, dataType, entities, info =>
+            WriteMetaDataset(group, BaseH5IO.TypeChannelEntityMeta, BaseH5IO.TypeIDChannelEntityMeta, dataType, entities, (record, info) =>
             {
-                var record = new BinaryWriter(new MemoryStream());
                 WriteAnalog(record, info);
                 record.Write(info.ConversionFactor);
-                return ((MemoryStream)record.BaseStream).ToArray();
             });
         }
 
@@ -77,14 +73,12 @@ namespace Branelor.Hdf5.FileIO
 
         public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, InfoEvent> entities)
         {
-            WriteMetaDataset(group, BaseH5IO.TypeEventEntityMeta, BaseH5IO.TypeIDEventEntityMeta, Members("ID,GroupID,Label,RawDataType", Int, Int, Text, Text), entities, info =>
+            WriteMetaDataset(group, BaseH5IO.TypeEventEntityMeta, BaseH5IO.TypeIDEventEntityMeta, Members("ID,GroupID,Label,RawDataType", Int, Int, Text, Text), entities, (record, info) =>
             {
-                var record = new BinaryWriter(new MemoryStream());
                 record.Write(info.ID);
                 record.Write(info.GroupID);
                 record.Write(ToPointer(info.Label));
                 record.Write(ToPointer(info.RawDataType.ToString()));
-                return ((MemoryStream)record.BaseStream).ToArray();
             });
         }
 
@@ -104,9 +98,8 @@ namespace Branelor.Hdf5.FileIO
         public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, InfoSegment> entities)
         {
             var dataType = Members("ID,GroupID,Label,SegmentType,PreInterval,PostInterval,SourceTick,SourceRawDataType", Int, Int, Text, Text, Long, Long, Long, Text);
-            WriteMetaDataset(group, BaseH5IO.TypeSegmentEntityMeta, BaseH5IO.TypeIDSegmentEntityMeta, dataType, entities, info =>
+            WriteMetaDataset(group, BaseH5IO.TypeSegmentEntityMeta, BaseH5IO.TypeIDSegmentEntityMeta, dataType, entities, (record, info) =>
             {
-                var record = new BinaryWriter(new MemoryStream());
                 var source = (InfoBaseAnalog)info.SourceFrame;
                 record.Write(info.ID);
                 record.Write(info.GroupID);
@@ -116,7 +109,6 @@ namespace Branelor.Hdf5.FileIO
                 record.Write(info.PostInterval);
                 record.Write(source.Tick);
                 record.Write(ToPointer(source.RawDataType.ToString()));
-                return ((MemoryStream)record.BaseStream).ToArray();
             });
         }
 
@@ -168,7 +160,7 @@ namespace Branelor.Hdf5.FileIO
         /// of the entity meta and a "Version" attribute.
         /// </summary>
         private static void WriteMetaDataset<T>(Hdf5Group group, string type, Guid typeID, List<Tuple<string, enRawDataType>> dataType,
-            Dictionary<int, T> entities, Func<T, byte[]> toArray)
+            Dictionary<int, T> entities, Action<BinaryWriter, T> write)
         {
             var identifier = new Identifier()
             {
@@ -185,7 +177,9 @@ namespace Branelor.Hdf5.FileIO
 
             foreach (var item in entities.Values)
             {
-                dataset.WriteToBuffer(toArray(item), 1);
+                var record = new BinaryWriter(new MemoryStream());
+                write(record, item);
+                dataset.WriteToBuffer(((MemoryStream)record.BaseStream).ToArray(), 1);
             }
             dataset.Close();
         }

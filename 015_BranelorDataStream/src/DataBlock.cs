@@ -117,7 +117,7 @@ namespace Branelor.DataStream
             var result = new T[Dims[0]];
             for (int f = 0; f < Dims[0]; f++)
             {
-                result[f] = Data[(f * Dims[1] + col) * Dims[2] + row];
+                result[f] = Get(f, col, row);
             }
             return result;
         }

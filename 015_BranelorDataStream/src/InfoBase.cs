@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
+using System.Linq;
 using System.Xml;
 
 namespace Branelor.DataStream
@@ -323,12 +323,7 @@ namespace Branelor.DataStream
             if (frame != null)
             {
                 writer.WriteElementString("Frame", ToText(frame));
-                var text = new StringBuilder();
-                foreach (long f in factors)
-                {
-                    text.Append(text.Length == 0 ? "" : ",").Append(f);
-                }
-                writer.WriteElementString("ConversionFactors", text.ToString());
+                writer.WriteElementString("ConversionFactors", string.Join(",", factors.Cast<long>()));
             }
             if (ReferenceFrame != null)
             {
