@@ -133,6 +133,10 @@ namespace Branelor.Tests
       // indices refer to the sorted trains
       Assert.Equal(new KeyValuePair<int, long>(4, 1500), alignment.CoincidentSpikes[4].Item1);
       Assert.Equal(0, new SpikeTrainAlignment(10, 50, 5).Compute(new List<long>(), train2).NumberCoincidentSpikes);
+
+      // 100 and 103 both lie within the jitter of the one 100 in train 2, which is paired once
+      var close = new SpikeTrainAlignment(10, 50, 5).Compute(new List<long> { 100, 103, 500, 900 }, new List<long> { 100, 500, 900 });
+      Assert.Equal(new[] { 0, 1, 2 }, close.CoincidentSpikes.Select(t => t.Item2.Key));
     }
   }
 }

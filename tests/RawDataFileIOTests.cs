@@ -170,6 +170,10 @@ namespace Branelor.Tests
       Assert.Equal(enSegmentType.Average, h.SegmentStreams[S].Entities.GetItem(8).SegmentType);
       var ts = h.TimeStampStreams[T].Entities.GetItem(7);
       Assert.Equal(("stamps", enUnit.enSecond, -6), (ts.Label, ts.Unit.Type, ts.Unit.Exponent));
+
+      // the info of a file leaves the open file readable
+      Assert.Equal(14, r.GetFileInfo(file).Version);
+      Assert.Equal(Samples(100), r.GetChannelData<int>(Rec, A, 4)[0]);
       r.FileClose();
     }
 
@@ -214,6 +218,8 @@ namespace Branelor.Tests
       var sensor = r.GetFrameChannelData<short>(Rec, F, 1, 2);
       Assert.Equal(new short[] { 20, 21, 22 }, sensor.OrderBy(b => b.Key).SelectMany(b => b.Value));
       Assert.Equal(0, sensor.Keys.Min());
+      // a range after the last frame holds no values
+      Assert.Empty(r.GetFrameChannelData<short>(Rec, F, 1, 2, 1000, 1400));
       r.FileClose();
     }
 

@@ -108,6 +108,7 @@ namespace Branelor.Tests
       Assert.Equal(Math.Exp(0.5), gauss.Get(0, 4, 4) / gauss.Get(0, 5, 4), 12);
       Assert.Equal(Math.Exp(0.5), gauss.Get(0, 4, 4) / gauss.Get(0, 4, 3), 12);
       Assert.Equal(Math.Exp(1), gauss.Get(0, 4, 4) / gauss.Get(0, 3, 5), 12);
+      Assert.Throws<ArgumentException>(() => new Gaussian(0, BorderHandlingMethod.ConstantZero));
 
       // Laplacian = original minus smoothed
       var lap = Block(1, 9, 9, (t, c, r) => c == 4 && r == 4 ? 1 : 0);
@@ -129,6 +130,17 @@ namespace Branelor.Tests
       offset.Apply(next);
       Assert.Equal(100 + 3 - (10 * 1 + 2), next.Get(3, 1, 2), 12);
       Assert.Equal(100 - (10 * 0 + 1), next.Get(0, 0, 1), 12);
+      // along columns (axis 1) and along rows (axis 2) of 4 frames; the row offsets are reused
+      var byCol = Block(4, 2, 3, (t, c, r) => 10 * t + r + (c == 0 ? -1 : 1));
+      new OffsetFilter(1).Apply(byCol);
+      Assert.All(byCol.Data, v => Assert.Equal(1, Math.Abs(v), 12));
+      var rowOffset = new OffsetFilter(2);
+      var byRow = Block(4, 2, 3, (t, c, r) => 10 * t + c + r);
+      rowOffset.Apply(byRow);
+      Assert.Equal(new double[] { -1, 0, 1 }, Enumerable.Range(0, 3).Select(r => byRow.Get(3, 1, r)));
+      var nextRow = Block(4, 2, 3, (t, c, r) => 100);
+      rowOffset.Apply(nextRow);
+      Assert.Equal(100 - (10 * 3 + 1 + 1), nextRow.Get(3, 1, 2), 12);
 
       // std scaling: every trace gets std 1, a constant trace stays as it is
       var std = Block(4, 2, 3, (t, c, r) => c == 1 && r == 2 ? 7 : 5 + (c * 3 + r + 1) * (t % 2 == 0 ? -1 : 1));
@@ -190,6 +202,23 @@ namespace Branelor.Tests
         }
       Assert.Equal(new double[] { 0, 1, 2, 3 }, new SpaceMean().Apply(block));
       Assert.Equal(new double[] { 1, 2, 3, 4 }, new SpaceStd().Apply(block));
+    }
+
+    // Keeps the lowest and the highest percentage reported.
+    class Percent : IProgress<int>
+    {
+      public int Min = int.MaxValue, Max = int.MinValue;
+      public void Report(int value) { Min = Math.Min(Min, value); Max = Math.Max(Max, value); }
+    }
+
+    [Fact]
+    public void ApplyToAll_ReportsPercentagesOfALongBlock()
+    {
+      // 5100 frames of a 65x65 chip: 100 times the index of the last elements passes int.MaxValue
+      var block = new DataBlock<short>(new[] { 5100, 65, 65 }, new DataBlockMeta());
+      var percent = new Percent();
+      block.ApplyToAll(x => (short)(x + 1), percent);
+      Assert.Equal((0, 99), (percent.Min, percent.Max));
     }
 
     [Fact]

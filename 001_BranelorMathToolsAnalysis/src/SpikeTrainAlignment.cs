@@ -172,6 +172,8 @@ namespace Branelor.MathTools.Analysis
             new KeyValuePair<int, long>(j, (long)d2[j]));
 
           alignment.CoincidentSpikes.Add(tuple);
+          // A spike of train 2 is paired at most once
+          j++;
         }
       }
 

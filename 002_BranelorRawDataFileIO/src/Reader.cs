@@ -118,7 +118,8 @@ namespace Branelor.RawDataFileIO
 			if (File.Exists(fileName))
 			{
 				// This assigns the shared reader field and disposes it at the end of the using
-				// block.
+				// block; the reader of an open file is put back afterwards.
+				BinaryReader openFile = file;
 				using (file = new BinaryReader(File.OpenRead(fileName)))
 				{
 					//read fileInfo
@@ -128,6 +129,7 @@ namespace Branelor.RawDataFileIO
 					// here.
 					info = new InfoFile(id.Replace(eol, "").TrimEnd(' ', '\r', '\n'), ver);
 				}
+				file = openFile;
 			}
 			return info;
 		}
@@ -1152,7 +1154,8 @@ namespace Branelor.RawDataFileIO
 			// tArray holds the individual data chunks for a channel
 			List<T> tArray = new List<T>();
 			InfoFrame info = RecordingHdr[recording].FrameStreams[stream].Entities.GetItem(frameID);
-			SetReaderPosition(recording, stream, frameID, from);
+			if (!SetReaderPosition(recording, stream, frameID, from))
+				return channelBlocks;
 			DataChunk<T> data = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
 			if (data == null)
 				return channelBlocks;

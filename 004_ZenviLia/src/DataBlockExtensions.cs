@@ -37,7 +37,7 @@ namespace ZenviLia
                 // Progress is the share done before this element, so the last report is below 100
                 // for any non-empty block.
                 if (progress != null)
-                    progress.Report(100 * i / sourceData.Data.Length);
+                    progress.Report((int)(100L * i / sourceData.Data.Length));
             }
         }
 

@@ -424,8 +424,7 @@ namespace ZenviLia
         /// <returns></returns>
         public static double[] GenerateGaussianKernel1D(double sigma)
         {
-            // sigma = 0 passes this check, and then 0/0 gives NaN kernel values.
-            if (sigma < 0)
+            if (sigma <= 0)
                 throw new ArgumentException("sigma of the Gaussian must be greater zero");
 
             // sigma=0.5 gives 2*2+1 = 5 taps; sigma below 0.25 gives a single tap, which turns the

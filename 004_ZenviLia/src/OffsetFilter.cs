@@ -18,10 +18,11 @@ namespace ZenviLia
         public void Apply(DataBlock<double> source, IProgress<int> progress)
         {
             // With the store enabled, only the first call measures offsets; later calls reuse
-            // them, so a block with different Dims[1]/Dims[2] can index outside the stored grid.
+            // them, so a block with other dimensions can index outside the stored grid. The store
+            // holds one offset per pair of fixed indices that ApplyAlongAxis passes for the axis.
             if(_offsetStore == null || !_useStore)
             {
-                _offsetStore = new double[source.Dims[1], source.Dims[2]];
+                _offsetStore = new double[source.Dims[_axis == 1 ? 0 : 1], source.Dims[_axis == 2 ? 0 : 2]];
 
                 source.ApplyAlongAxis((data, col, row) => CorrectOffset(data, col, row), _axis, progress);
             }
