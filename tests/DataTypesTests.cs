@@ -51,6 +51,7 @@ namespace Branelor.Tests
 
       var copy = (InfoStreamSpike)stream.Copy();
       Assert.Equal(stream.Entities.GetIDs(), copy.Entities.GetIDs());
+      Assert.Equal((12, "Sensor 2"), (copy.Entities[2].GroupID, copy.Entities[2].Label));
       copy.Entities[1].Unit.Exponent = -3;
       Assert.Equal(-6, stream.Entities[1].Unit.Exponent);
     }
