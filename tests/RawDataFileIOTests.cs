@@ -239,7 +239,7 @@ namespace Branelor.Tests
 
       // 1000..1400 holds the frames 25 to 34
       var sensor = r.GetFrameChannelData<short>(Rec, F, 1, 2, 1000, 1400);
-      Assert.Equal(Enumerable.Range(25, 10).Select(k => 40L * k), sensor.Keys.OrderBy(t => t));
+      Assert.Equal(new[] { 1000L }, sensor.Keys);
       Assert.Equal(Enumerable.Range(25, 10).Select(k => (short)(20 + k)), sensor.OrderBy(b => b.Key).SelectMany(b => b.Value));
       r.FileClose();
     }

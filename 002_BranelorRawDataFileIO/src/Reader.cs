@@ -1138,8 +1138,8 @@ namespace Branelor.RawDataFileIO
 		}
 
 		/// <summary>
-		/// Extracts one sensor value per frame. A new run starts whenever consecutive frames have
-		/// different timestamps. Reading stops once a frame is at or after to, or the data ends.
+		/// Extracts one sensor value per frame. A new run starts wherever a frame does not follow the
+		/// previous one by one tick. Reading stops once a frame is at or after to, or the data ends.
 		/// </summary>
 		public Dictionary<long, T[]> GetFrameChannelData<T>(int recording, Guid stream, int frameID, int frameChannelIndex, long from, long to) where T : struct
 		{
@@ -1167,7 +1167,7 @@ namespace Branelor.RawDataFileIO
 			{
 				tArray.Add(data.Data[frameChannelIndex]);
 
-				tickTo = data.TimeStamp;
+				tickTo = data.TimeStamp + info.Tick;
 
 				data = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
 				if (data == null)
@@ -1182,6 +1182,8 @@ namespace Branelor.RawDataFileIO
 					channelBlockTick = data.TimeStamp;
 				}
 			} while (data.TimeStamp < to);
+			if (data != null && tArray.Count > 0)
+				channelBlocks.Add(channelBlockTick, tArray.ToArray());
 
 			return channelBlocks;
 		}
