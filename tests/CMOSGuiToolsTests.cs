@@ -133,6 +133,24 @@ namespace Branelor.Tests
           }
           view.SetLegendVisible(false);
           Assert.False(legend.Visible);
+
+          // a map smaller than the chip region is stretched over all of it
+          var small = new Bitmap(13, 13);
+          using (var g = Graphics.FromImage(small))
+            g.Clear(Color.Green);
+          view.SetMap(small, true);
+          using (var b = Shot(field))
+            Assert.Equal(Color.Green.ToArgb(), b.GetPixel(59 * s + s / 2, 59 * s + s / 2).ToArgb());
+
+          // the range is set in colour-map units (mV here, the signal in uV); a value that
+          // scales below the spinner's minimum of 1 is dropped
+          var ranges = new List<decimal>();
+          view.EvtColorMapMinMax += e => ranges.Add(e.MinMax);
+          view.SignalUnit = new Branelor.DataStream.Unit(Branelor.DataStream.enUnit.Volt, -6);
+          view.ColorMapUnit = new Branelor.DataStream.Unit(Branelor.DataStream.enUnit.Volt, -3);
+          view.SetToolStripColorMapMax(5000);
+          view.SetToolStripColorMapMax(500);
+          Assert.Equal(new[] { 5m }, ranges.ToArray());
         }
       });
     }
@@ -178,6 +196,11 @@ namespace Branelor.Tests
           Drag(field, 6 * s, 7 * s, 9 * s + 1, 7 * s);
           Assert.Equal(new[] { new[] { 5, 6, 4, 4, 8, 6, 4, 4 } }, moved.ToArray());
           Assert.Equal(new[] { 8, 6, 4, 4 }, Box(view.SettingsRois.GetRoi(1).SensorRegion));
+          // a click on its left border without a drag ends there: later moves and clicks leave it
+          Drag(field, 7 * s, px(7), 7 * s, px(7));
+          Mouse(field, "Move", px(2), px(7));
+          Drag(field, px(60), px(60), px(60), px(60));
+          Assert.Equal(new[] { 8, 6, 4, 4 }, Box(view.SettingsRois.GetRoi(1).SensorRegion));
 
           // SensorArray (toolbar button): a drag selects the sensor array region
           view.ToolStripSensorSelectionVisible = true;
@@ -185,6 +208,13 @@ namespace Branelor.Tests
           Drag(field, px(20), px(30), px(50), px(40));
           var selection = view.SettingsRois.GetRoiIDs().Select(view.SettingsRois.GetRoi).Single(r => r.RoiType == SettingsRoi.enRoiType.SensorSelectionRoi);
           Assert.Equal(new[] { 20, 30, 31, 11 }, Box(selection.SensorRegion));
+
+          // after all ROIs are removed, "select all" adds a selection of the whole chip region
+          view.RemoveRois();
+          Find<ToolStrip>(view).Items["toolStripButtonSensorSelectAll"].PerformClick();
+          selection = view.SettingsRois.GetRoi(view.SettingsRois.GetRoiIDs().Single());
+          Assert.Equal(SettingsRoi.enRoiType.SensorSelectionRoi, selection.RoiType);
+          Assert.Equal(new[] { 1, 1, 65, 65 }, Box(selection.SensorRegion));
         }
       });
     }
@@ -251,7 +281,7 @@ namespace Branelor.Tests
         rois.AddRoi(SettingsRoi.enRoiType.TraceRoi, new Roi(1, 1, 1, 1));
         rois.GetRoi(2).Color = Color.Green;
         rois.SetRois(new[] { Tuple.Create(SettingsRoi.enRoiType.TraceRoi, new Roi(10, 11, 3, 2)),
-          Tuple.Create(SettingsRoi.enRoiType.TraceRoi, new Roi(20, 21, 4, 4)) });
+          Tuple.Create(SettingsRoi.enRoiType.SensorSelectionRoi, new Roi(20, 21, 4, 4)) });
         rois.GetRoi(2).Color = Color.Red;
         rois.GetRoi(2).ShowCrossHairLines = false;
         Assert.Equal(new[] { "add 1", "add 2", "remove 1", "add 1", "change 2", "removeAll 1,2", "set 1,2", "change 2", "change 2" }, log.ToArray());
@@ -263,11 +293,24 @@ namespace Branelor.Tests
         Assert.Equal(new[] { 20, 21, 4, 4 }, Box(back.GetRoi(2).SensorRegion));
         Assert.Equal(Color.Red.ToArgb(), back.GetRoi(2).Color.ToArgb());
         Assert.Equal(new[] { true, false }, new[] { back.GetRoi(1).ShowCrossHairLines, back.GetRoi(2).ShowCrossHairLines });
+        // the selection ROI keeps its type, limit and style through XML and through Copy
+        Func<SettingsRois, object[]> style = r => r.GetRoiIDs().OrderBy(i => i).Select(r.GetRoi)
+          .SelectMany(i => new object[] { i.RoiType, i.MaxSensorsPerRoi, i.DashStyle, i.RectFillColor.ToArgb(), i.RectFillColorAlpha }).ToArray();
+        var copy = new SettingsRois();
+        copy.Copy(rois);
+        Assert.Equal(style(rois), style(back));
+        Assert.Equal(style(rois), style(copy));
 
         log.Clear();
         rois.RemoveRois();
         Assert.Equal(new[] { "removeAll 1,2" }, log.ToArray());
         Assert.Empty(rois.GetRoiIDs());
+
+        // default ROIs each have their own region, apart from the default cursor's
+        rois.SetTraceDefaultRoi();
+        rois.SetTraceDefaultRoi();
+        rois.GetRoi(1).SensorRegion.Left = 30;
+        Assert.Equal(new[] { 10, 10 }, new[] { rois.GetRoi(2).SensorRegion.Left, rois.DefaultRoiCursor.SensorRegion.Left });
       });
     }
 

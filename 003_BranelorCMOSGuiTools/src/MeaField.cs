@@ -265,7 +265,7 @@ namespace Branelor.CMOS.GuiTools
             {
                 if (sensorSize.Width > 0 && sensorSize.Height > 0)
                 {
-                    Bitmap output = new Bitmap(bm.Width * sensorSize.Width, bm.Height * sensorSize.Height);
+                    Bitmap output = new Bitmap(visibleChipRegion.Width * sensorSize.Width, visibleChipRegion.Height * sensorSize.Height);
                     Graphics g = Graphics.FromImage(output);
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
                     g.PixelOffsetMode = PixelOffsetMode.Half;
@@ -302,12 +302,14 @@ namespace Branelor.CMOS.GuiTools
         {
             // Keys are copied first, because entries cannot be removed from a Dictionary while it
             // is being enumerated. Unlike RemoveRoiCursor(int), this raises no per-cursor removal
-            // or selection events.
+            // or selection events; a removed selected cursor leaves no cursor selected (-1).
             List<int> idList = new List<int>(roiCursors.Keys);
 
             foreach(int id in idList)
                 if (obj.IDs.Contains(id))
                     roiCursors.Remove(id);
+            if (!roiCursors.ContainsKey(SelectedROICursorID))
+                SelectedROICursorID = -1;
 
             Invalidate();
 
@@ -755,11 +757,6 @@ namespace Branelor.CMOS.GuiTools
                     }
                     else if (moveROILeftBorder || moveROITopBorder || moveROIRightBorder || moveROIBottomBorder)
                     {
-                        moveROILeftBorder = false;
-                        moveROITopBorder = false;
-                        moveROIRightBorder = false;
-                        moveROIBottomBorder = false;
-
                         Roi sensorRegion = Pixel2Sensor(roiCursors[SelectedROICursorID].PixelRegion);
                         Settings.GetRoi(SelectedROICursorID).SensorRegion = sensorRegion;
 
@@ -770,6 +767,10 @@ namespace Branelor.CMOS.GuiTools
                     roiCursorChanged = false;
                 }
                 moveROI = false;
+                moveROILeftBorder = false;
+                moveROITopBorder = false;
+                moveROIRightBorder = false;
+                moveROIBottomBorder = false;
             }
             base.OnMouseUp(e);
             // Cleared after base.OnMouseUp, so handlers of the base MouseUp event still see

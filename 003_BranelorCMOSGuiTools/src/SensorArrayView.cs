@@ -473,15 +473,14 @@ namespace Branelor.CMOS.GuiTools
                 Invoke(new DelegateSetToolStripColorMapMax(SetToolStripColorMapMax), value);
                 return;
             }
-            // Values outside the spinner's Minimum..Maximum are dropped without an error, so the
-            // displayed range stays unchanged.
-            if (value >= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum &&
-              value <= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Maximum)
+            // Converts the value from signal units into colour-map units. For example, a
+            // signal exponent of -6 and a colour-map exponent of -3 give f = 10^-3, so 5000
+            // becomes 5. Scaled values outside the spinner's Minimum..Maximum are dropped without
+            // an error, so the displayed range stays unchanged.
+            decimal f = (decimal)Math.Pow(10, SignalUnit.Exponent - colorMapUnit.Exponent);
+            if (f * value >= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum &&
+              f * value <= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Maximum)
             {
-                // Converts the value from signal units into colour-map units. For example, a
-                // signal exponent of -6 and a colour-map exponent of -3 give f = 10^-3, so 5000
-                // becomes 5. The range test above is made on the value before this scaling.
-                decimal f = (decimal)Math.Pow(10, SignalUnit.Exponent - colorMapUnit.Exponent);
                 toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Value = f * value;
             }
         }

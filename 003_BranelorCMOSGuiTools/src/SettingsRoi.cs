@@ -151,6 +151,7 @@ namespace Branelor.CMOS.GuiTools
         {
             Notify = false;
             this.RoiID = source.RoiID;
+            this.RoiType = source.RoiType;
             this.Enable = source.Enable;
             this.SensorRegion.Top = source.SensorRegion.Top;
             this.SensorRegion.Left = source.SensorRegion.Left;
@@ -163,6 +164,7 @@ namespace Branelor.CMOS.GuiTools
             this.DashStyle = source.DashStyle;
             this.RectFillColor = source.RectFillColor;
             this.RectFillColorAlpha = source.RectFillColorAlpha;
+            this.MaxSensorsPerRoi = source.MaxSensorsPerRoi;
             Notify = true;
             EvtReset?.Invoke(new ResetEventArgs(this));
         }
@@ -182,6 +184,11 @@ namespace Branelor.CMOS.GuiTools
             writer.WriteElementString("Visible", Visible.ToString());
             writer.WriteElementString("ShowCrossHairLines", ShowCrossHairLines.ToString());
             writer.WriteElementString("PenWidth", PenWidth.ToString());
+            writer.WriteElementString("RoiType", RoiType.ToString());
+            writer.WriteElementString("MaxSensorsPerRoi", MaxSensorsPerRoi.ToString());
+            writer.WriteElementString("DashStyle", DashStyle.ToString());
+            writer.WriteElementString("RectFillColor", RectFillColor.ToArgb().ToString());
+            writer.WriteElementString("RectFillColorAlpha", RectFillColorAlpha.ToString());
             writer.WriteEndElement();
         }
         public void Read(XmlReader reader)
@@ -249,6 +256,26 @@ namespace Branelor.CMOS.GuiTools
                     else if ("PenWidth" == reader.Name)
                     {
                         this.PenWidth = int.Parse(reader.ReadString());
+                    }
+                    else if ("RoiType" == reader.Name)
+                    {
+                        this.RoiType = (enRoiType)Enum.Parse(typeof(enRoiType), reader.ReadString());
+                    }
+                    else if ("MaxSensorsPerRoi" == reader.Name)
+                    {
+                        this.MaxSensorsPerRoi = int.Parse(reader.ReadString());
+                    }
+                    else if ("DashStyle" == reader.Name)
+                    {
+                        this.DashStyle = (DashStyle)Enum.Parse(typeof(DashStyle), reader.ReadString());
+                    }
+                    else if ("RectFillColor" == reader.Name)
+                    {
+                        this.RectFillColor = Color.FromArgb(int.Parse(reader.ReadString()));
+                    }
+                    else if ("RectFillColorAlpha" == reader.Name)
+                    {
+                        this.RectFillColorAlpha = int.Parse(reader.ReadString());
                     }
                 }
             }

@@ -191,7 +191,7 @@ namespace Branelor.CMOS.GuiTools
 
         public void SetTraceDefaultRoi()
         {
-            AddRoi(enRoiType.TraceRoi, DefaultRoiCursor.SensorRegion);
+            AddRoi(enRoiType.TraceRoi, new Roi(DefaultRoiCursor.SensorRegion.Left, DefaultRoiCursor.SensorRegion.Top, DefaultRoiCursor.SensorRegion.Width, DefaultRoiCursor.SensorRegion.Height));
         }
 
         public void AddRoi(enRoiType type, Roi region)
