@@ -157,6 +157,7 @@ namespace Branelor.Tests
       Assert.Equal("1500 \u00b5m", BConvert.Distance(1500));
       Assert.Equal(10000, BConvert.Frequency("10 kHz"));
       Assert.Equal("10 kHz", BConvert.Frequency(10000));
+      Assert.Equal(1500, BConvert.Frequency(BConvert.Frequency(1500)));
       Assert.Equal(2100000000L, BConvert.Time("35 min"));
       Assert.Equal("35 min", BConvert.Time(2100000000L));
       Assert.Equal("1500 ms", BConvert.Time(1500000L));
@@ -222,6 +223,48 @@ namespace Branelor.Tests
           Assert.Equal(new[] { 3, 2, 3, 2 }, new[] { selections[0].Left, selections[0].Top, selections[0].Right, selections[0].Bottom });
           Assert.Equal(new[] { 2, 2, 5, 4 }, new[] { selections[1].Left, selections[1].Top, selections[1].Right, selections[1].Bottom });
           Assert.Equal(SelectionGrid.enType.GridElement, selections[1].Type);
+        }
+      });
+    }
+
+    [Fact]
+    public void SelectionGrid_HeadersAndAutoSizedCellsStayInLine()
+    {
+      Gui.Run(() =>
+      {
+        using (var form = new Form())
+        {
+          var grid = new Grid { EnableSelection = true, InteractiveBorder = true, InteractiveBorderGap = 5 };
+          form.Controls.Add(grid);
+          var selections = new List<SelectionGrid.SelectEventArgs>();
+          grid.EvtSelect += e => selections.Add(e);
+          Func<int, int, string> click = (x, y) =>
+          {
+            selections.Clear();
+            grid.Press(x, y);
+            grid.Release(x, y);
+            return selections.Count == 0 ? "none" : selections[0].Type + " " + selections[0].Left + "," + selections[0].Top;
+          };
+
+          // 20x10 cells: row header 2 spans y 25..34, beside grid row 2 (y 26..35)
+          grid.CreateGrid(4, 3, new Size(20, 10), SelectionGrid.enStyle.Rectangles);
+          Assert.Equal("RowElement 0,2", click(5, 30));
+
+          // resized to 20x20 cells: the placeholder (1,1) spans 26..45, row header 2 spans y 45..64
+          var cells = new List<Point>();
+          for (int column = 1; column <= 4; column++)
+            for (int row = 1; row <= 3; row++)
+              if (column + row > 2) cells.Add(new Point(column, row));
+          grid.CreateGrid(cells, new Size(10, 10), SelectionGrid.enStyle.Rectangles);
+          grid.AutoSizeElements = true;
+          grid.Size = new Size(80, 60);
+          Assert.Equal("GridElement 1,1", click(30, 30));
+          Assert.Equal("RowElement 0,2", click(10, 50));
+
+          // an empty grid resizes without cells
+          grid.CreateGrid(new List<Point>(), new Size(10, 10), SelectionGrid.enStyle.Rectangles);
+          grid.Size = new Size(90, 70);
+          Assert.Equal("none", click(30, 30));
         }
       });
     }

@@ -261,9 +261,8 @@ namespace Branelor.InstrumentBase
             }
             else if ((value >= 1000) && (value < 1000000))
             {
-                // Integer division truncates, so 1500 prints as "1 kHz" and does not parse back to
-                // 1500.
-                valueString = (value / 1000).ToString() + " kHz";
+                // Only whole kHz are named in kHz; 1500 stays "1500 Hz", so the text parses back.
+                valueString = (value % 1000 == 0) ? (value / 1000).ToString() + " kHz" : value.ToString() + " Hz";
             }
             else
             {

@@ -279,11 +279,18 @@ namespace Branelor.InstrumentBase
             }
 
             // Clear downstream queue if size limit exceeded.
-            if (dataQueueLimit)
+            bool limited;
+            long maxSize;
+            lock (updateSettings)
+            {
+                limited = dataQueueLimit;
+                maxSize = maxDataQueueSize;
+            }
+            if (limited)
             {
                 // Strictly greater: a queue holding exactly maxDataQueueSize items is kept. With
                 // the limit on and a max of 0, any non-empty report clears the queue.
-                if (e.DataQueueSize > maxDataQueueSize)
+                if (e.DataQueueSize > maxSize)
                 {
                     // Queued packets are discarded without reaching DoWork.
                     dataQueue.Clear();
@@ -313,10 +320,12 @@ namespace Branelor.InstrumentBase
         /// <param name="maxItems">after this maximum the queueu gets cleared</param>
         public void SetDataQueueLimit(bool enable, long maxItems)
         {
-            // The two fields are written one after the other without a lock, while the watchdog
-            // handler may read them on the queue's thread.
-            dataQueueLimit = enable;
-            maxDataQueueSize = maxItems;
+            // Written together under the lock, as the watchdog handler reads them on another thread.
+            lock (updateSettings)
+            {
+                dataQueueLimit = enable;
+                maxDataQueueSize = maxItems;
+            }
         }
 
         #endregion

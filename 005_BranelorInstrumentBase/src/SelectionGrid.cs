@@ -239,13 +239,12 @@ namespace Branelor.InstrumentBase
         }
 
         /// <summary>
-        /// Only recomputes square cells. The rectangles here skip the 1-pixel offset and the header
-        /// shift that Create applies. With Columns or Rows at 0 (an empty grid), the division
-        /// throws.
+        /// Only recomputes square cells, placed as Create places them. An empty grid (Columns or
+        /// Rows at 0) is left as it is.
         /// </summary>
         protected override void OnSizeChanged(EventArgs e)
         {
-            if (AutoSizeElements)
+            if (AutoSizeElements && Columns > 0 && Rows > 0)
             {
                 // Square cells fit the tighter dimension. For example, 320x200 with 32x10 cells
                 // gives min(10, 20) = 10.
@@ -253,10 +252,17 @@ namespace Branelor.InstrumentBase
 
                 ElementSize = new Size(size, size);
 
-                foreach (KeyValuePair<Point, Element> element in visibleElements)
+                foreach (KeyValuePair<Point, Element> element in visibleElements.Concat(placeHolderElements))
                 {
-                    int left = (element.Key.X-1) * ElementSize.Width;
-                    int top = (element.Key.Y-1) * ElementSize.Height;
+                    int left = 1 + (element.Key.X-1) * ElementSize.Width;
+                    int top = 1 + (element.Key.Y-1) * ElementSize.Height;
+                    if (InteractiveBorder)
+                    {
+                        // As in Create: headers (index 0) lie at the edge without the 1-pixel
+                        // offset, and everything else is one cell plus the gap further on.
+                        left = element.Key.X == 0 ? 0 : (element.Key.Y == 0 ? 0 : 1) + InteractiveBorderGap + element.Key.X * ElementSize.Width;
+                        top = element.Key.Y == 0 ? 0 : (element.Key.X == 0 ? 0 : 1) + InteractiveBorderGap + element.Key.Y * ElementSize.Height;
+                    }
                     element.Value.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
                 }
 
@@ -309,9 +315,7 @@ namespace Branelor.InstrumentBase
                     element.Color = this.UnselectedElementColor;
 
                     left = 0;
-                    // The row offset uses ElementSize.Width, so it only lines up with the grid
-                    // rows when cells are square.
-                    top = (int)(InteractiveBorderGap + row * ElementSize.Width);
+                    top = (int)(InteractiveBorderGap + row * ElementSize.Height);
 
                     element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
                     visibleElements.Add(new Point(0, row), element);
