@@ -193,6 +193,12 @@ namespace Branelor.Tests
       copy.ToData(bytes, bytes.Length / 4);
       Assert.Equal(new long[] { 200, 400 }, copy.Get(9).Select(s => s.TimeStamp));
       Assert.Equal(new[] { 7.0, 8.0 }, copy.Get(9)[1].Waveform);
+      // a buffer without spikes, or whose first sensor has none, writes what it holds
+      var sparse = new DataBufferSpike(owner, "sparse");
+      Assert.Empty(sparse.ToArray());
+      sparse.Add(1, new List<Spike>());
+      sparse.Add(copy.Get(9)[1]);
+      Assert.Equal(copy.Get(9)[1].ToArray(), sparse.ToArray());
       spikes.Clear();
       Assert.Equal(new[] { DataBufferBase.enState.Modified, DataBufferBase.enState.Modified, DataBufferBase.enState.Modified, DataBufferBase.enState.Cleared }, spikeStates.ToArray());
 
@@ -205,6 +211,9 @@ namespace Branelor.Tests
       Assert.Equal(4, stamps.Count);
       stamps.NotifyFinished();
       Assert.Equal(new[] { DataBufferBase.enState.Modified, DataBufferBase.enState.Modified, DataBufferBase.enState.Finished }, stampStates.ToArray());
+      // Get() hands out a copy: adding while walking it is safe
+      foreach (var pair in stamps.Get()) stamps.Add(pair.Key + 10, pair.Value);
+      Assert.Equal(8, stamps.Count);
 
       var sensors = new DataBufferSensor<short>(owner, "sensors");
       var sensorStates = new List<DataBufferBase.enState>();
@@ -228,6 +237,12 @@ namespace Branelor.Tests
       Assert.Equal(2, sta.GetN(7));
       Assert.Equal(new[] { 6.0, 7.0, 8.0, 9.0 }, sta.Get(7).Data);
       Assert.Equal(4 * 8, sta.ToArray(7).Length);
+      var exported = new double[4];
+      Buffer.BlockCopy(sta.ToArray(7), 0, exported, 0, 4 * 8);
+      Assert.Equal(sta.Get(7).Data, exported);
+      // a created block with no sweep yet averages to zeros
+      sta.Create(3, new DataBlockMeta { Tick = 50 }, new[] { 4, 1, 1 });
+      Assert.Equal(new double[4], sta.Get(3).Data);
       Assert.Equal(new ulong[] { 4, 1, 1 }, sta.GetDimension(7));
       Assert.Null(sta.Get(8));
       Assert.Equal(3, staStates.Count(s => s == DataBufferBase.enState.Modified));

@@ -53,11 +53,14 @@ namespace Branelor.CMOS.Base
     {
       get
       {
-        // Sums spikes over all sensors without locking; ToArray uses this to size its output.
+        // Sums spikes over all sensors under the lock; ToArray uses this to size its output.
         int count = 0;
-        foreach (List<Spike> list in spikes.Values)
+        lock (update)
         {
-          count += list.Count;
+          foreach (List<Spike> list in spikes.Values)
+          {
+            count += list.Count;
+          }
         }
         return count;
       }
@@ -230,9 +233,9 @@ namespace Branelor.CMOS.Base
     /// </summary>
     public byte[] ToArray()
     {
-      // Every spike is assumed to serialise to the size of the first spike; an empty buffer, or an
-      // empty first list, throws here.
-      int dataTypeSize = spikes.First().Value[0].ToArray().Length;
+      // Every spike is assumed to serialise to the size of the first spike found; a buffer without
+      // spikes gives an empty array.
+      int dataTypeSize = spikes.Values.SelectMany(list => list).Select(spike => spike.ToArray().Length).FirstOrDefault();
       // Example: 3 spikes of 40 bytes each make 120 bytes, written sensor by sensor in dictionary
       // order.
       byte[] bytes = new byte[dataTypeSize * Count];

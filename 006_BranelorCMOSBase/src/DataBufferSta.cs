@@ -120,7 +120,7 @@ namespace Branelor.CMOS.Base
       if (!staBlocks.ContainsKey(sensorID))
       {
         staBlocks[sensorID] = new DataBlock<double>(dims, meta);
-        // A new block starts with a count of 0, so Get divides by 0 until a sweep has been summed.
+        // A new block starts with a count of 0; Get gives its zeros until a sweep has been summed.
         staNs[sensorID] = 0;
       }
     }
@@ -161,9 +161,9 @@ namespace Branelor.CMOS.Base
       DataBlock<double> dataBlock = null;
       if (staBlocks.ContainsKey(sensorID) && staNs.ContainsKey(sensorID))
       {
-        // The stored block holds the sum; Get divides a copy by the sweep count so the stored sum
-        // stays untouched.
-        double n = (double)staNs[sensorID];
+        // The stored block holds the sum; Get divides a copy by the sweep count (at least 1) so the
+        // stored sum stays untouched.
+        double n = (double)System.Math.Max(1, staNs[sensorID]);
         dataBlock = new DataBlock<double>(staBlocks[sensorID]);
         dataBlock.ApplyToAll((double x) => x / n);
       }
@@ -187,9 +187,10 @@ namespace Branelor.CMOS.Base
       {
         throw new System.Exception("Missing Sta in data buffer. SensorID = " + sensorID);
       }
-      // Each double is 8 bytes, and the stored sum, not the averaged block, is exported.
-      byte[] data = new byte[staBlocks[sensorID].Data.Length * 8];
-      System.Buffer.BlockCopy(staBlocks[sensorID].Data, 0, data, 0, data.Length);
+      // Each double is 8 bytes; the averaged block from Get is exported, not the stored sum.
+      double[] average = Get(sensorID).Data;
+      byte[] data = new byte[average.Length * 8];
+      System.Buffer.BlockCopy(average, 0, data, 0, data.Length);
       return data;
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 using Branelor.Hdf5.FileIO;
 
@@ -44,9 +45,12 @@ namespace Branelor.CMOS.Base
       get
       {
         int count = 0;
-        foreach (List<long> list in timeStamps.Values)
+        lock (update)
         {
-          count += list.Count;
+          foreach (List<long> list in timeStamps.Values)
+          {
+            count += list.Count;
+          }
         }
         return count;
       }
@@ -171,9 +175,8 @@ namespace Branelor.CMOS.Base
     {
       lock (update)
       {
-        // Callers get the internal dictionary itself, so enumerating it is not protected against
-        // concurrent Add calls.
-        return timeStamps;
+        // Callers get a copy, dictionary and lists, so later Add calls don't disturb enumerating it.
+        return timeStamps.ToDictionary(pair => pair.Key, pair => new List<long>(pair.Value));
       }
     }
   }
