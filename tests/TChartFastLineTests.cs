@@ -142,6 +142,48 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void Raster_RowsAndSelectionBandsMoveByTraceDistance_BatchesAreTrimmed()
+    {
+      Gui.Run(() =>
+      {
+        using (var fl = new FastLine(FastLine.enStyle.Raster))
+        {
+          var settings = (SettingsRasterTrace)fl.Settings;
+          settings.TraceDistance = 2;   // row i centred at 2i + 1, ticks 1/3 tall
+          settings.StackDirection = SettingsRasterTrace.enStackDirection.TopToBottom;
+          settings.MaximumLinesPerTrace = 2;
+          settings.ShowTraceLabels = true;
+          settings.SelectOnLabelClick = true;
+          var raster = (RasterTrace)fl.Traces;
+          raster.AddTrace(7);
+          raster.SetTraceLabel(7, "Unit 7");
+          raster.AddRasterTimeStamps(new Dictionary<int, List<long>> { { 7, new List<long> { 1000000, 2000000, 3000000 } } });
+          Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return fl.tChart.AutoRepaint; }, 5000));
+          var trace = fl.tChart.Series[0];
+          Assert.Equal(6, trace.Count);   // the oldest of three ticks is trimmed
+          Assert.Equal(2 - 1e-6, trace.XValues[0], 9);
+
+          Paint(fl.tChart).Dispose();   // lays out the row labels
+          var left = fl.tChart.Axes.Left;
+          int y = left.CalcYPosValue(0.5);
+          int labelX = Enumerable.Range(0, 100).First(i => left.Labels.Clicked(i, y) >= 0);
+          Mouse(fl.tChart, "OnMouseDown", labelX, y);
+          Mouse(fl.tChart, "OnMouseUp", labelX, y);
+          var band = fl.tChart.Tools.OfType<ColorBand>().Single();
+          Assert.Equal((1.8, 0.2), (Math.Round(band.Start, 9), Math.Round(band.End, 9)));
+
+          raster.AddTrace(8);      // takes row 0; trace 7 moves up to row 1
+          Assert.Equal(3, trace.YValues[0], 9);
+          Assert.Equal((3.8, 2.2), (Math.Round(band.Start, 9), Math.Round(band.End, 9)));
+          raster.RemoveTrace(8);   // trace 7 moves back down to row 0
+          Assert.Equal(1, trace.YValues[0], 9);
+          Assert.Equal(1 + 1 / 6.0, trace.YValues[1], 9);
+          Assert.Equal((1.8, 0.2), (Math.Round(band.Start, 9), Math.Round(band.End, 9)));
+        }
+      });
+    }
+
+    [Fact]
     public void Markers_AreAddedAndExtended_DraggingRaisesEvtMarkerDragUntilMouseUp()
     {
       Gui.Run(() =>
@@ -179,6 +221,12 @@ namespace Branelor.Tests
           Assert.Equal(Tuple.Create(events[1].X, events[1].Y), fl.Markers.GetMarkerPosition(20, 1));
           Assert.Equal(0, bottom.Minimum);   // the drag did not zoom
           Assert.Equal(5, bottom.Maximum);
+
+          // Trace 1 took Black; the duration bar's automatic color is freed with it.
+          fl.Markers.SetMarkerEntityColor(21);
+          fl.Markers.RemoveMarkerEntity(21);
+          fl.Traces.AddTrace(2);
+          Assert.Equal(Color.Green, fl.Settings.SettingsTrace[2].Color);
         }
       });
     }
@@ -232,6 +280,17 @@ namespace Branelor.Tests
           Assert.Equal(5, bottom.Maximum, 9);
           Assert.Equal(-44, left.Minimum, 9);
           Assert.Equal(44, left.Maximum, 9);
+        }
+        using (var fl = new FastLine(FastLine.enStyle.FastLine))
+        {
+          // Already in the signal's unit (nV): zooming below 1 takes half a step in place of a unit change.
+          fl.Settings.YAxesUnit = new Unit(enUnit.enVolt, -9);
+          fl.Settings.YAxesMin = -1;
+          fl.Settings.YAxesMax = 1;
+          fl.Zoom.YZoomIn();
+          Assert.Equal(-9, fl.Settings.YAxesUnit.Exponent);
+          Assert.Equal(-0.75, fl.tChart.Axes.Left.Minimum, 9);
+          Assert.Equal(0.75, fl.tChart.Axes.Left.Maximum, 9);
         }
       });
     }

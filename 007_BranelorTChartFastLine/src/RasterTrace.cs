@@ -89,14 +89,19 @@ namespace Branelor.TChart.FastLine
             }
             else
             {
-                // The new trace takes row 0, so every existing point moves up one TraceDistance to
-                // keep matching its trace's new index. This must happen before the insert, while
-                // the sequence still holds only the old traces.
+                // The new trace takes row 0, so every existing point and selection band moves up
+                // one TraceDistance to keep matching its trace's new index. This must happen before
+                // the insert, while the sequence still holds only the old traces.
                 for (int i = 0; i < traceSequence.Count; i++)
                 {
                     for (int b = 0; b < traces[traceSequence[i]].YValues.Count; b++)
                     {
                         traces[traceSequence[i]].YValues[b] += ((SettingsRasterTrace)control.Settings).TraceDistance;
+                    }
+                    if (colorBands.ContainsKey(traceSequence[i]))
+                    {
+                        colorBands[traceSequence[i]].Start += ((SettingsRasterTrace)control.Settings).TraceDistance;
+                        colorBands[traceSequence[i]].End += ((SettingsRasterTrace)control.Settings).TraceDistance;
                     }
                 }
 
@@ -161,12 +166,18 @@ namespace Branelor.TChart.FastLine
             // The trace must be in traceSequence. Otherwise IndexOf returns -1, every trace is
             // shifted and RemoveAt throws.
             int removedIndex = traceSequence.IndexOf(traceID);
-            // Traces stacked after the removed one move down by 1 to close the gap.
+            // Traces stacked after the removed one, and their selection bands, move down by one
+            // TraceDistance to close the gap.
             for (int i = removedIndex + 1; i < traceSequence.Count; i++)
             {
                 for (int b = 0; b < traces[traceSequence[i]].YValues.Count; b++)
                 {
-                    traces[traceSequence[i]].YValues[b] -= 1;
+                    traces[traceSequence[i]].YValues[b] -= ((SettingsRasterTrace)control.Settings).TraceDistance;
+                }
+                if (colorBands.ContainsKey(traceSequence[i]))
+                {
+                    colorBands[traceSequence[i]].Start -= ((SettingsRasterTrace)control.Settings).TraceDistance;
+                    colorBands[traceSequence[i]].End -= ((SettingsRasterTrace)control.Settings).TraceDistance;
                 }
             }
             traceSequence.RemoveAt(removedIndex);
@@ -420,6 +431,9 @@ namespace Branelor.TChart.FastLine
                 {
                     foreach (long timeStamp in timeStamps[traceID])
                         AddSingleTimeStamp(traceID, timeStamp * control.Settings.XAxisUnitFactor);
+                    // Trimmed as in AddData.
+                    if (traces[traceID].Count >= 3 * ((SettingsRasterTrace)control.Settings).MaximumLinesPerTrace)
+                        traces[traceID].Delete(0, traces[traceID].Count - 3 * ((SettingsRasterTrace)control.Settings).MaximumLinesPerTrace);
                 }
             }
 

@@ -277,8 +277,7 @@ namespace Branelor.TChart.FastLine
 		/// </summary>
 		internal override void Add(double from, double y)
 		{
-			// This reads the Color property, which the Line's SetColor never assigns. The point
-			// colors come from whatever value that property holds.
+			// The colored point takes the Color property, which SetColor assigns.
 			Series.Add(from - (fastLine.Settings.XAxisUnitFactor / 2), y, Color.Transparent);
 			Series.Add(from, y, Color);
 		}
@@ -298,6 +297,7 @@ namespace Branelor.TChart.FastLine
 		internal override void SetColor(Color color)
 		{
 			((Line)Series).Color = color;
+			Color = color;
 		}
 
 		internal override void SetPosition(MarkerTool.enMarkerPos position)

@@ -99,8 +99,8 @@ namespace Branelor.TChart.FastLine
                     else
                     {
                         // Not ok: Since we are in the smallest unit - reset the zoom per in and refresh the diagram if required.                
-                        newMax = maxYBefore - (diff * (zoomInFactor * 2));
-                        newMin = minYBefore + (diff * (zoomInFactor * 2));
+                        newMax = maxYBefore - (diff * (zoomInFactor / 2));
+                        newMin = minYBefore + (diff * (zoomInFactor / 2));
 
                         // Next time only the text should be refreshed, not the series.
                         zoomInAllowed = false;
