@@ -126,6 +126,78 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void MarkersAndDurationBarsSitOnTheirColumnsBehindAnOffset()
+    {
+      Gui.Run(() =>
+      {
+        PanelGrid panel;
+        using (NewPanel(out panel))
+        {
+          panel.Grid[1].Offset = 100;
+          panel.Grid[1].AxisXContinuousSpan = 5000;   // 100 samples over the 100 px right of the offset
+          PlotRawData plot = panel.Grid[1].ContinuousPlot;
+          plot.NewMarker(2500);                        // column 51, pixel 151
+          plot.NewDuration(1000, 2000);                // columns 20 to 40, pixels 120 to 140
+          plot.ExtractDisplayData(Flat(100, 250), 0);
+          using (var b = Shot(plot))
+          {
+            Assert.True(Is(b, 151, 196, Color.Red));
+            Assert.False(Is(b, 51, 196, Color.Red));
+            Assert.True(Is(b, 130, 189, Color.Red));
+            Assert.False(Is(b, 30, 189, Color.Red));
+          }
+        }
+      });
+    }
+
+    class PixelProbe : TraceCreator
+    {
+      protected override void ClearContent() { }
+      protected override void ScaleY() { }
+      public int Pixel(double value) { return PointToPixel(value); }
+    }
+
+    [Fact]
+    public void ValuesFarOutsideTheAxisGoToTheNearEdge()
+    {
+      var probe = new PixelProbe();
+      probe.SetSize(200, 200);
+      probe.AxisYMin = -1;
+      probe.AxisYSpan = 2;   // 100 px per unit
+      Assert.Equal(100000000, probe.Pixel(-3e7));
+      Assert.Equal(-100000000, probe.Pixel(3e7));
+    }
+
+    [Fact]
+    public void SquareGridIsCentred_VerticalToolStripItemsAreCentredOnTheHeight()
+    {
+      Gui.Run(() =>
+      {
+        PanelGrid panel;
+        using (var form = NewPanel(out panel))
+        {
+          panel.ForceSquareGrid = true;
+          form.ClientSize = new Size(300, 200);
+          Application.DoEvents();
+          Assert.Equal(new Rectangle(50, 0, 200, 200), panel.Grid.Bounds);
+        }
+        using (var form = new Form { ClientSize = new Size(400, 200) })
+        {
+          var strips = new PanelToolStrip();
+          form.Controls.Add(strips);
+          int index = strips.AddToolStrip(DockStyle.Left, true);
+          var first = new ToolStripButton("A") { AutoSize = false };
+          strips.AddToolStripItem(index, first, new Size(30, 20));
+          strips.AddToolStripItem(index, new ToolStripButton("B") { AutoSize = false }, new Size(30, 20));
+          form.Show();
+          form.ClientSize = new Size(400, 300);   // 40 px of items on a 300 px high panel
+          Application.DoEvents();
+          Assert.Equal(130, first.Margin.Top);
+        }
+      });
+    }
+
+    [Fact]
     public void OverlayCutoutsExpireAndAreCounted()
     {
       Gui.Run(() =>

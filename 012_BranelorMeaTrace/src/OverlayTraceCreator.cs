@@ -92,11 +92,14 @@ namespace Branelor.MeaTrace
                 currentTime = timeStamp;
                 // Expiry is checked only at the queue head, which assumes cutouts are added with
                 // timestamps that never decrease.
-                int count = yData.Count;
-                while (yData.Count > 0 && (CurrentTime - yData.Peek().Timestamp) > OverlayBufferTime)
-                    yData.Dequeue();
-                if (yData.Count != count)
-                    ScaleY();
+                lock (traceLock)
+                {
+                    int count = yData.Count;
+                    while (yData.Count > 0 && (CurrentTime - yData.Peek().Timestamp) > OverlayBufferTime)
+                        yData.Dequeue();
+                    if (yData.Count != count)
+                        ScaleY();
+                }
             }
         }
 

@@ -42,7 +42,7 @@ namespace Branelor.MeaTrace
 		/// <summary>
 		/// Forces the grid to appear as a square (height=width), otherwise the grid will strech to the panel size.
 		/// </summary>
-		public bool ForceSquareGrid { get { return this.forceSquareGrid; } set { this.forceSquareGrid = value; } }
+		public bool ForceSquareGrid { get { return this.forceSquareGrid; } set { this.forceSquareGrid = value; Grid.Dock = value ? DockStyle.None : DockStyle.Fill; } }
 
 		/// <summary>
 		/// Class constructor.

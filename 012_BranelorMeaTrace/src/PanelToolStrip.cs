@@ -239,20 +239,21 @@ namespace Branelor.MeaTrace
 			{
 				if (toolStrip[i].Items.Count > 0)
 				{
+					bool vertical = toolStrip[i].Dock == DockStyle.Left || toolStrip[i].Dock == DockStyle.Right;
 					int width = 0;
 					for (int c = 0; c < toolStrip[i].Items.Count; c++)
 					{
-						width += toolStrip[i].Items[c].Width;
-						width += toolStrip[i].Items[c].Margin.Left;
-						width += toolStrip[i].Items[c].Margin.Right;
+						width += vertical ? toolStrip[i].Items[c].Height : toolStrip[i].Items[c].Width;
+						width += vertical ? toolStrip[i].Items[c].Margin.Top : toolStrip[i].Items[c].Margin.Left;
+						width += vertical ? toolStrip[i].Items[c].Margin.Bottom : toolStrip[i].Items[c].Margin.Right;
 					}
 					// Centres with a left margin on the first item; e.g. panel width 400 and items
 					// 200 wide leave (400-200)/2 = 100. A row wider than the panel gives a
 					// negative margin.
-					int margin = (Width - (width - toolStrip[i].Items[0].Margin.Left)) / 2;
+					int margin = ((vertical ? Height : Width) - (width - (vertical ? toolStrip[i].Items[0].Margin.Top : toolStrip[i].Items[0].Margin.Left))) / 2;
 					if (toolStrip[i].Dock == DockStyle.Bottom || toolStrip[i].Dock == DockStyle.Top)
 						toolStrip[i].Items[0].Margin = new Padding(margin, 0, toolStrip[i].Items[0].Margin.Right, 0);
-					// For vertical strips the panel Width is still used to work out the top
+					// For vertical strips the item heights and the panel Height give the top
 					// margin.
 					if (toolStrip[i].Dock == DockStyle.Left || toolStrip[i].Dock == DockStyle.Right)
 						toolStrip[i].Items[0].Margin = new Padding(0, margin, 0, toolStrip[i].Items[0].Margin.Bottom);

@@ -313,9 +313,9 @@ namespace Branelor.MeaTrace
                 {
                     if (yData[pos].Timestamp > ts)
                     {
-                        // A marker goes on the first column with a later time stamp. This position
-                        // does not include Offset, unlike the trace points.
-                        markerPixel.Add(pos * pixelIncrement);
+                        // A marker goes on the first column with a later time stamp, placed as the
+                        // trace points are, from Offset.
+                        markerPixel.Add(Offset + pos * pixelIncrement);
                         break;
                     }
                 }
@@ -357,8 +357,8 @@ namespace Branelor.MeaTrace
                         break;
                     }
                 }
-                // Placed as the markers are: column index times pixelIncrement.
-                durationPixel.Add(new Point(visibile.X * pixelIncrement, visibile.Y * pixelIncrement));
+                // Placed as the markers are: Offset plus column index times pixelIncrement.
+                durationPixel.Add(new Point(Offset + visibile.X * pixelIncrement, Offset + visibile.Y * pixelIncrement));
             }
         }
 

@@ -194,11 +194,11 @@ namespace Branelor.MeaTrace
     {
       // Y axis points down: axisYMax maps to pixel 0 and axisYMin to height. Example: min 0, span
       // 10, height 200 gives scale 20, so value 2.5 lands at (10-2.5)*20 = 150.
-      int ret = (int)((axisYMax - point) * scaleFactorY);
+      double ret = (axisYMax - point) * scaleFactorY;
 
       // The clamp keeps far out-of-range values from producing pixel coordinates too large for the
-      // drawing calls; the clamp runs after the cast to int.
-      return Math.Min(absoluteLimitForYPosition, Math.Max(-absoluteLimitForYPosition, ret));
+      // drawing calls; the clamp runs before the cast to int, so the cast cannot overflow.
+      return (int)Math.Min(absoluteLimitForYPosition, Math.Max(-absoluteLimitForYPosition, ret));
     }
 
     public void UpdateDisplay()
