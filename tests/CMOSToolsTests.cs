@@ -113,6 +113,41 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public async Task SpikeDetector_SharedSensorsShortDeadTimeAndLateSensors()
+    {
+      int[] edge = { 1, 2, 10, -120 }, a = { 1, 2, 200, -120 };
+      Func<int[][], DataBlock<double>> dbl = spikes => Block(10, 20, 3, 3, 400, 0, 50, 4, x => x, (c, r) => 0, spikes);
+      // A sensor in two ROIs is reported once by either overload.
+      var b = Shorts(0, 4, a);
+      var d = dbl(new[] { a });
+      Assert.Equal(200 * 50, new SpikeDetector().Process(new Dictionary<int, DataBlock<short>> { { 1, b }, { 2, b } },
+        CancellationToken.None, new Sink<int>())[Id(11, 22)].Single().TimeStamp);
+      Assert.Equal(200 * 50, new SpikeDetector().Process(new Dictionary<int, DataBlock<double>> { { 1, d }, { 2, d } },
+        CancellationToken.None, new Sink<int>())[Id(11, 22)].Single().TimeStamp);
+
+      // A dead time below one sample moves on one sample, past a spike too near the start to cut
+      // out, to the next one.
+      var det = new SpikeDetector();
+      det.Settings.DeadTime = 0;
+      var shorts = Task.Run(() => Detect(det, Shorts(0, 4, edge, a)));
+      Assert.Same(shorts, await Task.WhenAny(shorts, Task.Delay(5000)));
+      Assert.Equal(200 * 50, (await shorts)[Id(11, 22)].First().TimeStamp);
+      var doubles = Task.Run(() => det.Process(new Dictionary<int, DataBlock<double>> { { 1, dbl(new[] { edge, a }) } }, CancellationToken.None, new Sink<int>()));
+      Assert.Same(doubles, await Task.WhenAny(doubles, Task.Delay(5000)));
+      Assert.Equal(200 * 50, (await doubles)[Id(11, 22)].First().TimeStamp);
+
+      // A region first seen after the noise window, and a first packet off the repeat interval,
+      // take their noise from their first trace.
+      det = new SpikeDetector();
+      det.Settings.NoiseMeasureDuration = 1000;
+      Detect(det, Shorts(0, 4));
+      Assert.Equal(Id(31, 32), Detect(det, Block(30, 30, 3, 3, 400, 20000, 50, 4, x => (short)Math.Round(x), (c, r) => 0, a)).Keys.Single());
+      det = new SpikeDetector();
+      det.Settings.NoiseMeasureTiming = enNoiseMeasureTiming.RepeatInterval;
+      Assert.Single(Detect(det, Shorts(400000, 4, a)));
+    }
+
+    [Fact]
     public void StaCreator_AveragesTheFramesAroundTheTriggers()
     {
       // Sensor (1,1) spikes at 5 times; its neighbour (2,1) follows one frame later at half size.
@@ -127,7 +162,10 @@ namespace Branelor.Tests
       sta.Settings.MinimumEventCount = 3;
       sta.Settings.PreSpikeInterval = 500;
       sta.Settings.PostSpikeInterval = 1000;
-      sta.Process(times, block, stas, CancellationToken.None, null);
+      var progress = new Sink<int>();
+      sta.Process(times, block, stas, CancellationToken.None, progress);
+      // Progress counts the spikes of the sensors taken, up to 100.
+      Assert.Equal(100, progress.Items.Max());
 
       Assert.False(stas.Exist(Id(5, 5)));
       Assert.Equal(5, stas.GetN(Id(6, 6)));
@@ -192,6 +230,56 @@ namespace Branelor.Tests
           Assert.Equal(100, sums[2].SumActivity.Length);
         }
       }
+    }
+
+    [Fact]
+    public void ActivityExtractor_InitializeAndNewRoisStartAfresh()
+    {
+      var rois = new Dictionary<int, InfoFrame>();
+      foreach (int id in new[] { 1, 2 })
+        rois[id] = new InfoFrame { ID = id, Tick = 200, Frame = new Frame(id * 10, 5, id * 10 + 1, 6) };
+      var one = new Dictionary<int, InfoFrame> { { 2, rois[2] } };
+      int[] both = { 1, 2 }, two = { 2 };
+      // Blocks of the regions ids around 100, region 2 with a spike at frame spike (0: none).
+      Func<int[], long, int, int, Dictionary<int, DataBlock<short>>> packet = (ids, from, frames, spike) => ids.ToDictionary(id => id,
+        id => Block(id * 10, 5, 2, 2, frames, from, 200, 3, x => (short)x, (c, r) => 100, id == 2 && spike > 0 ? new[] { new[] { 0, 0, spike, -200 } } : new int[0][]));
+
+      // Windows and baseline of 100 frames. A sum round left open by region 2 alone is dropped by
+      // Initialize and by new regions; regions set anew from EvtData get no sum from the old
+      // worker still ending its block (a spike in its second window).
+      var ax = new ActivityExtractor();
+      ax.Settings.ActivityType = enActivityType.SpikeCount;
+      ax.Settings.UpdateWindow = 20000;
+      ax.Settings.MeasureStdDevWindow = 20000;
+      ax.Settings.ActivityThresholdFactor = 6;
+      ax.SensorRois = rois;
+      var sums = new List<int>();
+      ax.EvtSumActivity += e => sums.Add(e.SumActivity.Sum());
+      ax.Process(packet(both, 0, 100, 0));
+      ax.Process(packet(two, 20000, 100, 50));
+      ax.Initialize();
+      ax.Process(packet(both, 40000, 100, 0));
+      ax.Process(packet(two, 60000, 100, 50));
+      ax.SensorRois = rois;
+      ax.Process(packet(both, 80000, 100, 0));
+      ax.SensorRois = one;
+      ax.Process(packet(two, 100000, 100, 0));
+      bool drop = true;
+      ax.EvtData += e => { if (drop) { drop = false; ax.SensorRois = one; } };
+      ax.Process(packet(two, 120000, 200, 150));
+      Assert.Equal(new[] { 0, 0, 0, 0, 0 }, sums);
+
+      // A mean window cut by Initialize averages the samples after it.
+      var mx = new ActivityExtractor();
+      mx.Settings.ActivityType = enActivityType.MeanAmplitude;
+      mx.Settings.UpdateWindow = 20000;
+      mx.SensorRois = one;
+      var means = new List<int>();
+      mx.EvtData += e => means.AddRange(e.Packets[2].Data[0].Data);
+      mx.Process(packet(two, 0, 50, 0));
+      mx.Initialize();
+      mx.Process(packet(two, 10000, 50, 0));
+      Assert.Equal(new[] { 100, 100, 100, 100 }, means.Select(m => (int)Math.Round(m / 10.0) * 10));
     }
 
     [Fact]

@@ -59,14 +59,16 @@ namespace Branelor.CMOS.Tools
                 sensorRois = value;
                 foreach (int roiID in roiActivityExtractors.Keys)
                 {
-                    // Old workers are unhooked before being dropped, so a late window from them
-                    // cannot land in the new result set.
+                    // Old workers are unhooked before being dropped, so a late window or sum from
+                    // them cannot land in the new result set.
                     roiActivityExtractors[roiID].EvtData -= OnFrameActivityExtractorEvtData;
+                    roiActivityExtractors[roiID].EvtSumActivity -= OnFrameActivityExtractorEvtSumActivity;
                 }
                 
                 roiActivityExtractors.Clear();
                 frameResultExists.Clear();
                 sumFrameResultExists.Clear();
+                sumFrames = new int[0];
 
                 // Replaced rather than cleared, because the dictionary raised by the last EvtData
                 // may still be held by subscribers.
@@ -150,6 +152,7 @@ namespace Branelor.CMOS.Tools
             // A new dictionary is used so that one already handed out through EvtData is left
             // untouched.
             results = new Dictionary<int, RawDataPacket<Int32>>();
+            sumFrames = new int[0];
             InitializeWorker();            
             foreach (int roiID in SensorRois.Keys)
             {                

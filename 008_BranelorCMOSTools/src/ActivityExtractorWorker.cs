@@ -220,6 +220,7 @@ namespace Branelor.CMOS.Tools
                 sensors = infoFrame.Frame.Width * infoFrame.Frame.Height;
                 activityData = new int[sensors];
                 sumForMean = new long[sensors];
+                sampleCount = 0;
                 minThresholds = new Int16[sensors];                
                 maxThresholds = new Int16[sensors];
                 signalSTD = new AveResult[sensors];                
@@ -262,18 +263,21 @@ namespace Branelor.CMOS.Tools
                 updateStdDev = CalculateThreshold(data);
                 updateActivityThresholdFactor = true;
             }
-            if (updateActivityThresholdFactor)
-            {                
-                // Thresholds are rebuilt from the stored mean and stdDev; there is no new
-                // measurement here.
-                activityThresholdFactor = settings.ActivityThresholdFactor;
-                for (int s = 0; s < dataForThreshold.Count; s++)
-                {
-                    // Cast to short with no clamping, so bounds outside the Int16 range wrap.
-                    minThresholds[s] = (short)(signalSTD[s].mean - ((double)activityThresholdFactor * signalSTD[s].stdDev));
-                    maxThresholds[s] = (short)(signalSTD[s].mean + ((double)activityThresholdFactor * signalSTD[s].stdDev));
+            lock (updateSettings)
+            {
+                if (updateActivityThresholdFactor)
+                {                
+                    // Thresholds are rebuilt from the stored mean and stdDev; there is no new
+                    // measurement here.
+                    activityThresholdFactor = settings.ActivityThresholdFactor;
+                    for (int s = 0; s < dataForThreshold.Count; s++)
+                    {
+                        // Cast to short with no clamping, so bounds outside the Int16 range wrap.
+                        minThresholds[s] = (short)(signalSTD[s].mean - ((double)activityThresholdFactor * signalSTD[s].stdDev));
+                        maxThresholds[s] = (short)(signalSTD[s].mean + ((double)activityThresholdFactor * signalSTD[s].stdDev));
+                    }
+                    updateActivityThresholdFactor = false;
                 }
-                updateActivityThresholdFactor = false;
             }
             if (activityType == enActivityType.MaxAmplitude)
             {                

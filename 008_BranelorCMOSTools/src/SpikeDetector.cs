@@ -69,8 +69,8 @@ namespace Branelor.CMOS.Tools
 				var tick = sensorData[roiID].Meta.Tick;
 
 				// Converts times to samples by truncation, e.g. DeadTime 1000 with tick 50 gives
-				// 20 samples.
-				int deadTicks = (int)(Settings.DeadTime / tick);
+				// 20 samples; a dead time below one tick still skips one sample.
+				int deadTicks = Math.Max(1, (int)(Settings.DeadTime / tick));
 				int extractWfPre = (int)(Settings.PreDetectionInterval / tick);
 				int extractWfPost = (int)(Settings.PostDetectionInterval / tick);
 
@@ -180,8 +180,6 @@ namespace Branelor.CMOS.Tools
 									detected.Add(new Spike(sensorID, timeStamp));
 								}
 							}
-							// If deadTicks is 0, t never moves after a hit and the loop does not
-							// end.
 							t += deadTicks;
 						}
 						else
@@ -192,9 +190,9 @@ namespace Branelor.CMOS.Tools
 					lock (peakListLock)
 					{
 						// Sensors without spikes get no entry. A sensor ID that appears in two
-						// ROIs makes Add throw.
+						// ROIs is given the spikes found in the last of them.
 						if (detected.Count > 0)
-							detectedEvents.Add(sensorID, detected);
+							detectedEvents[sensorID] = detected;
 					}
 				}, 0, progress2);
 			}
@@ -218,7 +216,7 @@ namespace Branelor.CMOS.Tools
 			int extractWfPost = (int)(Settings.PostDetectionInterval / tick);
 
 			double thresh = Settings.Threshold;
-			int deadTicks = (int)(Settings.DeadTime / tick);
+			int deadTicks = Math.Max(1, (int)(Settings.DeadTime / tick));
 
 			var pol = Settings.Polarity;
 			var noiseMeasure = Settings.NoiseMeasure;
@@ -316,7 +314,7 @@ namespace Branelor.CMOS.Tools
 					{
 						lock (spikeContainerAccess)
 						{
-							detectedEvents.Add(sensorID, detected);
+							detectedEvents[sensorID] = detected;
 						}
 					}
 				}, 0, progress);
@@ -327,7 +325,8 @@ namespace Branelor.CMOS.Tools
 		/// <summary>
 		/// Continuous mode estimates noise from this trace alone. The other modes add samples to a
 		/// per-sensor buffer while the packet start is within noiseMeasureDuration of the window
-		/// start, and after that reuse the last stored value.
+		/// start, or while the sensor has no stored value, and after that reuse the last stored
+		/// value.
 		/// </summary>
 		private double EstimateNoise(enNoiseMeasure noiseMeasure, enNoiseMeasureTiming noiseMeasureTiming, long noiseMeasureDuration, int sensorID, long dataFrom, short[]trace)
 		{
@@ -349,9 +348,9 @@ namespace Branelor.CMOS.Tools
 				return result;
 			}
 
-			if ((dataFrom-startNoiseMeasureTimeStamp)<= noiseMeasureDuration)
+			lock (noiseContainerAccess)
 			{
-				lock (noiseContainerAccess)
+				if ((dataFrom-startNoiseMeasureTimeStamp)<= noiseMeasureDuration || !noise.ContainsKey(sensorID))
 				{
 					if (!noiseData.ContainsKey(sensorID))
 					{
@@ -361,23 +360,21 @@ namespace Branelor.CMOS.Tools
 					// The buffer grows by one trace per packet until the window closes, and the
 					// full buffer is re-evaluated each time.
 					noiseData[sensorID].AddRange(trace);
+					switch (noiseMeasure)
+					{
+						case enNoiseMeasure.StandardDeviation:
+							noise[sensorID] = FilterMath.Std(noiseData[sensorID].ToArray());
+							break;
+						case enNoiseMeasure.MedianAbsoluteDeviation:
+							noise[sensorID] = FilterMath.MedianAbsoluteDeviation(noiseData[sensorID].ToArray()) * 1.4826; // scale consistent with estimate of std, see https://en.wikipedia.org/wiki/Median_absolute_deviation#relation_to_standard_deviation
+							break;
+						default: // no noise estimation
+							noise[sensorID] = 0;
+							break;
+					}
 				}
-				switch (noiseMeasure)
-				{
-					case enNoiseMeasure.StandardDeviation:
-						noise[sensorID] = FilterMath.Std(noiseData[sensorID].ToArray());
-						break;
-					case enNoiseMeasure.MedianAbsoluteDeviation:
-						noise[sensorID] = FilterMath.MedianAbsoluteDeviation(noiseData[sensorID].ToArray()) * 1.4826; // scale consistent with estimate of std, see https://en.wikipedia.org/wiki/Median_absolute_deviation#relation_to_standard_deviation
-						break;
-					default: // no noise estimation
-						noise[sensorID] = 0;
-						break;
-				}
+				return noise[sensorID];
 			}
-			// If this sensor has never been buffered since the last clear, no entry exists here
-			// and the lookup throws.
-			return noise[sensorID];
 		}
 
 		/// <summary>

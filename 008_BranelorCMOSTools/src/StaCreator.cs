@@ -51,6 +51,7 @@ namespace Branelor.CMOS.Tools
 					sensorIDs.Add(sensorID);
 				}
 			}
+			int spikeCount = sensorIDs.Sum(sensorID => timeStamps.Get(sensorID).Count);
 
 			Parallel.ForEach(sensorIDs, (sensorID, loopstate) =>
 			{
@@ -73,9 +74,7 @@ namespace Branelor.CMOS.Tools
 					stas.Sum(sensorID, block, spikeTime, Settings.PreSpikeInterval, Settings.PostSpikeInterval);
 
 					progressCounter++;
-					// Counts spikes but divides by the number of sensors, so the value can go
-					// above 100.
-					progress?.Report(progressCounter * 100 / sensorIDs.Count);
+					progress?.Report(progressCounter * 100 / spikeCount);
 					if (cancellationToken.IsCancellationRequested) loopstate.Stop();
 				}
 			});
