@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,7 +75,65 @@ namespace Branelor.Tests
         link.Server.Close();
         Assert.Equal(PipeServer.enState.Closed, link.Server.State);
         Assert.Equal(new[] { "server PrepareClose", "server Closed" }, link.Log.Where(s => s.StartsWith("server")).Skip(2));
+
+        // writing to the closed server reports the failure to the caller's handler
+        link.Server.Write(new Event(Event.enSource.Application, 1, 2L, 3, "late"));
+        Assert.StartsWith("server event UnhandledException", Assert.Single(link.Log.Where(s => s.StartsWith("server")).Skip(4)));
       }
+    }
+
+    [Fact]
+    public async Task ClientDoesNotConnectToAServerWithAnotherSignature()
+    {
+      using (var pipe = new NamedPipeServerStream(Security.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+      {
+        var server = Task.Run(() =>
+        {
+          pipe.WaitForConnection();
+          var stream = new ByteStream(pipe);
+          stream.ReadHandshake();
+          stream.WriteHandshake("OtherServer");
+        });
+        var client = new PipeClient();
+        client.Start(".");
+        Assert.False(await client.ConnectAsync(CancellationToken.None));
+        Assert.Equal(PipeClient.enState.Disconnected, client.State);
+        Assert.Same(server, await Task.WhenAny(server, Task.Delay(Wait)));
+        client.Close();
+      }
+    }
+
+    // hands out at most five bytes a read, as a pipe or network stream may
+    sealed class ShortReads : MemoryStream
+    {
+      public ShortReads(byte[] data) : base(data) { }
+      public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 5)); }
+    }
+
+    [Fact]
+    public async Task ByteStreamReadsWholePacketsFromShortReadsAndStopsAtTheEnd()
+    {
+      var memory = new MemoryStream();
+      var writer = new ByteStream(memory) { MaxPacketSize = 65536 };
+      writer.WriteEvent(new Event(Event.enSource.Timer, 3, 42L, 9, null));
+      var spikes = new Dictionary<int, List<Spike>> { { 5, new List<Spike> { new Spike(5, 77L, new[] { 1.0, 2.0, 3.0 }) } } };
+      writer.WriteSpikes(spikes);
+      writer.WriteSpikes(spikes);
+      var bytes = memory.ToArray();
+
+      var reader = new ByteStream(new ShortReads(bytes));
+      var hdr = reader.ReadPacketHeader();
+      var evt = reader.ExtractEvent(reader.ReadPacketDataBlock(hdr.DataBlockSize), hdr.ItemSize);
+      Assert.Equal(new object[] { Event.enSource.Timer, 3, 42L, 9u }, new object[] { evt.Source, evt.ID, evt.TimeStamp, evt.Data });
+      hdr = reader.ReadPacketHeader();
+      var spike = Assert.Single(reader.ExtractSpikes(reader.ReadPacketDataBlock(hdr.DataBlockSize), hdr.ItemSize)[5]);
+      Assert.Equal(new[] { 1.0, 2.0, 3.0 }, spike.Waveform);
+      hdr = await reader.ReadPacketHeaderAsync(CancellationToken.None);
+      spike = Assert.Single(reader.ExtractSpikes(await reader.ReadPacketDataBlockAsync(hdr.DataBlockSize, CancellationToken.None), hdr.ItemSize)[5]);
+      Assert.Equal(77L, spike.TimeStamp);
+
+      await Assert.ThrowsAsync<EndOfStreamException>(() => reader.ReadPacketHeaderAsync(CancellationToken.None));
+      Assert.Throws<EndOfStreamException>(() => new ByteStream(new MemoryStream(bytes, 0, 6)).ReadPacketHeader());
     }
 
     [Fact]

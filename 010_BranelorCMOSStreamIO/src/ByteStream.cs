@@ -227,10 +227,8 @@ namespace Branelor.CMOS.StreamIO
             int hdrLength = hdr.GetLength();
             byte[] hdrArray = new byte[hdrLength];
 
-            if (ioStream.Read(hdrArray, 0, hdrLength) == hdr.GetLength())
-            {
-                hdr.Set(hdrArray);
-            }
+            ReadFully(hdrArray);
+            hdr.Set(hdrArray);
 
             return hdr;
         }
@@ -242,10 +240,8 @@ namespace Branelor.CMOS.StreamIO
             int hdrLength = hdr.GetLength();
             byte[] hdrArray = new byte[hdrLength];
 
-            if (await ioStream.ReadAsync(hdrArray, 0, hdrLength, cancellationToken) == hdr.GetLength())
-            {
-                hdr.Set(hdrArray);
-            }
+            await ReadFullyAsync(hdrArray, cancellationToken);
+            hdr.Set(hdrArray);
 
             return hdr;
         }
@@ -255,7 +251,7 @@ namespace Branelor.CMOS.StreamIO
         {
             CheckDataBlockSize(size);
             byte[] data = new byte[size];
-            ioStream.Read(data, 0, size);
+            ReadFully(data);
 
             return data;
         }
@@ -264,9 +260,32 @@ namespace Branelor.CMOS.StreamIO
         {
             CheckDataBlockSize(size);
             byte[] dataBlock = new byte[size];
-            await ioStream.ReadAsync(dataBlock, 0, size, cancellationToken);
+            await ReadFullyAsync(dataBlock, cancellationToken);
 
             return dataBlock;
+        }
+
+        // A stream may return fewer bytes than asked for, so reads go on until the buffer is full
+        private void ReadFully(byte[] buffer)
+        {
+            for (int offset = 0, count; offset < buffer.Length; offset += count)
+            {
+                if ((count = ioStream.Read(buffer, offset, buffer.Length - offset)) == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
+        }
+
+        private async Task ReadFullyAsync(byte[] buffer, CancellationToken cancellationToken)
+        {
+            for (int offset = 0, count; offset < buffer.Length; offset += count)
+            {
+                if ((count = await ioStream.ReadAsync(buffer, offset, buffer.Length - offset, cancellationToken)) == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
         }
 
         private void CheckHandshakeSize(int size)

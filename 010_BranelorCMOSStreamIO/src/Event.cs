@@ -71,7 +71,7 @@ namespace Branelor.CMOS.StreamIO
             lstData.AddRange(BitConverter.GetBytes(this.TimeStamp));
             lstData.AddRange(BitConverter.GetBytes((uint)this.Data));
 
-            lstData.AddRange(stringEncoding.GetBytes(Label));
+            lstData.AddRange(stringEncoding.GetBytes(Label ?? ""));
 
             return lstData.ToArray();
         }

@@ -148,7 +148,7 @@ namespace Branelor.CMOS.StreamIO
                 var msg = ex.Message;
             }
 
-            return namedPipeClient.IsConnected;
+            return State == enState.Connected;
         }
 
         public void Close()

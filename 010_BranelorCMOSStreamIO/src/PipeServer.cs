@@ -121,7 +121,7 @@ namespace Branelor.CMOS.StreamIO
             {
                 cancellationTokenSource.Cancel();
             }
-            else
+            else if (server != null)
             {
                 // Client has to be connected, close it
                 SetState(enState.PrepareClose, "Server pepare close");
