@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using System.Xml.Linq;
 using Branelor.CMOS.DeviceSettings;
 using Branelor.DataStream;
 using Xunit;
@@ -61,12 +62,17 @@ namespace Branelor.Tests
       template.ReadTemplate(Reader(Xml(mea.WriteTemplate)));
       Assert.Equal(new object[] { enChipType.nMos16, "other", -5 }, new object[] { template.Type, template.ChipName, template.GateVoltage });
       Assert.Equal(16, template.GetSensorInfo(2, 1).X);
+      template.Reset(mea);
+      Assert.Equal(new object[] { enChipType.nMos32, "chip", "layout A", -5 }, new object[] { template.Type, template.ChipName, template.Layout, template.GateVoltage });
 
       var row = new SettingsCMOSMea();
       row.ToObject(mea.ToArray(), 1);
       Assert.Equal(new object[] { enChipType.nMos32, "chip", "SN-7", "layout A", -5, mea.SensorSourceDrainVoltage },
         new object[] { row.Type, row.ChipName, row.SerialNumber, row.Layout, row.GateVoltage, row.SensorSourceDrainVoltage });
       Assert.Equal(12, mea.GetH5DataType().Count);
+
+      row.ToObject(new SettingsCMOSMea().ToArray(), 1);
+      Assert.Equal(new object[] { enChipType.Unknown, "", "" }, new object[] { row.Type, row.ChipName, row.Layout });
     }
 
     static SettingsDataSource Source()
@@ -147,6 +153,17 @@ namespace Branelor.Tests
       Assert.Equal(12, other.OutputStreamFrame.Entities[2].Frame.Bottom);
       Assert.Equal(new[] { 2 }, other.OutputStreamDigital.Entities.GetIDs());
       Assert.Equal(40, other.Tick);
+
+      // a version 1 file holds six output streams and no waveform selection
+      var v1 = XDocument.Parse(xml);
+      v1.Root.SetAttributeValue("Version", 1);
+      v1.Root.Element("OutputStreams").Elements().Last().Remove();
+      back.Read(Reader(v1.ToString()));
+      Assert.Equal(new[] { 3 }, back.OutputStreamAuxiliary.Entities.GetIDs());
+      Assert.Empty(back.OutputStreamStgWaveform.Entities.GetIDs());
+      other.ReadTemplate(Reader(v1.ToString()));
+      Assert.Equal(new[] { 2 }, other.OutputStreamDigital.Entities.GetIDs());
+      Assert.Empty(other.OutputStreamStgWaveform.Entities.GetIDs());
     }
 
     [Fact]

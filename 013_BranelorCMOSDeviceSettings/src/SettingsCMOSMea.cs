@@ -93,6 +93,8 @@ namespace Branelor.CMOS.DeviceSettings
 
             Type = enChipType.Unknown;
 
+            ChipName = "";
+
             SerialNumber = "";
 
             Layout = "";
@@ -137,6 +139,7 @@ namespace Branelor.CMOS.DeviceSettings
             VDD3IVoltage = source.VDD3IVoltage;
 
             Reset(source.Type, source.ChipName, source.SerialNumber);
+            Layout = source.Layout;
         }
 
         /// <summary>

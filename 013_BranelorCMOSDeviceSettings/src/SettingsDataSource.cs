@@ -992,6 +992,8 @@ namespace Branelor.CMOS.DeviceSettings
             this.OutputStreamCurrent.Entities.Clear();
             this.OutputStreamStgWaveform.Entities.Clear();
 
+            Int32 version = 1;
+
             reader.Read();
 
             // Check.
@@ -1004,9 +1006,7 @@ namespace Branelor.CMOS.DeviceSettings
 
                 if (attributeValue != null)
                 {
-                    // The parsed version is not used further, but a non-numeric attribute still
-                    // throws FormatException.
-                    Int32 version = Int32.Parse(attributeValue);
+                    version = Int32.Parse(attributeValue);
                 }
             }
             else
@@ -1081,10 +1081,9 @@ namespace Branelor.CMOS.DeviceSettings
                         channelInfos.Read(reader);
                         this.SelectCurrentChannels(channelInfos.Entities.GetIDs());
 
-                        // The check is on this instance's Version, set to 2 in the constructor,
-                        // not on the Version attribute in the file, so a version 1 template still
-                        // has a sixth stream read here.
-                        if (this.Version >= 2)
+                        // The file's Version attribute decides this: version 1 templates hold
+                        // only six output streams.
+                        if (version >= 2)
                         {
                             channelInfos = new InfoStreamAnalog();
                             channelInfos.Read(reader);
@@ -1140,6 +1139,7 @@ namespace Branelor.CMOS.DeviceSettings
             this.OutputStreamStgSideband.Entities.Clear();
             this.OutputStreamTemperature.Entities.Clear();
             this.OutputStreamCurrent.Entities.Clear();
+            this.OutputStreamStgWaveform.Entities.Clear();
 
             // Files without a Version attribute are treated as version 1, which means no
             // stimulator waveform stream is read.
