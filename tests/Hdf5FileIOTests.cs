@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Branelor.DataStream;
@@ -51,10 +52,10 @@ namespace Branelor.Tests
 
     // 10 frames (Tick 50) of the 5x5 region (3,4)-(7,8), two channels of 40 samples, two events,
     // two spikes and one segment of two channels; the recording lasts 2000.
-    string Record(string name)
+    string Record(string name, Writer writer = null)
     {
       string path = Path.Combine(dir, name);
-      var writer = new Writer();
+      writer = writer ?? new Writer();
       writer.Open(path, new FileMeta(), new LabBook());
       var acquisition = writer.AddAcquisition("Acquisition", new DataSourceMeta());
 
@@ -152,9 +153,41 @@ namespace Branelor.Tests
     }
 
     [Fact]
+    public void Hdf5Dataset_RowsBeyondItsFixedLength_FailToWrite()
+    {
+      using (var file = Hdf5File.Create(Path.Combine(dir, "fixed.h5"), new Identifier()))
+      {
+        var table = file.Datasets.Add("Table");
+        table.Initialize(new List<Tuple<string, enRawDataType>> { Tuple.Create("ID", enRawDataType.Int) }, 2);
+        foreach (int i in new[] { 1, 2, 3 })
+        {
+          table.WriteToBuffer(BitConverter.GetBytes(i), 1);
+        }
+        Assert.Throws<Exception>(() => table.WriteToBuffer(BitConverter.GetBytes(4), 1));
+      }
+    }
+
+    [Fact]
+    public void Hdf5Group_LoadsTheChildrenOfACreatedGroup_WhosePathsNameItAsParent()
+    {
+      using (var file = Hdf5File.Create(Path.Combine(dir, "groups.h5"), new Identifier()))
+      {
+        var group = file.Groups.Add("a");
+        group.Groups.Add("b");
+        group.Groups.Clear();
+        typeof(Hdf5Group).GetMethod("LoadChildObjects", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(group, null);
+        Assert.Equal(new[] { "b" }, group.Groups.Select(g => g.Name));
+      }
+      Assert.Equal("a", new Hdf5Path("/").Append("a").Append("b").ParentPath);
+    }
+
+    [Fact]
     public void Writer_RecordingFillsAndClosesTheStreamDatasets()
     {
-      string path = Record("recording.h5");
+      // the writer has recorded a file with the same streams before
+      var writer = new Writer();
+      Record("first.h5", writer);
+      string path = Record("recording.h5", writer);
 
       Assert.True(Hdf5File.HasBranelorIdentifier(path));
       using (var file = new Hdf5File(path))
@@ -203,6 +236,7 @@ namespace Branelor.Tests
         Assert.Equal(Samples(2, 0, 40), channels[2]);
         var range = await reader.ReadChannelDataAsync<short>(analog, 1, 500, 1500);
         Assert.Equal(Samples(2, 10, 20), range[2]);
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => reader.ReadChannelDataAsync<short>(analog, 2));
 
         var evts = (await reader.ReadEventsAsync<int>(events))[5];
         Assert.Equal(new long[] { 100, 300 }, evts.Select(e => e.TimeStamp));
@@ -320,6 +354,61 @@ namespace Branelor.Tests
       finally
       {
         reader.Close();
+      }
+    }
+
+    // 10 frames of the 14x14 region (1,1)-(14,14), wider than a chunk of 13 sensors, recorded from
+    // 1000; read in chunks twice.
+    [Fact]
+    public void SensorData_ReadInChunks_StartAtTheRecordingStartOnEveryPass()
+    {
+      string path = Path.Combine(dir, "chunks.h5");
+      var writer = new Writer();
+      writer.Open(path, new FileMeta(), new LabBook());
+      var frameStream = new InfoStreamFrame { Stream = frames, Label = "Sensors", DataSubType = enFrameSubType.SensorFrame };
+      frameStream.Entities.Add(new InfoFrame { ID = 1, Frame = new Frame(1, 1, 14, 14), ReferenceFrame = new Frame(1, 1, 65, 65), RawDataType = enRawDataType.Int16, Tick = 50 });
+      writer.AddStreamDatasets(writer.AddStream(writer.AddAcquisition("Acquisition", new DataSourceMeta()), frameStream), frameStream);
+      short[] block = Enumerable.Range(0, 10 * 14 * 14).Select(i => (short)i).ToArray();
+      writer.WriteDataBlock(frames, 1, 1000, 1500, new DataBlock<short>(ref block, new[] { 10, 14, 14 }, new DataBlockMeta()));
+      writer.Close();
+
+      var reader = new Reader();
+      Assert.True(reader.Open(path));
+      try
+      {
+        DataIOArray io = reader.File.Acquisition.SensorData[frames].DataIO[1][1];
+        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        foreach (int pass in new[] { 1, 2 })
+        {
+          typeof(DataIOBase).GetMethod("SetFilePosToFirstChunk", flags).Invoke(io, null);
+          var chunk = (DataBlock<short>)typeof(DataIOArray).GetMethod("ReadNextChunk", flags).MakeGenericMethod(typeof(short)).Invoke(io, null);
+          Assert.Equal(block, chunk.Data);
+          Assert.Equal((1000L, 1500L), (chunk.Meta.From, chunk.Meta.To));
+        }
+      }
+      finally
+      {
+        reader.Close();
+      }
+    }
+
+    [Fact]
+    public void Writer_SpikeWaveformOfShortSamples_FillsItsElement()
+    {
+      string path = Path.Combine(dir, "short.h5");
+      var writer = new Writer();
+      writer.Open(path, new FileMeta(), new LabBook());
+      var spikeStream = new InfoStreamSpike { Stream = spikes, Label = "Spikes", DataSubType = enSpikeSubType.Spike };
+      spikeStream.Entities.Add(new InfoSpike { ID = 1, Tick = 1000, PreInterval = 1000, PostInterval = 2000, DataType = enRawDataType.Int16 });
+      writer.AddStream(writer.AddAcquisition("Acquisition", new DataSourceMeta()), spikeStream);
+      writer.WriteSpike(spikes, 130, 5000, new short[] { 1, 2, 3 });
+      writer.Close();
+
+      using (var file = new Hdf5File(path))
+      {
+        var back = new BinaryReader(new MemoryStream(file.Groups["Acquisition"].Groups["Spikes"].Datasets["SpikeData"].ReadByteArray().Data));
+        Assert.Equal((130, 5000L), (back.ReadInt32(), back.ReadInt64()));
+        Assert.Equal(new short[] { 1, 2, 3 }, new[] { back.ReadInt16(), back.ReadInt16(), back.ReadInt16() });
       }
     }
 

@@ -95,7 +95,7 @@ namespace Branelor.Hdf5.FileIO
             spike.AddRange(BitConverter.GetBytes(timeStamp));
             if (waveform != null)
             {
-                var waveformBytes = new byte[waveform.Length * 8];
+                var waveformBytes = new byte[Buffer.ByteLength(waveform)];
                 Buffer.BlockCopy(waveform, 0, waveformBytes, 0, waveformBytes.Length);
                 spike.AddRange(waveformBytes);
             }

@@ -88,8 +88,8 @@ namespace Branelor.Hdf5.FileIO
 				}
 
 				// Consecutive blocks tile time, each starting where the previous one ended. The
-				// fields start at 0, so the first block starts at 0 rather than at From. Example:
-				// 2000 frames at Tick 50 span 100000 units.
+				// first block after SetFilePosToFirstChunk starts at From. Example: 2000 frames at
+				// Tick 50 span 100000 units.
 				from = to;
 				to = from + dims[0] * Meta.Tick;
 

@@ -91,8 +91,8 @@ namespace Branelor.Hdf5.FileIO
 		protected Hdf5Dataset dataset;
 		protected Identifier identifier;
 		/// <summary>
-		/// The time window of the last block handed out by chunked reading. These are separate from
-		/// the From and To properties.
+		/// The time window of the last block handed out by chunked reading; rewinding to the first
+		/// chunk sets to to From. These are separate from the From and To properties.
 		/// </summary>
 		protected long from;
 		protected long to;
@@ -115,6 +115,7 @@ namespace Branelor.Hdf5.FileIO
 		internal void SetFilePosToFirstChunk()
 		{
 			dataset.SetPosToFirstChunk();
+			to = From;
 		}
 
 		internal abstract void CreateDataset(Hdf5Group group, string name, Dictionary<Filter.TypeId, Filter> filterPipeline);

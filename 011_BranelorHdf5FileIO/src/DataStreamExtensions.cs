@@ -10,7 +10,7 @@ namespace Branelor.Hdf5.FileIO
     /// <summary>
     /// Stores the entities of frame, channel, event and segment streams as records of a meta
     /// dataset, as DataTypeExtensions does for spikes. Strings are pointers to native copies,
-    /// which stay allocated as in DataTypeExtensions.ToArray.
+    /// which stay allocated.
     /// </summary>
     public static class DataStreamExtensions
     {

@@ -108,12 +108,21 @@ namespace Branelor.Hdf5.FileIO
             identifier.Write(dataset);
             dataset.Attributes.Add("Version", version);
 
+            var records = new List<byte[]>();
             foreach (var item in entities.Keys)
             {
-                dataset.WriteToBuffer(entities[item].ToArray(), 1);
+                records.Add(entities[item].ToArray());
+                dataset.WriteToBuffer(records[records.Count - 1], 1);
                 version = entities[item].Version;
             }
             dataset.Close();
+            // The file holds its own copies of the strings now, so the native ones made by ToArray
+            // (Label, DataType and Unit at bytes 8, 32 and 40) are freed.
+            foreach (var record in records)
+            {
+                foreach (int at in new[] { 8, 32, 40 })
+                    Marshal.FreeHGlobal(new IntPtr(BitConverter.ToInt64(record, at)));
+            }
         }
     }
 }

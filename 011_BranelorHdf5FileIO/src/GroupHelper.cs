@@ -37,7 +37,7 @@ namespace Branelor.Hdf5.FileIO
 				var pinnedObjectNameInfoList = GCHandle.Alloc(objectNameInfoList);
 
 				// iterate through all the objects in that group - also collects name info about them
-				H5L.iterate(_parentObject.Id, H5.index_t.NAME, H5.iter_order_t.NATIVE, ref idx,
+				H5L.iterate(groupId, H5.index_t.NAME, H5.iter_order_t.NATIVE, ref idx,
 					(long grpId, IntPtr pNamePtr, ref H5L.info_t pLinkInfo, IntPtr pOpData) =>
 					{
 						var objectName = Marshal.PtrToStringAnsi(pNamePtr);

@@ -268,7 +268,7 @@ namespace Branelor.Hdf5.FileIO
 
         /// <summary>
         /// Writes the bufferedItems items at fileOffset, extending the file first if needed. Errors
-        /// are swallowed, and the buffer counters reset only on success.
+        /// are thrown, and the buffer counters reset only on success.
         /// </summary>
         private void FlushBufferToFile()
         {
@@ -303,8 +303,11 @@ namespace Branelor.Hdf5.FileIO
 
                     // The buffer is pinned so the native write sees a fixed address.
                     GCHandle handleData = GCHandle.Alloc(dataBuffer, GCHandleType.Pinned);
-                    H5D.write(Id, DataType.Id, mSpace, FileSpace.Id, 0, handleData.AddrOfPinnedObject());
+                    var result = H5D.write(Id, DataType.Id, mSpace, FileSpace.Id, 0, handleData.AddrOfPinnedObject());
                     handleData.Free();
+
+                    if (result < 0)
+                        throw new Exception("Error writing dataset " + Path.FullPath);
 
                     // set pos of counter to next/free data
                     fileOffset[growingDimension] += bufferedItems;
@@ -312,9 +315,9 @@ namespace Branelor.Hdf5.FileIO
                     bufferedItems = 0;
                     bufferIndex = 0;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string test = ex.Message;
+                    throw;
                 }
             }
         }
@@ -501,9 +504,12 @@ namespace Branelor.Hdf5.FileIO
 
                     H5P.close(pl);
 
-                    // A memory space of one chunk, kept open for the ReadNextChunk calls and
-                    // closed in Close.
-                    mSpaceId = H5S.create_simple(FileSpace.Rank, dimMem, null);
+                    // A memory space of one chunk along dimension 0 and the full extent in the
+                    // others, as ReadNextChunk selects, kept open for its calls and closed in Close.
+                    ulong[] mSpaceDims = (ulong[])dimMem.Clone();
+                    for (int i = 1; i < FileSpace.Rank; i++)
+                        mSpaceDims[i] = FileSpace.Dims[i];
+                    mSpaceId = H5S.create_simple(FileSpace.Rank, mSpaceDims, null);
 
                     // InitOffsetAndCounter sets the counts along the growing dimension to 0.
                     // SetPosToFirstChunk must run before the first ReadNextChunk.

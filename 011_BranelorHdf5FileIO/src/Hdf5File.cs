@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using HDF.PInvoke;
 
 using Branelor.Hdf5.FileIO;
@@ -113,7 +114,9 @@ namespace Branelor.Hdf5.FileIO
                 if ((int)typeObjectCount > 0)
                 {
                     long[] objIds = new long[(int)typeObjectCount];
-                    H5F.get_obj_ids(Id, H5F.OBJ_DATATYPE, typeObjectCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(objIds, 0));
+                    GCHandle pinned = GCHandle.Alloc(objIds, GCHandleType.Pinned);
+                    H5F.get_obj_ids(Id, H5F.OBJ_DATATYPE, typeObjectCount, pinned.AddrOfPinnedObject());
+                    pinned.Free();
 
                     foreach (long item in objIds)
                     {
@@ -125,7 +128,9 @@ namespace Branelor.Hdf5.FileIO
                 if ((int)attrObjectCount > 0)
                 {
                     long[] objIds = new long[(int)attrObjectCount];
-                    H5F.get_obj_ids(Id, H5F.OBJ_ATTR, attrObjectCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(objIds, 0));
+                    GCHandle pinned = GCHandle.Alloc(objIds, GCHandleType.Pinned);
+                    H5F.get_obj_ids(Id, H5F.OBJ_ATTR, attrObjectCount, pinned.AddrOfPinnedObject());
+                    pinned.Free();
 
                     foreach (long item in objIds)
                     {
@@ -138,7 +143,9 @@ namespace Branelor.Hdf5.FileIO
                 if ((int)datasetsObjectCount > 0)
                 {
                     long[] objIds = new long[(int)datasetsObjectCount];
-                    H5F.get_obj_ids(Id, H5F.OBJ_DATASET, datasetsObjectCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(objIds, 0));
+                    GCHandle pinned = GCHandle.Alloc(objIds, GCHandleType.Pinned);
+                    H5F.get_obj_ids(Id, H5F.OBJ_DATASET, datasetsObjectCount, pinned.AddrOfPinnedObject());
+                    pinned.Free();
 
                     foreach (long item in objIds)
                     {
@@ -151,7 +158,9 @@ namespace Branelor.Hdf5.FileIO
                 if ((int)groupsObjectCount > 0)
                 {
                     long[] objIds = new long[(int)groupsObjectCount];
-                    H5F.get_obj_ids(Id, H5F.OBJ_GROUP, groupsObjectCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(objIds, 0));
+                    GCHandle pinned = GCHandle.Alloc(objIds, GCHandleType.Pinned);
+                    H5F.get_obj_ids(Id, H5F.OBJ_GROUP, groupsObjectCount, pinned.AddrOfPinnedObject());
+                    pinned.Free();
 
                     foreach (long item in objIds)
                     {
@@ -170,7 +179,9 @@ namespace Branelor.Hdf5.FileIO
             if ((int)filesObjectCount > 0)
             {
                 long[] objIds = new long[(int)filesObjectCount];
-                H5F.get_obj_ids(Id, H5F.OBJ_FILE, filesObjectCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(objIds, 0));
+                GCHandle pinned = GCHandle.Alloc(objIds, GCHandleType.Pinned);
+                H5F.get_obj_ids(Id, H5F.OBJ_FILE, filesObjectCount, pinned.AddrOfPinnedObject());
+                pinned.Free();
 
                 foreach (long item in objIds)
                 {

@@ -36,8 +36,8 @@ namespace Branelor.Hdf5.FileIO
                 sb.Append("/");
             }
             // Keeps the lone "/" for root children: "/x" yields "/" after the loop, while "/a/b"
-            // yields "/a/" and is trimmed to "/a".
-            if (sb.Length > 2) {
+            // yields "/a/" and is trimmed to "/a", and "a/b" yields "a/" and is trimmed to "a".
+            if (sb.Length > 1) {
                 sb.Remove(sb.Length - 1, 1);
             }
             this.ParentPath = sb.ToString();

@@ -731,20 +731,17 @@ namespace Branelor.Hdf5.FileIO
 
             try
             {
-                // Any exception thrown by the read is caught below, and the caller then gets
-                // default(T), which is null for the dictionary, list and block results, instead of
-                // an exception.
+                // Any exception thrown by the read reaches the caller through the returned task;
+                // the lock is released first.
                 return await Task.Run<T>(accessFunction);
 
             }
-            catch (Exception e) { }
+            catch (Exception) { throw; }
             finally
             {
                 if (!AllowParallelAccess)
                     AccessLock.Release();
             }
-
-            return default(T);
         }
 
         #endregion
