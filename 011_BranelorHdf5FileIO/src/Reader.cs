@@ -736,7 +736,6 @@ namespace Branelor.Hdf5.FileIO
                 return await Task.Run<T>(accessFunction);
 
             }
-            catch (Exception) { throw; }
             finally
             {
                 if (!AllowParallelAccess)
