@@ -1,4 +1,4 @@
-// A small stand-in for HDF.PInvoke, written from this project's calls (011_BranelorHdf5FileIO).
+// A small stand-in for HDF.PInvoke, written from this project's calls (Branelor.Hdf5.FileIO).
 // It hands all work to Debian's libhdf5 1.10.8 (libhdf5_serial.so.103) and has only the members
 // the project calls. This file: property lists, dataspaces and datatypes.
 using System;
