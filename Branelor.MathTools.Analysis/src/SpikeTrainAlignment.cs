@@ -108,12 +108,12 @@ namespace Branelor.MathTools.Analysis
     {
       // Both trains are binned over the same span so that bin i means the same time interval in
       // each.
-      var trimLimit = System.Math.Min(d1.Min(), d2.Min());
-      var showLimit = System.Math.Max(d1.Max(), d2.Max());
+      var start = System.Math.Min(d1.Min(), d2.Min());
+      var end = System.Math.Max(d1.Max(), d2.Max());
 
       // Perform a CCH of the binned trains, given the maximum possible shift
-      var binned1 = KernelDensityEstimation.Bin(d1, trimLimit, tick, showLimit);
-      var binned2 = KernelDensityEstimation.Bin(d2, trimLimit, tick, showLimit);
+      var binned1 = KernelDensityEstimation.Bin(d1, start, tick, end);
+      var binned2 = KernelDensityEstimation.Bin(d2, start, tick, end);
       // The shift range is rounded up to whole bins; for example maxShift 25 with tick 10 gives 3
       // steps, so lags of -3 to +3 bins are searched.
       var maxSteps = (int)(System.Math.Ceiling((double)maxShift / tick));
