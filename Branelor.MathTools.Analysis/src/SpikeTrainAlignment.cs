@@ -94,8 +94,7 @@ namespace Branelor.MathTools.Analysis
 
       // We find the nearest neighbour of each spike in train 2
       // within the jitter for train 1
-      var alignment = ComputeAlignmentOnShifted(t1, t2);
-      return alignment;
+      return ComputeAlignmentOnShifted(t1, t2);
     }
 
     /// <summary>
@@ -120,8 +119,7 @@ namespace Branelor.MathTools.Analysis
       var cch = CrossCorrelation.Compute(binned1, binned2, maxSteps);
 
       // Calculate the exact shift of train 2 to align it to train 1
-      var shift = (cch.Correlation.AbsoluteMaximumIndex() - maxSteps) * tick;
-      return shift;
+      return (cch.Correlation.AbsoluteMaximumIndex() - maxSteps) * tick;
     }
 
     /// <summary>
