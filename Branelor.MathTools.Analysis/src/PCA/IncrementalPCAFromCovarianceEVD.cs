@@ -22,7 +22,7 @@ namespace Branelor.MathTools.Analysis.PCA
 
     public void ComputeNextBatch(Matrix<double> data)
     {
-      var nSamples = data.ColumnCount;
+      var nVariables = data.ColumnCount;
       var newPatternsCount = data.RowCount;
 
       // Rows are observations and columns are variables, so the total grows by the row count.
@@ -39,7 +39,7 @@ namespace Branelor.MathTools.Analysis.PCA
         // The first batch needs at least two rows, otherwise the divisor is zero.
         covariance = newcov.Divide(newPatternsCount - 1);
         // Mean starts at zero so the weighted update below yields the batch mean exactly.
-        mean = DenseVector.Create(nSamples, 0.0);
+        mean = DenseVector.Create(nVariables, 0.0);
       }
       else
       {

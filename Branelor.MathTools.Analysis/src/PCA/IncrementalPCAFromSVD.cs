@@ -25,7 +25,7 @@ namespace Branelor.MathTools.Analysis.PCA
 
     public void ComputeNextBatch(Matrix<double> data)
     {
-      var nSamples = data.ColumnCount;
+      var nVariables = data.ColumnCount;
       var newPatternsCount = data.RowCount;
 
       nTotalSamples += newPatternsCount;
@@ -37,11 +37,11 @@ namespace Branelor.MathTools.Analysis.PCA
       {
         // One extra zero column is added, matching the layout of later batches that append the
         // mean-shift column.
-        var m = DenseMatrix.Create(nSamples, newPatternsCount + 1, 0);
+        var m = DenseMatrix.Create(nVariables, newPatternsCount + 1, 0);
         m.SetSubMatrix(0, 0, data.Transpose());
         SvdHelper.Compute(m, out U, out var s);
         S = DenseMatrix.OfDiagonalVector(s);
-        mean = DenseVector.Create(nSamples, 0.0);
+        mean = DenseVector.Create(nVariables, 0.0);
       }
       else
       {
@@ -49,10 +49,10 @@ namespace Branelor.MathTools.Analysis.PCA
 
         // The stacked matrix holds the old basis scaled by its singular values, the new centred
         // samples, and the mean-shift column, so its SVD spans all data seen.
-        var m2 = DenseMatrix.Create(nSamples, nSamples + newPatternsCount + 1, 0);
+        var m2 = DenseMatrix.Create(nVariables, nVariables + newPatternsCount + 1, 0);
         m2.SetSubMatrix(0, 0, U.Multiply(S));
-        m2.SetSubMatrix(0, nSamples, data.Transpose());
-        m2.SetColumn(nSamples + newPatternsCount, newMeanCorrection);
+        m2.SetSubMatrix(0, nVariables, data.Transpose());
+        m2.SetColumn(nVariables + newPatternsCount, newMeanCorrection);
 
         Matrix<double> q, r;
         // Only the factor r is decomposed, and q maps its singular vectors back into the variable
