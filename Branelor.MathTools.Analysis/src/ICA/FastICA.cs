@@ -72,8 +72,7 @@ namespace Branelor.MathTools.Analysis.ICA
 
       // Inverting requires the demixing matrix to be square, which holds only when components
       // equals the column count.
-      var mix = res.DemixingMatrix.Inverse();
-      res.MixingMatrix = mix;
+      res.MixingMatrix = res.DemixingMatrix.Inverse();
 
       if (token.IsCancellationRequested)
       {
