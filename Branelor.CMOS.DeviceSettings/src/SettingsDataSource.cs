@@ -10,8 +10,7 @@ namespace Branelor.CMOS.DeviceSettings
     /// <summary>
     /// Provides information on measured data.
     /// </summary>
-    public class SettingsDataSource : Branelor.InstrumentBase
-                                       .Settings
+    public class SettingsDataSource : Branelor.InstrumentBase.Settings
     {
         /// <summary>
         /// Provides information about an reset event.
