@@ -282,7 +282,7 @@ namespace Branelor.CMOS.DeviceSettings
         {
             get
             {
-                List<Int32> sric = new List<Int32>();
+                List<Int32> sampleRates = new List<Int32>();
 
                 // A MinimumSampleRateStep of zero or less would make this loop endless or skip it,
                 // so the step must be positive. Every rate added here divides 1,000,000, so
@@ -295,7 +295,7 @@ namespace Branelor.CMOS.DeviceSettings
                     {
                         if (sr % 1000 == 0 && 1000000 % sr == 0)
                         {
-                            sric.Add(sr);
+                            sampleRates.Add(sr);
                         }
                     }
                     else if (sr >= 1000)
@@ -306,17 +306,17 @@ namespace Branelor.CMOS.DeviceSettings
                         {
                             if (sr % 1000 == 0)
                             {
-                                sric.Add(sr);
+                                sampleRates.Add(sr);
                             }
                         }
                     }
                     else if (1000000 % sr == 0)
                     {
-                        sric.Add(sr);
+                        sampleRates.Add(sr);
                     }
                 }
 
-                return sric;
+                return sampleRates;
             }
         }
 
