@@ -632,8 +632,7 @@ namespace Branelor.CMOS.DeviceSettings
                 // conversion factors.
                 this.InputStreamFrame.Entities.Add(frameInfo);
 
-                Frame roiFrame = new Frame();
-                roiFrame = frameInfo.Frame;
+                Frame roiFrame = frameInfo.Frame;
                 
                 // The whole chip becomes the single ROI with ID 1, so the output stream at first
                 // mirrors the full frame.
