@@ -649,7 +649,7 @@ namespace Branelor.CMOS.DeviceSettings
         /// </summary>
         public List<Tuple<string, enRawDataType>> GetH5DataType()
         {
-            List<Tuple<string, enRawDataType>> types = new List<Tuple<string, enRawDataType>>
+            return new List<Tuple<string, enRawDataType>>
             {
                 new Tuple<string, enRawDataType>("Type", enRawDataType.hString),
                 new Tuple<string, enRawDataType>("ChipName", enRawDataType.hString),
@@ -664,8 +664,6 @@ namespace Branelor.CMOS.DeviceSettings
                 new Tuple<string, enRawDataType>("BathVoltage", enRawDataType.hInteger),
                 new Tuple<string, enRawDataType>("GateVoltage", enRawDataType.hInteger),
             };
-
-            return types;
         }
 
         #endregion BINARY
