@@ -293,7 +293,7 @@ namespace Branelor.CMOS.DeviceSettings
                     // example, 20000 and 50000 pass but 12500 does not.
                     if (sr >= 10000)
                     {
-                        if (sr % 1000 == 0 && 1000000 % sr == 0)
+                        if (sr % 1000 == 0 && InstrumentBase.Convert.s2µs % sr == 0)
                         {
                             sampleRates.Add(sr);
                         }
@@ -302,7 +302,7 @@ namespace Branelor.CMOS.DeviceSettings
                     {
                         // From 1 kHz up, a rate must divide 1,000,000 and also be a whole kHz. For
                         // example, 2000 and 5000 pass, while 1250 and 1600 are dropped.
-                        if (1000000 % sr == 0)
+                        if (InstrumentBase.Convert.s2µs % sr == 0)
                         {
                             if (sr % 1000 == 0)
                             {
@@ -310,7 +310,7 @@ namespace Branelor.CMOS.DeviceSettings
                             }
                         }
                     }
-                    else if (1000000 % sr == 0)
+                    else if (InstrumentBase.Convert.s2µs % sr == 0)
                     {
                         sampleRates.Add(sr);
                     }
@@ -443,14 +443,14 @@ namespace Branelor.CMOS.DeviceSettings
             {
                 // A rate is derived from the tick in microseconds. The default tick of 50 gives
                 // 1,000,000 / 50 = 20000 Hz. A tick of zero throws DivideByZeroException.
-                return (Int32)(1000000 / this.Tick);
+                return (Int32)(InstrumentBase.Convert.s2µs / this.Tick);
             }
             set
             {
                 // Integer division truncates, so a rate that does not divide 1,000,000 does not
                 // round-trip. For example, 3000 Hz gives tick 333, which reads back as 3003 Hz. A
                 // value of zero throws.
-                this.Tick = (1000000 / value);
+                this.Tick = (InstrumentBase.Convert.s2µs / value);
             }
         }
 
