@@ -34,7 +34,7 @@ namespace Branelor.CMOS.DeviceSettings
                 if (StimulusFrequency == 0 || StimulusTick == 0)
                     return -1;
 
-                return (1000000 / StimulusFrequency / StimulusTick) * StimulusTick;
+                return (InstrumentBase.Convert.s2µs / StimulusFrequency / StimulusTick) * StimulusTick;
             }
         }
 
