@@ -69,7 +69,7 @@ namespace Branelor.CMOS.StreamIO
             lstData.AddRange(BitConverter.GetBytes((int)this.Source));
             lstData.AddRange(BitConverter.GetBytes(this.ID));
             lstData.AddRange(BitConverter.GetBytes(this.TimeStamp));
-            lstData.AddRange(BitConverter.GetBytes((uint)this.Data));
+            lstData.AddRange(BitConverter.GetBytes(this.Data));
 
             lstData.AddRange(stringEncoding.GetBytes(Label ?? ""));
 
