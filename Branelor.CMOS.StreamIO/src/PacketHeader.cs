@@ -38,8 +38,7 @@ namespace Branelor.CMOS.StreamIO
         {
             int counter = 0;
 
-            int type = BitConverter.ToInt32(array, counter);
-            this.DataBlockType = (enDataBlockType)type;
+            this.DataBlockType = (enDataBlockType)BitConverter.ToInt32(array, counter);
             DataBlockSize = BitConverter.ToInt32(array, counter += 4);
             ItemSize = BitConverter.ToInt32(array, counter += 4);
         }
