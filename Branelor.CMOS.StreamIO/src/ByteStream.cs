@@ -119,7 +119,7 @@ namespace Branelor.CMOS.StreamIO
 
         public int WriteSpikes(Dictionary<int, List<Spike>> spikes)
         {
-            int transferedBytes = 0;
+            int transferredBytes = 0;
 
             PacketHeader hdr = new PacketHeader();
             hdr.DataBlockType = PacketHeader.enDataBlockType.SpikeData;
@@ -142,7 +142,7 @@ namespace Branelor.CMOS.StreamIO
                         // Packet is full, send it and create a new one 
 
                         var packet = lstData.ToArray();
-                        transferedBytes += packet.Length;
+                        transferredBytes += packet.Length;
                         hdr.DataBlockSize = packet.Length - hdr.GetLength();
                         Buffer.BlockCopy(hdr.ToArray(), 0, packet, 0, hdr.GetLength());
 
@@ -159,19 +159,19 @@ namespace Branelor.CMOS.StreamIO
             if (lstData.Count > 0)
             {
                 var packet = lstData.ToArray();
-                transferedBytes += packet.Length;
+                transferredBytes += packet.Length;
                 hdr.DataBlockSize = packet.Length - hdr.GetLength();
                 Buffer.BlockCopy(hdr.ToArray(), 0, packet, 0, hdr.GetLength());
 
                 ioStream.Write(packet, 0, packet.Length);
             }
 
-            return transferedBytes;
+            return transferredBytes;
         }
 
         public async Task<int> WriteSpikesAsync(Dictionary<int, List<Spike>> spikes, CancellationToken cancellationToken)
         {
-            int transferedBytes = 0;
+            int transferredBytes = 0;
 
             PacketHeader hdr = new PacketHeader();
             hdr.DataBlockType = PacketHeader.enDataBlockType.SpikeData;
@@ -193,7 +193,7 @@ namespace Branelor.CMOS.StreamIO
                     {
                         // Packet is full, send it and create a new one 
                         var packet = lstData.ToArray();
-                        transferedBytes += packet.Length;
+                        transferredBytes += packet.Length;
                         hdr.DataBlockSize = packet.Length - hdr.GetLength();
                         Buffer.BlockCopy(hdr.ToArray(), 0, packet, 0, hdr.GetLength());
 
@@ -211,14 +211,14 @@ namespace Branelor.CMOS.StreamIO
             if (lstData.Count > 0)
             {
                 var packet = lstData.ToArray();
-                transferedBytes += packet.Length;
+                transferredBytes += packet.Length;
                 hdr.DataBlockSize = packet.Length - hdr.GetLength();
                 Buffer.BlockCopy(hdr.ToArray(), 0, packet, 0, hdr.GetLength());
 
                 await ioStream.WriteAsync(packet, 0, packet.Length, cancellationToken);
             }
 
-            return transferedBytes;
+            return transferredBytes;
         }
 
         public PacketHeader ReadPacketHeader()
