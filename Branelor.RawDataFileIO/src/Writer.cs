@@ -94,33 +94,33 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                List<int> list = new List<int>(this.recordingHdr.EntitySizes.Keys);
+                List<int> entities = new List<int>(this.recordingHdr.EntitySizes.Keys);
                 // Must be captured before the size table is written, because FPosEntitySizes is
                 // patched to point at this position.
                 this.fPosEntitySizes = this.file.BaseStream.Position;
                 this.WriteField(50, "EntitySizes", this.recordingHdr.EntitySizes.Count.ToString());
-                foreach (int num2 in this.recordingHdr.EntitySizes.Keys)
+                foreach (int entity in this.recordingHdr.EntitySizes.Keys)
                 {
-                    this.WriteField(50, "Entity", num2.ToString());
-                    this.WriteField(50, "Size", this.recordingHdr.EntitySizes[num2].ToString());
+                    this.WriteField(50, "Entity", entity.ToString());
+                    this.WriteField(50, "Size", this.recordingHdr.EntitySizes[entity].ToString());
                 }
                 // Index blocks are written in the same key order that the later patch loop uses,
                 // so each FPosIndex gets the position of its own block.
-                list = new List<int>(this.index.Keys);
-                for (int i = 0; i < list.Count; i++)
+                entities = new List<int>(this.index.Keys);
+                for (int i = 0; i < entities.Count; i++)
                 {
-                    int key = list[i];
+                    int entity = entities[i];
                     // Each entry is a long, so the block is Count * 8 bytes. For example, 3 index
                     // pairs are 6 longs, which is 48 bytes.
-                    byte[] dst = new byte[this.index[key].Count * 8];
-                    Buffer.BlockCopy(this.index[key].ToArray(), 0, dst, 0, this.index[key].Count * 8);
+                    byte[] indexBytes = new byte[this.index[entity].Count * 8];
+                    Buffer.BlockCopy(this.index[entity].ToArray(), 0, indexBytes, 0, this.index[entity].Count * 8);
                     // Add throws if FinishRecording runs twice for the same recording, because
                     // fPosIndex is cleared only by WriteRecordingHdr.
-                    this.fPosIndex.Add(key, this.file.BaseStream.Position);
-                    this.WriteField(50, "EntityIndex", key.ToString());
+                    this.fPosIndex.Add(entity, this.file.BaseStream.Position);
+                    this.WriteField(50, "EntityIndex", entity.ToString());
                     // Size counts longs, not pairs or bytes.
-                    this.WriteField(50, "Size", this.index[key].Count.ToString());
-                    this.file.Write(dst, 0, dst.Length);
+                    this.WriteField(50, "Size", this.index[entity].Count.ToString());
+                    this.file.Write(indexBytes, 0, indexBytes.Length);
                 }
                 // The -1 check makes this patch happen only once per recording header.
                 if (this.hdrFPosEntitySizes != -1L)
@@ -137,9 +137,9 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "Duration", duration.ToString());
                     this.hdrFPosDuration = -1L;
                 }
-                for (int j = 0; j < list.Count; j++)
+                for (int j = 0; j < entities.Count; j++)
                 {
-                    int entity = list[j];
+                    int entity = entities[j];
                     this.file.BaseStream.Seek(this.hdrFPosIndex[entity], SeekOrigin.Begin);
                     this.WriteField(50, "FPosIndex", this.fPosIndex[entity].ToString());
                 }
@@ -160,7 +160,7 @@ namespace Branelor.RawDataFileIO
             {
                 // Maps the stream and id to the file-wide entity number. It throws if the pair is
                 // not in the current recording header.
-                int key = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 int count = data.Length * typeSize;
                 if (this.writeDataByteBuffer.Length != count)
                 {
@@ -171,16 +171,16 @@ namespace Branelor.RawDataFileIO
                 Buffer.BlockCopy(data, 0, this.writeDataByteBuffer, 0, count);
                 // The header must be written before indexCount is incremented, so that the index
                 // sampling sees the number of chunks written before this one.
-                this.WriteDataHeader(key, timeStamp);
+                this.WriteDataHeader(entity, timeStamp);
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeDataByteBuffer, 0, this.writeDataByteBuffer.Length);
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = key;
+                int num3 = entity;
                 int num4 = indexCount[num3] + 1;
                 indexCount[num3] = num4;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = key;
+                num4 = entity;
                 // For analog data, the entity size grows by the number of samples. Frame, event,
                 // segment and average chunks add 1 per chunk instead.
                 entitySizes[num4] += data.Length;
@@ -195,16 +195,16 @@ namespace Branelor.RawDataFileIO
         {
             // The byte conversion happens outside the lock because it uses local buffers only.
             int length = mean.Length * typeSize;
-            byte[] dst = new byte[length];
-            byte[] buffer2 = new byte[length];
-            Buffer.BlockCopy(mean, 0, dst, 0, length);
-            Buffer.BlockCopy(stddev, 0, buffer2, 0, length);
+            byte[] meanBytes = new byte[length];
+            byte[] stdDevBytes = new byte[length];
+            Buffer.BlockCopy(mean, 0, meanBytes, 0, length);
+            Buffer.BlockCopy(stddev, 0, stdDevBytes, 0, length);
             lock (this.writeLock)
             {
-                int num2 = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 // For averages, the index key is the running chunk count rather than a time stamp.
-                this.WriteDataHeader(num2, this.indexCount[num2]);
-                this.WriteField(50, "Index", this.indexCount[num2].ToString());
+                this.WriteDataHeader(entity, this.indexCount[entity]);
+                this.WriteField(50, "Index", this.indexCount[entity].ToString());
                 this.WriteField(50, "From", from.ToString());
                 this.WriteField(50, "To", to.ToString());
                 this.WriteField(50, "Samples", samples.ToString());
@@ -212,16 +212,16 @@ namespace Branelor.RawDataFileIO
                 // that follows.
                 this.WriteField(50, "Mean", "");
                 this.WriteField(50, "Size", length.ToString());
-                this.file.Write(dst, 0, dst.Length);
+                this.file.Write(meanBytes, 0, meanBytes.Length);
                 this.WriteField(50, "StdDev", "");
                 this.WriteField(50, "Size", length.ToString());
-                this.file.Write(buffer2, 0, buffer2.Length);
+                this.file.Write(stdDevBytes, 0, stdDevBytes.Length);
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num4 = num2;
+                int num4 = entity;
                 int num5 = indexCount[num4] + 1;
                 indexCount[num4] = num5;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num5 = num2;
+                num5 = entity;
                 entitySizes[num5] += 1L;
             }
         }
@@ -230,24 +230,24 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                int key = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 int count = data.Length * typeSize;
                 if (this.writeEventByteBuffer.Length != count)
                 {
                     this.writeEventByteBuffer = new byte[count];
                 }
                 Buffer.BlockCopy(data, 0, this.writeEventByteBuffer, 0, count);
-                this.WriteDataHeader(key, timeStamp);
+                this.WriteDataHeader(entity, timeStamp);
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Duration", duration.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeEventByteBuffer, 0, this.writeEventByteBuffer.Length);
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = key;
+                int num3 = entity;
                 int num4 = indexCount[num3] + 1;
                 indexCount[num3] = num4;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = key;
+                num4 = entity;
                 entitySizes[num4] += 1L;
             }
         }
@@ -287,23 +287,23 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                int key = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 int count = data.Length * typeSize;
                 if (this.writeDataByteBuffer.Length != count)
                 {
                     this.writeDataByteBuffer = new byte[count];
                 }
                 Buffer.BlockCopy(data, 0, this.writeDataByteBuffer, 0, count);
-                this.WriteDataHeader(key, timeStamp);
+                this.WriteDataHeader(entity, timeStamp);
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeDataByteBuffer, 0, this.writeDataByteBuffer.Length);
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = key;
+                int num3 = entity;
                 int num4 = indexCount[num3] + 1;
                 indexCount[num3] = num4;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = key;
+                num4 = entity;
                 entitySizes[num4] += 1L;
             }
         }
@@ -359,13 +359,13 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "Duration", hdr.Duration.ToString());
                 this.WriteField(200, "Label", hdr.Label);
                 // The total must match the number of stream blocks written below.
-                int num = 0;
-                num += hdr.FrameStreams.Count;
-                num += hdr.AnalogStreams.Count;
-                num += hdr.EventStreams.Count;
-                num += hdr.SegmentStreams.Count;
-                num += hdr.TimeStampStreams.Count;
-                this.WriteField(50, "Streams", num.ToString());
+                int streamCount = 0;
+                streamCount += hdr.FrameStreams.Count;
+                streamCount += hdr.AnalogStreams.Count;
+                streamCount += hdr.EventStreams.Count;
+                streamCount += hdr.SegmentStreams.Count;
+                streamCount += hdr.TimeStampStreams.Count;
+                this.WriteField(50, "Streams", streamCount.ToString());
                 // Streams are written in a fixed order: frame, analog, event, segment, timestamp.
                 this.WriteRecordingHeaderFrameStreams(hdr);
                 this.WriteRecordingHeaderAnalogStreams(hdr);
@@ -373,9 +373,9 @@ namespace Branelor.RawDataFileIO
                 this.WriteRecordingHeaderSegmentStreams(hdr);
                 this.WriteRecordingHeaderTimeStampStreams(hdr);
                 // Each entity's size starts at 0; every data chunk written for it adds to it.
-                foreach (int num2 in this.index.Keys)
+                foreach (int entity in this.index.Keys)
                 {
-                    hdr.EntitySizes[num2] = 0L;
+                    hdr.EntitySizes[entity] = 0L;
                 }
                 this.WriteField(fieldCommentSize, "Comment", hdr.Comment);
             }
@@ -398,17 +398,17 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "Entities", items.Count.ToString());
                 foreach (InfoChannel channel in items.Values)
                 {
-                    int num = hdr.EntityMap[guid][channel.ID];
+                    int entity = hdr.EntityMap[guid][channel.ID];
                     // Add throws if two channels map to the same entity number within one
                     // recording.
-                    this.fPosPrevChSegmentHdr.Add(num, -1L);
-                    this.WriteField(50, "Entity", num.ToString());
+                    this.fPosPrevChSegmentHdr.Add(entity, -1L);
+                    this.WriteField(50, "Entity", entity.ToString());
                     // The entity's first chunk patches this FPosNextID placeholder.
-                    this.hdrFPosNextChSegmentHdr.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosNextChSegmentHdr.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosNextID", (-1L).ToString());
                     // FinishRecording patches this FPosIndex placeholder with the position of the
                     // index block.
-                    this.hdrFPosIndex.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosIndex.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosIndex", (-1L).ToString());
                     this.WriteField(50, "ChID", channel.ID.ToString());
                     this.WriteField(50, "GroupID", channel.GroupID.ToString());
@@ -426,9 +426,9 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "LowPassFilterType", channel.LowPassFilterType);
                     this.WriteField(50, "LowPassFilterOrder", channel.LowPassFilterOrder.ToString());
                     this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
-                    this.index.Add(num, new List<long>());
-                    this.indexCount.Add(num, 0);
-                    this.indexInterval.Add(num, 10);
+                    this.index.Add(entity, new List<long>());
+                    this.indexCount.Add(entity, 0);
+                    this.indexInterval.Add(entity, 10);
                 }
             }
         }
@@ -444,23 +444,23 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(100, "SourceStream", hdr.EventStreams[guid].SourceStream.ToString());
                 Dictionary<int, InfoEvent> items = hdr.EventStreams[guid].Entities.GetItems();
                 this.WriteField(50, "Entities", items.Count.ToString());
-                foreach (InfoEvent event2 in items.Values)
+                foreach (InfoEvent infoEvent in items.Values)
                 {
-                    int num = hdr.EntityMap[guid][event2.ID];
-                    this.fPosPrevChSegmentHdr.Add(num, -1L);
-                    this.WriteField(50, "Entity", num.ToString());
-                    this.hdrFPosNextChSegmentHdr.Add(num, this.file.BaseStream.Position);
+                    int entity = hdr.EntityMap[guid][infoEvent.ID];
+                    this.fPosPrevChSegmentHdr.Add(entity, -1L);
+                    this.WriteField(50, "Entity", entity.ToString());
+                    this.hdrFPosNextChSegmentHdr.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosNextID", (-1L).ToString());
-                    this.hdrFPosIndex.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosIndex.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosIndex", (-1L).ToString());
-                    this.WriteField(50, "EventID", event2.ID.ToString());
-                    this.WriteField(50, "GroupID", event2.GroupID.ToString());
-                    this.WriteField(200, "Label", event2.Label);
-                    this.WriteField(50, "RawDataType", event2.RawDataType.ToString());
-                    this.WriteField(50, "SourceChannels", event2.SourceChannels.Count.ToString());
-                    foreach (int num2 in event2.SourceChannels.Keys)
+                    this.WriteField(50, "EventID", infoEvent.ID.ToString());
+                    this.WriteField(50, "GroupID", infoEvent.GroupID.ToString());
+                    this.WriteField(200, "Label", infoEvent.Label);
+                    this.WriteField(50, "RawDataType", infoEvent.RawDataType.ToString());
+                    this.WriteField(50, "SourceChannels", infoEvent.SourceChannels.Count.ToString());
+                    foreach (int channelID in infoEvent.SourceChannels.Keys)
                     {
-                        InfoChannel channel = event2.SourceChannels[num2];
+                        InfoChannel channel = infoEvent.SourceChannels[channelID];
                         this.WriteField(50, "ChID", channel.ID.ToString());
                         this.WriteField(50, "GroupID", channel.GroupID.ToString());
                         this.WriteField(200, "Label", channel.Label);
@@ -478,9 +478,9 @@ namespace Branelor.RawDataFileIO
                         this.WriteField(50, "LowPassFilterOrder", channel.LowPassFilterOrder.ToString());
                         this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
                     }
-                    this.index.Add(num, new List<long>());
-                    this.indexCount.Add(num, 0);
-                    this.indexInterval.Add(num, 10);
+                    this.index.Add(entity, new List<long>());
+                    this.indexCount.Add(entity, 0);
+                    this.indexInterval.Add(entity, 10);
                 }
             }
         }
@@ -496,60 +496,60 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(100, "SourceStream", hdr.FrameStreams[guid].SourceStream.ToString());
                 Dictionary<int, InfoFrame> items = hdr.FrameStreams[guid].Entities.GetItems();
                 this.WriteField(50, "Entities", items.Count.ToString());
-                foreach (InfoFrame frame2 in items.Values)
+                foreach (InfoFrame frame in items.Values)
                 {
-                    int num = hdr.EntityMap[guid][frame2.ID];
-                    this.fPosPrevChSegmentHdr.Add(num, -1L);
-                    this.WriteField(50, "Entity", num.ToString());
-                    this.hdrFPosNextChSegmentHdr.Add(num, this.file.BaseStream.Position);
+                    int entity = hdr.EntityMap[guid][frame.ID];
+                    this.fPosPrevChSegmentHdr.Add(entity, -1L);
+                    this.WriteField(50, "Entity", entity.ToString());
+                    this.hdrFPosNextChSegmentHdr.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosNextID", (-1L).ToString());
-                    this.hdrFPosIndex.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosIndex.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosIndex", (-1L).ToString());
-                    this.WriteField(50, "ReferenceLeft", frame2.ReferenceFrame.Left.ToString());
-                    this.WriteField(50, "ReferenceTop", frame2.ReferenceFrame.Top.ToString());
-                    this.WriteField(50, "ReferenceRight", frame2.ReferenceFrame.Right.ToString());
-                    this.WriteField(50, "ReferenceBottom", frame2.ReferenceFrame.Bottom.ToString());
-                    this.WriteField(50, "FrameID", frame2.ID.ToString());
-                    this.WriteField(50, "GroupID", frame2.GroupID.ToString());
-                    this.WriteField(200, "Label", frame2.Label);
-                    this.WriteField(50, "Left", frame2.Frame.Left.ToString());
-                    this.WriteField(50, "Top", frame2.Frame.Top.ToString());
-                    this.WriteField(50, "Right", frame2.Frame.Right.ToString());
-                    this.WriteField(50, "Bottom", frame2.Frame.Bottom.ToString());
-                    this.WriteField(50, "RawDataType", frame2.RawDataType.ToString());
-                    this.WriteField(50, "ADZero", frame2.ADZero.ToString());
-                    this.WriteField(50, "ADCBits", frame2.ADCBits.ToString());
-                    this.WriteField(50, "Unit", frame2.Unit.Type.ToString());
-                    this.WriteField(50, "Exponent", frame2.Unit.Exponent.ToString());
-                    List<Location> selectedSensors = frame2.GetSelectedSensors();
+                    this.WriteField(50, "ReferenceLeft", frame.ReferenceFrame.Left.ToString());
+                    this.WriteField(50, "ReferenceTop", frame.ReferenceFrame.Top.ToString());
+                    this.WriteField(50, "ReferenceRight", frame.ReferenceFrame.Right.ToString());
+                    this.WriteField(50, "ReferenceBottom", frame.ReferenceFrame.Bottom.ToString());
+                    this.WriteField(50, "FrameID", frame.ID.ToString());
+                    this.WriteField(50, "GroupID", frame.GroupID.ToString());
+                    this.WriteField(200, "Label", frame.Label);
+                    this.WriteField(50, "Left", frame.Frame.Left.ToString());
+                    this.WriteField(50, "Top", frame.Frame.Top.ToString());
+                    this.WriteField(50, "Right", frame.Frame.Right.ToString());
+                    this.WriteField(50, "Bottom", frame.Frame.Bottom.ToString());
+                    this.WriteField(50, "RawDataType", frame.RawDataType.ToString());
+                    this.WriteField(50, "ADZero", frame.ADZero.ToString());
+                    this.WriteField(50, "ADCBits", frame.ADCBits.ToString());
+                    this.WriteField(50, "Unit", frame.Unit.Type.ToString());
+                    this.WriteField(50, "Exponent", frame.Unit.Exponent.ToString());
+                    List<Location> selectedSensors = frame.GetSelectedSensors();
                     this.WriteField(50, "ConversionFactors", selectedSensors.Count.ToString());
                     // Conversion factors are listed column by column, going over Left..Right and,
                     // inside each column, over Top..Bottom. For example, a frame with Left 0..1
                     // and Top 0..2 lists (0,0), (0,1), (0,2), (1,0) and so on, giving 6 values.
-                    string str = "";
-                    for (int i = frame2.Frame.Left; i <= frame2.Frame.Right; i++)
+                    string conversionFactors = "";
+                    for (int i = frame.Frame.Left; i <= frame.Frame.Right; i++)
                     {
-                        for (int num2 = frame2.Frame.Top; num2 <= frame2.Frame.Bottom; num2++)
+                        for (int j = frame.Frame.Top; j <= frame.Frame.Bottom; j++)
                         {
-                            str = str + frame2.GetSensorConversionFactor(i, num2) + " ";
+                            conversionFactors = conversionFactors + frame.GetSensorConversionFactor(i, j) + " ";
                         }
                     }
                     // Removes the trailing separator after the last factor.
-                    str = str.TrimEnd(new char[] { ' ' });
+                    conversionFactors = conversionFactors.TrimEnd(new char[] { ' ' });
                     // The factor list can exceed any fixed width, so it is written as a
                     // variable-length field.
-                    this.WriteField(str);
-                    this.WriteField(50, "Tick", frame2.Tick.ToString());
-                    this.WriteField(50, "HighPassFilterType", frame2.HighPassFilterType);
-                    this.WriteField(50, "HighPassFilterOrder", frame2.HighPassFilterOrder.ToString());
-                    this.WriteField(50, "HighPassFilterCutOffFrequency", frame2.HighPassFilterCutOffFrequency.ToString());
-                    this.WriteField(50, "LowPassFilterType", frame2.LowPassFilterType);
-                    this.WriteField(50, "LowPassFilterOrder", frame2.LowPassFilterOrder.ToString());
-                    this.WriteField(50, "LowPassFilterCutOffFrequency", frame2.LowPassFilterCutOffFrequency.ToString());
-                    this.index.Add(num, new List<long>());
-                    this.indexCount.Add(num, 0);
+                    this.WriteField(conversionFactors);
+                    this.WriteField(50, "Tick", frame.Tick.ToString());
+                    this.WriteField(50, "HighPassFilterType", frame.HighPassFilterType);
+                    this.WriteField(50, "HighPassFilterOrder", frame.HighPassFilterOrder.ToString());
+                    this.WriteField(50, "HighPassFilterCutOffFrequency", frame.HighPassFilterCutOffFrequency.ToString());
+                    this.WriteField(50, "LowPassFilterType", frame.LowPassFilterType);
+                    this.WriteField(50, "LowPassFilterOrder", frame.LowPassFilterOrder.ToString());
+                    this.WriteField(50, "LowPassFilterCutOffFrequency", frame.LowPassFilterCutOffFrequency.ToString());
+                    this.index.Add(entity, new List<long>());
+                    this.indexCount.Add(entity, 0);
                     // Frame entities are indexed ten times more sparsely than the other kinds.
-                    this.indexInterval.Add(num, 100);
+                    this.indexInterval.Add(entity, 100);
                 }
             }
         }
@@ -567,12 +567,12 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "Entities", items.Count.ToString());
                 foreach (InfoSegment segment in items.Values)
                 {
-                    int num = hdr.EntityMap[guid][segment.ID];
-                    this.fPosPrevChSegmentHdr.Add(num, -1L);
-                    this.WriteField(50, "Entity", num.ToString());
-                    this.hdrFPosNextChSegmentHdr.Add(num, this.file.BaseStream.Position);
+                    int entity = hdr.EntityMap[guid][segment.ID];
+                    this.fPosPrevChSegmentHdr.Add(entity, -1L);
+                    this.WriteField(50, "Entity", entity.ToString());
+                    this.hdrFPosNextChSegmentHdr.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosNextID", (-1L).ToString());
-                    this.hdrFPosIndex.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosIndex.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosIndex", (-1L).ToString());
                     this.WriteField(50, "SegmentID", segment.ID.ToString());
                     this.WriteField(50, "GroupID", segment.GroupID.ToString());
@@ -581,9 +581,9 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "PreInterval", segment.PreInterval.ToString());
                     this.WriteField(50, "PostInterval", segment.PostInterval.ToString());
                     this.WriteField(50, "SourceChannels", segment.SourceChannels.Count.ToString());
-                    foreach (int num2 in segment.SourceChannels.Keys)
+                    foreach (int channelID in segment.SourceChannels.Keys)
                     {
-                        InfoChannel channel = segment.SourceChannels[num2];
+                        InfoChannel channel = segment.SourceChannels[channelID];
                         this.WriteField(50, "ChID", channel.ID.ToString());
                         this.WriteField(50, "GroupID", channel.GroupID.ToString());
                         this.WriteField(200, "Label", channel.Label);
@@ -601,9 +601,9 @@ namespace Branelor.RawDataFileIO
                         this.WriteField(50, "LowPassFilterOrder", channel.LowPassFilterOrder.ToString());
                         this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
                     }
-                    this.index.Add(num, new List<long>());
-                    this.indexCount.Add(num, 0);
-                    this.indexInterval.Add(num, 10);
+                    this.index.Add(entity, new List<long>());
+                    this.indexCount.Add(entity, 0);
+                    this.indexInterval.Add(entity, 10);
                 }
             }
         }
@@ -621,12 +621,12 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "Entities", items.Count.ToString());
                 foreach (InfoTimeStamp stamp in items.Values)
                 {
-                    int num = hdr.EntityMap[guid][stamp.ID];
-                    this.fPosPrevChSegmentHdr.Add(num, -1L);
-                    this.WriteField(50, "Entity", num.ToString());
-                    this.hdrFPosNextChSegmentHdr.Add(num, this.file.BaseStream.Position);
+                    int entity = hdr.EntityMap[guid][stamp.ID];
+                    this.fPosPrevChSegmentHdr.Add(entity, -1L);
+                    this.WriteField(50, "Entity", entity.ToString());
+                    this.hdrFPosNextChSegmentHdr.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosNextID", (-1L).ToString());
-                    this.hdrFPosIndex.Add(num, this.file.BaseStream.Position);
+                    this.hdrFPosIndex.Add(entity, this.file.BaseStream.Position);
                     this.WriteField(50, "FPosIndex", (-1L).ToString());
                     this.WriteField(50, "TimeStampID", stamp.ID.ToString());
                     this.WriteField(50, "GroupID", stamp.GroupID.ToString());
@@ -634,9 +634,9 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "UnitType", stamp.Unit.Type.ToString());
                     this.WriteField(50, "UnitExponent", stamp.Unit.Exponent.ToString());
                     this.WriteField(50, "SourceChannels", stamp.SourceChannels.Count.ToString());
-                    foreach (int num2 in stamp.SourceChannels.Keys)
+                    foreach (int channelID in stamp.SourceChannels.Keys)
                     {
-                        InfoChannel channel = stamp.SourceChannels[num2];
+                        InfoChannel channel = stamp.SourceChannels[channelID];
                         this.WriteField(50, "ChID", channel.ID.ToString());
                         this.WriteField(50, "GroupID", channel.GroupID.ToString());
                         this.WriteField(200, "Label", channel.Label);
@@ -654,9 +654,9 @@ namespace Branelor.RawDataFileIO
                         this.WriteField(50, "LowPassFilterOrder", channel.LowPassFilterOrder.ToString());
                         this.WriteField(50, "LowPassFilterCutOffFrequency", channel.LowPassFilterCutOffFrequency.ToString());
                     }
-                    this.index.Add(num, new List<long>());
-                    this.indexCount.Add(num, 0);
-                    this.indexInterval.Add(num, 10);
+                    this.index.Add(entity, new List<long>());
+                    this.indexCount.Add(entity, 0);
+                    this.indexInterval.Add(entity, 10);
                 }
             }
         }
@@ -668,38 +668,38 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                int key = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 // With empty data, the Size is 0 and no source blocks are written.
                 int count = 0;
                 Dictionary<int, T[]>.Enumerator enumerator = data.GetEnumerator();
                 while (enumerator.MoveNext())
                 {
-                    KeyValuePair<int, T[]> current = enumerator.Current;
+                    KeyValuePair<int, T[]> first = enumerator.Current;
                     // The byte size is taken from the first source entity only. Each block then
                     // copies and writes exactly that many bytes.
-                    count = current.Value.Length * typeSize;
+                    count = first.Value.Length * typeSize;
                     if (this.writeSegmentByteBuffer.Length != count)
                     {
                         this.writeSegmentByteBuffer = new byte[count];
                     }
                     break;
                 }
-                this.WriteDataHeader(key, timeStamp);
+                this.WriteDataHeader(entity, timeStamp);
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.WriteField(50, "SourceEntities", data.Count.ToString());
-                foreach (KeyValuePair<int, T[]> pair2 in data)
+                foreach (KeyValuePair<int, T[]> source in data)
                 {
-                    Buffer.BlockCopy(pair2.Value, 0, this.writeSegmentByteBuffer, 0, count);
-                    this.WriteField(50, "SourceEntity", pair2.Key.ToString());
+                    Buffer.BlockCopy(source.Value, 0, this.writeSegmentByteBuffer, 0, count);
+                    this.WriteField(50, "SourceEntity", source.Key.ToString());
                     this.file.Write(this.writeSegmentByteBuffer, 0, this.writeSegmentByteBuffer.Length);
                 }
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = key;
+                int num3 = entity;
                 int num4 = indexCount[num3] + 1;
                 indexCount[num3] = num4;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = key;
+                num4 = entity;
                 entitySizes[num4] += 1L;
             }
         }
@@ -708,7 +708,7 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                int key = this.recordingHdr.EntityMap[stream][id];
+                int entity = this.recordingHdr.EntityMap[stream][id];
                 // Time stamps are longs, so each takes 8 bytes.
                 int count = data.Length * 8;
                 if (this.writeTimeStampByteBuffer.Length != count)
@@ -717,17 +717,17 @@ namespace Branelor.RawDataFileIO
                 }
                 Buffer.BlockCopy(data, 0, this.writeTimeStampByteBuffer, 0, count);
                 // For time stamp chunks, `from` is used as the index time stamp.
-                this.WriteDataHeader(key, from);
+                this.WriteDataHeader(entity, from);
                 this.WriteField(50, "From", from.ToString());
                 this.WriteField(50, "To", to.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeTimeStampByteBuffer, 0, this.writeTimeStampByteBuffer.Length);
                 Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = key;
+                int num3 = entity;
                 int num4 = indexCount[num3] + 1;
                 indexCount[num3] = num4;
                 Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = key;
+                num4 = entity;
                 // The entity size grows by the number of time stamps.
                 entitySizes[num4] += data.Length;
             }
@@ -770,25 +770,25 @@ namespace Branelor.RawDataFileIO
         /// </summary>
         private void WriteField(int size, string name, string value)
         {
-            string str = "";
+            string field = "";
             if (value.Length == 0)
             {
-                str = name;
+                field = name;
             }
             else if ((value.Length + name.Length) + 3 >= size)
             {
                 // Truncates the value to leave room for "=" and eol. For example, with size 50 and
                 // the name "Label" (5 characters), at most 42 value characters are kept.
-                str = name + "=" + value.Substring(0, (size - name.Length) - 3);
+                field = name + "=" + value.Substring(0, (size - name.Length) - 3);
             }
             else
             {
-                str = name + "=" + value;
+                field = name + "=" + value;
             }
             // Pads with spaces so that the text plus eol fills the whole width.
-            string s = str.PadRight(size - base.eol.Length, ' ');
-            s = s + base.eol;
-            this.file.Write(s.ToCharArray());
+            string line = field.PadRight(size - base.eol.Length, ' ');
+            line = line + base.eol;
+            this.file.Write(line.ToCharArray());
         }
 
         /// <summary>
@@ -797,9 +797,9 @@ namespace Branelor.RawDataFileIO
         /// </summary>
         private void WriteField(string value)
         {
-            string s = value = value + base.eol;
-            this.WriteField(50, "FieldSize", s.Length.ToString());
-            this.file.Write(s.ToCharArray());
+            string line = value = value + base.eol;
+            this.WriteField(50, "FieldSize", line.Length.ToString());
+            this.file.Write(line.ToCharArray());
         }
 
         /// <summary>
