@@ -94,7 +94,6 @@ namespace Branelor.RawDataFileIO
         {
             lock (this.writeLock)
             {
-                List<int> entities = new List<int>(this.recordingHdr.EntitySizes.Keys);
                 // Must be captured before the size table is written, because FPosEntitySizes is
                 // patched to point at this position.
                 this.fPosEntitySizes = this.file.BaseStream.Position;
@@ -106,7 +105,7 @@ namespace Branelor.RawDataFileIO
                 }
                 // Index blocks are written in the same key order that the later patch loop uses,
                 // so each FPosIndex gets the position of its own block.
-                entities = new List<int>(this.index.Keys);
+                List<int> entities = new List<int>(this.index.Keys);
                 for (int i = 0; i < entities.Count; i++)
                 {
                     int entity = entities[i];
@@ -175,15 +174,10 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeDataByteBuffer, 0, this.writeDataByteBuffer.Length);
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = entity;
-                int num4 = indexCount[num3] + 1;
-                indexCount[num3] = num4;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = entity;
+                this.indexCount[entity]++;
                 // For analog data, the entity size grows by the number of samples. Frame, event,
                 // segment and average chunks add 1 per chunk instead.
-                entitySizes[num4] += data.Length;
+                this.recordingHdr.EntitySizes[entity] += data.Length;
             }
         }
 
@@ -216,13 +210,8 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "StdDev", "");
                 this.WriteField(50, "Size", length.ToString());
                 this.file.Write(stdDevBytes, 0, stdDevBytes.Length);
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num4 = entity;
-                int num5 = indexCount[num4] + 1;
-                indexCount[num4] = num5;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num5 = entity;
-                entitySizes[num5] += 1L;
+                this.indexCount[entity]++;
+                this.recordingHdr.EntitySizes[entity] += 1L;
             }
         }
 
@@ -242,13 +231,8 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "Duration", duration.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeEventByteBuffer, 0, this.writeEventByteBuffer.Length);
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = entity;
-                int num4 = indexCount[num3] + 1;
-                indexCount[num3] = num4;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = entity;
-                entitySizes[num4] += 1L;
+                this.indexCount[entity]++;
+                this.recordingHdr.EntitySizes[entity] += 1L;
             }
         }
 
@@ -298,13 +282,8 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "TimeStamp", timeStamp.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeDataByteBuffer, 0, this.writeDataByteBuffer.Length);
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = entity;
-                int num4 = indexCount[num3] + 1;
-                indexCount[num3] = num4;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = entity;
-                entitySizes[num4] += 1L;
+                this.indexCount[entity]++;
+                this.recordingHdr.EntitySizes[entity] += 1L;
             }
         }
 
@@ -694,13 +673,8 @@ namespace Branelor.RawDataFileIO
                     this.WriteField(50, "SourceEntity", source.Key.ToString());
                     this.file.Write(this.writeSegmentByteBuffer, 0, this.writeSegmentByteBuffer.Length);
                 }
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = entity;
-                int num4 = indexCount[num3] + 1;
-                indexCount[num3] = num4;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = entity;
-                entitySizes[num4] += 1L;
+                this.indexCount[entity]++;
+                this.recordingHdr.EntitySizes[entity] += 1L;
             }
         }
 
@@ -722,14 +696,9 @@ namespace Branelor.RawDataFileIO
                 this.WriteField(50, "To", to.ToString());
                 this.WriteField(50, "Size", count.ToString());
                 this.file.Write(this.writeTimeStampByteBuffer, 0, this.writeTimeStampByteBuffer.Length);
-                Dictionary<int, int> indexCount = this.indexCount;
-                int num3 = entity;
-                int num4 = indexCount[num3] + 1;
-                indexCount[num3] = num4;
-                Dictionary<int, long> entitySizes = this.recordingHdr.EntitySizes;
-                num4 = entity;
+                this.indexCount[entity]++;
                 // The entity size grows by the number of time stamps.
-                entitySizes[num4] += data.Length;
+                this.recordingHdr.EntitySizes[entity] += data.Length;
             }
         }
 
@@ -797,7 +766,7 @@ namespace Branelor.RawDataFileIO
         /// </summary>
         private void WriteField(string value)
         {
-            string line = value = value + base.eol;
+            string line = value + base.eol;
             this.WriteField(50, "FieldSize", line.Length.ToString());
             this.file.Write(line.ToCharArray());
         }
