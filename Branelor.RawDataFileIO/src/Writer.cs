@@ -650,10 +650,8 @@ namespace Branelor.RawDataFileIO
                 int entity = this.recordingHdr.EntityMap[stream][id];
                 // With empty data, the Size is 0 and no source blocks are written.
                 int count = 0;
-                Dictionary<int, T[]>.Enumerator enumerator = data.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (KeyValuePair<int, T[]> first in data)
                 {
-                    KeyValuePair<int, T[]> first = enumerator.Current;
                     // The byte size is taken from the first source entity only. Each block then
                     // copies and writes exactly that many bytes.
                     count = first.Value.Length * typeSize;
