@@ -271,9 +271,9 @@ namespace Branelor.RawDataFileIO
 
 				// A mismatch means the stored position does not point to a chunk of this entity,
 				// for example after positioning another recording.
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				// sanity check
-				if (entity != entityType)
+				if (entity != chunkEntity)
 					throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 				// previous chunks
@@ -326,9 +326,9 @@ namespace Branelor.RawDataFileIO
 				// in case that the last ReadNextX call failed - e.g. cluster was to small
 				file.BaseStream.Seek(fPosNextID[entity], SeekOrigin.Begin);
 
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				// sanity check
-				if (entity != entityType)
+				if (entity != chunkEntity)
 					throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 				// previous chunks
@@ -379,9 +379,9 @@ namespace Branelor.RawDataFileIO
 				// in case that the last ReadNextX call failed - e.g. cluster was to small
 				file.BaseStream.Seek(fPosNextID[entity], SeekOrigin.Begin);
 
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				// sanity check
-				if (entity != entityType)
+				if (entity != chunkEntity)
 					throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 				// previous chunks
@@ -428,9 +428,9 @@ namespace Branelor.RawDataFileIO
 					// in case that the last ReadNextX call failed - e.g. cluster was to small
 					file.BaseStream.Seek(fPosNextID[entity], SeekOrigin.Begin);
 
-					int entityType = ReadIntField(50);
+					int chunkEntity = ReadIntField(50);
 					// sanity check
-					if (entity != entityType)
+					if (entity != chunkEntity)
 						throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 					// previous chunks
@@ -469,9 +469,9 @@ namespace Branelor.RawDataFileIO
 					// in case that the last ReadNextX call failed - e.g. cluster was to small
 					file.BaseStream.Seek(fPosPrevID[entity], SeekOrigin.Begin);
 
-					int entityType = ReadIntField(50);
+					int chunkEntity = ReadIntField(50);
 					// sanity check
-					if (entity != entityType)
+					if (entity != chunkEntity)
 						throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 					// previous chunks
@@ -515,9 +515,9 @@ namespace Branelor.RawDataFileIO
 				// in case that the last.ReadNextX call failed - e.g.cluster was to small
 				file.BaseStream.Seek(fPosNextID[entity], SeekOrigin.Begin);
 
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				// sanity check
-				if (entity != entityType)
+				if (entity != chunkEntity)
 					throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 				// previous chunks
@@ -548,9 +548,9 @@ namespace Branelor.RawDataFileIO
 				// in case that the last ReadNextX call failed - e.g. cluster was to small
 				file.BaseStream.Seek(fPosNextID[entity], SeekOrigin.Begin);
 
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				// sanity check
-				if (entity != entityType)
+				if (entity != chunkEntity)
 					throw new ExcFileIO("Error while reading data from entity " + entity.ToString());
 
 				// previous chunks
@@ -671,7 +671,7 @@ namespace Branelor.RawDataFileIO
 			if (!RecordingHdr[recording].TimeStampStreams.ContainsKey(stream))
 				return null;
 
-			DataTimeStamp dataMaxAmp = null;
+			DataTimeStamp timeStampChunk = null;
 			List<long> data = new List<long>();
 			// set a marker (file pos indicator) at the beginning of the chunks
 			if (SetReaderPosition(recording, stream, timeStampID, from))
@@ -679,35 +679,35 @@ namespace Branelor.RawDataFileIO
 				// read from marker (file pos indicator) all data chunks
 				do
 				{
-					dataMaxAmp = ReadNextTimeStamp(stream, timeStampID);
-					if (dataMaxAmp == null)
+					timeStampChunk = ReadNextTimeStamp(stream, timeStampID);
+					if (timeStampChunk == null)
 						break;
-					if (dataMaxAmp.To >= to)
+					if (timeStampChunk.To >= to)
 					{
-						data.AddRange(dataMaxAmp.TimeStamps.Where(e => e >= from && e < to));
+						data.AddRange(timeStampChunk.TimeStamps.Where(e => e >= from && e < to));
 						break;
 					}
-					data.AddRange(dataMaxAmp.TimeStamps.Where(e => e >= from));
+					data.AddRange(timeStampChunk.TimeStamps.Where(e => e >= from));
 				}
-				while (!dataMaxAmp.Last);
+				while (!timeStampChunk.Last);
 			}
 
 			// dataMaxAmp is null here when the loop ran out of chunks, not only when nothing was
 			// read, so collected data still counts.
-			if (dataMaxAmp == null)
+			if (timeStampChunk == null)
 			{
 
 				if (data.Count > 0)
-					dataMaxAmp = new DataTimeStamp(timeStampID, from, RecordingHdr[recording].Duration, true, data.ToArray());
+					timeStampChunk = new DataTimeStamp(timeStampID, from, RecordingHdr[recording].Duration, true, data.ToArray());
 				else
 					return null;
 			}
 			else
 			{
-				dataMaxAmp = new DataTimeStamp(timeStampID, from, dataMaxAmp.Last ? RecordingHdr[recording].Duration : to, dataMaxAmp.Last, data.ToArray());
+				timeStampChunk = new DataTimeStamp(timeStampID, from, timeStampChunk.Last ? RecordingHdr[recording].Duration : to, timeStampChunk.Last, data.ToArray());
 			}
 
-			return dataMaxAmp;
+			return timeStampChunk;
 		}
 		/// <summary>
 		/// Returns whole segments whose timestamp lies in [from, to), or null if there are none.
@@ -1114,12 +1114,12 @@ namespace Branelor.RawDataFileIO
 			if (!RecordingHdr[recording].FrameStreams.ContainsKey(stream))
 				return rawDataPacket;
 			InfoFrame info = RecordingHdr[recording].FrameStreams[stream].Entities.GetItem(frameID);
-			long k = (to - from) / info.Tick;
+			long maxFrames = (to - from) / info.Tick;
 			// Holds the last chunk read, so the packet end can be taken from it after the loop.
 			DataChunk<T> dataChunk = new DataChunk<T>();
 			if (SetReaderPosition(recording, stream, frameID, from))
 			{
-				for (int j = 0; j < k; j++)
+				for (int j = 0; j < maxFrames; j++)
 				{
 					DataChunk<T> next = ReadNextAnalog<T>(stream, frameID, info.RawDataBytes);
 					if (next == null)
@@ -1345,7 +1345,7 @@ namespace Branelor.RawDataFileIO
 				fPosNextTemp = fPosNextChunk;
 				fPosMarkerTemp = markerFPos;
 				file.BaseStream.Seek(markerFPos, SeekOrigin.Begin);
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				fPos = ReadLongField(50);
 				fPosPrevIDChunk = ReadLongField(50);
 				fPosNextChunk = ReadLongField(50);
@@ -1429,7 +1429,7 @@ namespace Branelor.RawDataFileIO
 				fPosNextTemp = fPosNextChunk;
 				fPosMarkerTemp = markerFPos;
 				file.BaseStream.Seek(markerFPos, SeekOrigin.Begin);
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				fPos = ReadLongField(50);
 				fPosPrevIDChunk = ReadLongField(50);
 				fPosNextChunk = ReadLongField(50);
@@ -1508,7 +1508,7 @@ namespace Branelor.RawDataFileIO
 				fPosNextTemp = fPosNextChunk;
 				fPosMarkerTemp = markerFPos;
 				file.BaseStream.Seek(markerFPos, SeekOrigin.Begin);
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				fPos = ReadLongField(50);
 				fPosPrevIDChunk = ReadLongField(50);
 				fPosNextChunk = ReadLongField(50);
@@ -1605,7 +1605,7 @@ namespace Branelor.RawDataFileIO
 				fPosNextTemp = fPosNextChunk;
 				fPosMarkerTemp = markerFPos;
 				file.BaseStream.Seek(markerFPos, SeekOrigin.Begin);
-				int entityType = ReadIntField(50);
+				int chunkEntity = ReadIntField(50);
 				fPos = ReadLongField(50);
 				fPosPrevIDChunk = ReadLongField(50);
 				fPosNextChunk = ReadLongField(50);
@@ -1741,7 +1741,7 @@ namespace Branelor.RawDataFileIO
 				// The entity sizes table lives elsewhere in the file. It is read with a
 				// seek-and-restore, so sequential parsing here continues where it was.
 				hdr.FPosEntitiySizes = ReadLongField(50);
-				ReadEntitiySizes(hdr, hdr.FPosEntitiySizes);
+				ReadEntitySizes(hdr, hdr.FPosEntitiySizes);
 			}
 			hdr.RecordingType = ReadStringField(50);
 			hdr.TimeStamp = ReadLongField(50);
@@ -2129,11 +2129,11 @@ namespace Branelor.RawDataFileIO
 		private InfoFrame ReadInfoFrame(RecordingHeader hdr)
 		{
 			InfoFrame iFrame = new InfoFrame();
-			int ll = ReadIntField(50);
-			int lr = ReadIntField(50);
-			int lt = ReadIntField(50);
-			int lb = ReadIntField(50);
-			iFrame.ReferenceFrame = new Frame(ll, lr, lt, lb);
+			int referenceLeft = ReadIntField(50);
+			int referenceTop = ReadIntField(50);
+			int referenceRight = ReadIntField(50);
+			int referenceBottom = ReadIntField(50);
+			iFrame.ReferenceFrame = new Frame(referenceLeft, referenceTop, referenceRight, referenceBottom);
 			iFrame.ID = ReadIntField(50);
 			if (FileHdr.FileVersion >= 8)
 			{
@@ -2148,10 +2148,10 @@ namespace Branelor.RawDataFileIO
 				iFrame.Label = ReadStringField(50);
 			}
 			int left = ReadIntField(50);
-			int right = ReadIntField(50);
 			int top = ReadIntField(50);
+			int right = ReadIntField(50);
 			int bottom = ReadIntField(50);
-			iFrame.Frame = new Frame(left, right, top, bottom);
+			iFrame.Frame = new Frame(left, top, right, bottom);
 			iFrame.RawDataType = (enRawDataType)Enum.Parse(typeof(enRawDataType), ReadStringField(50));
 			iFrame.ADZero = ReadIntField(50);
 			if (FileHdr.FileVersion >= 12)
@@ -2166,26 +2166,26 @@ namespace Branelor.RawDataFileIO
 			}
 			// In versions above 10 this count is read but not used; the factors follow as one
 			// space-separated field of explicit size.
-			int cfws = ReadIntField("ConversionFactors", 50);     // number of conversion factors following
+			int conversionFactorCount = ReadIntField("ConversionFactors", 50);     // number of conversion factors following
 			if (FileHdr.FileVersion > 10)
 			{
 				string conversionFactors = ReadField();
 				string[] convFactors = conversionFactors.Split(' ');
-				int cntr = 0;
+				int factorIndex = 0;
 				// Factors are stored column by column: for each x from Left to Right, all y from
 				// Top to Bottom.
 				for (int i = iFrame.Frame.Left; i <= iFrame.Frame.Right; i++)
 				{
 					for (int j = iFrame.Frame.Top; j <= iFrame.Frame.Bottom; j++)
 					{
-						iFrame.SetSensorConversionFactor(i, j, long.Parse(convFactors[cntr]));
-						cntr++;
+						iFrame.SetSensorConversionFactor(i, j, long.Parse(convFactors[factorIndex]));
+						factorIndex++;
 					}
 				}
 			}
 			else
 			{
-				for (int sensor = 0; sensor < cfws; sensor++)
+				for (int sensor = 0; sensor < conversionFactorCount; sensor++)
 				{
 					// Versions before 7 put two extra fields in front of each factor, which are
 					// skipped.
@@ -2337,7 +2337,7 @@ namespace Branelor.RawDataFileIO
 			return iSegment;
 		}
 
-		private void ReadEntitiySizes(RecordingHeader hdr, long fPos)
+		private void ReadEntitySizes(RecordingHeader hdr, long fPos)
 		{
 			if (fPos == -1)
 				return;
@@ -2378,18 +2378,18 @@ namespace Branelor.RawDataFileIO
 			{
 				streamIDIndex = ReadIntField("StreamIDIndex", 50);
 			}
-			int indexPairs = ReadIntField(50);
-			if (indexPairs > 0)
+			int indexValueCount = ReadIntField(50);
+			if (indexValueCount > 0)
 			{
 				// Rejects counts that would read past the end of the file before a buffer is
 				// allocated.
-				if (indexPairs > (file.BaseStream.Length - file.BaseStream.Position) / 8)
-					throw new ExcFileIO("Wrong File Format. Invalid index size " + indexPairs.ToString());
-				int length = indexPairs * 8;
+				if (indexValueCount > (file.BaseStream.Length - file.BaseStream.Position) / 8)
+					throw new ExcFileIO("Wrong File Format. Invalid index size " + indexValueCount.ToString());
+				int length = indexValueCount * 8;
 				byte[] rawIndex = ReadDataBytes(length);
-				long[] index = new long[indexPairs];
+				long[] index = new long[indexValueCount];
 				Buffer.BlockCopy(rawIndex, 0, index, 0, length);
-				hdr.Index.Add(streamIDIndex, new long[indexPairs / 2, 2]);
+				hdr.Index.Add(streamIDIndex, new long[indexValueCount / 2, 2]);
 				int idx = 0;
 				int idy = 0;
 				hdr.Index[streamIDIndex][idx, idy] = index[0];
