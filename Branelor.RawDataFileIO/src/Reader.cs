@@ -2526,8 +2526,8 @@ namespace Branelor.RawDataFileIO
 		/// </summary>
 		private string[] ReadField(int fieldSize)
 		{
-			string temp = new string(file.ReadChars(fieldSize));
-			return temp.Split('=').Select(str => str.Trim()).ToArray();
+			string field = new string(file.ReadChars(fieldSize));
+			return field.Split('=').Select(str => str.Trim()).ToArray();
 		}
 
 		/// <summary>
