@@ -2539,8 +2539,7 @@ namespace Branelor.RawDataFileIO
 			int fieldSize = ReadIntField("FieldSize", 50);
 			if (fieldSize < 0 || fieldSize > file.BaseStream.Length - file.BaseStream.Position)
 				throw new ExcFileIO("Wrong File Format. Invalid field size " + fieldSize.ToString());
-			string temp = new string(file.ReadChars(fieldSize));
-			return temp;
+			return new string(file.ReadChars(fieldSize));
 		}
 
 		private byte[] ReadDataBytes(int length)
