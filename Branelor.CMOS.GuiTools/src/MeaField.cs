@@ -157,7 +157,7 @@ namespace Branelor.CMOS.GuiTools
         private Roi visibleChipRegion;
 
         readonly Dictionary<int, RoiCursor> roiCursors = new Dictionary<int, RoiCursor>();
-        readonly Dictionary<int, SensorSelectionRect> sensorSelectionRetcs = new Dictionary<int, SensorSelectionRect>();
+        readonly Dictionary<int, SensorSelectionRect> sensorSelectionRects = new Dictionary<int, SensorSelectionRect>();
 
 
         private enSelectionMode selectionMode;
@@ -278,27 +278,27 @@ namespace Branelor.CMOS.GuiTools
             }
         }
 
-        private void OnSettingsEvtReset(SettingsRois.ResetEventArgs obj)
+        private void OnSettingsEvtReset(SettingsRois.ResetEventArgs e)
         {
             InitializeRois();
         }
 
-        private void OnSettingsEvtRoiAdded(SettingsRoi.ResetEventArgs obj)
+        private void OnSettingsEvtRoiAdded(SettingsRoi.ResetEventArgs e)
         {
-            AddRoiCursor(obj.Settings);
+            AddRoiCursor(e.Settings);
         }
 
-        private void OnSettingsEvtRoiChanged(SettingsRoi.ResetEventArgs obj)
+        private void OnSettingsEvtRoiChanged(SettingsRoi.ResetEventArgs e)
         {
-            SetRoi(obj.Settings);
+            SetRoi(e.Settings);
         }
 
-        private void OnSettingsEvtRoiRemoved(SettingsRoi.ResetEventArgs obj)
+        private void OnSettingsEvtRoiRemoved(SettingsRoi.ResetEventArgs e)
         {
-            RemoveRoiCursor(obj.Settings.RoiID);
+            RemoveRoiCursor(e.Settings.RoiID);
         }
 
-        private void OnSettingsEvtRemoveRois(SettingsRois.RemoveRoisEventArgs obj)
+        private void OnSettingsEvtRemoveRois(SettingsRois.RemoveRoisEventArgs e)
         {
             // Keys are copied first, because entries cannot be removed from a Dictionary while it
             // is being enumerated. Unlike RemoveRoiCursor(int), this raises no per-cursor removal
@@ -306,23 +306,23 @@ namespace Branelor.CMOS.GuiTools
             List<int> idList = new List<int>(roiCursors.Keys);
 
             foreach(int id in idList)
-                if (obj.IDs.Contains(id))
+                if (e.IDs.Contains(id))
                     roiCursors.Remove(id);
             if (!roiCursors.ContainsKey(SelectedROICursorID))
                 SelectedROICursorID = -1;
 
             Invalidate();
 
-            if (EvtRemoveRois != null && obj.Notify)
-                EvtRemoveRois(obj);
+            if (EvtRemoveRois != null && e.Notify)
+                EvtRemoveRois(e);
         }
 
-        private void OnSettingsEvtSetRois(SettingsRois.SetRoisEventArgs obj)
+        private void OnSettingsEvtSetRois(SettingsRois.SetRoisEventArgs e)
         {
-            SetRoisCursors(obj.Settings);
+            SetRoisCursors(e.Settings);
 
             if(EvtSetRois != null)
-                EvtSetRois(obj);
+                EvtSetRois(e);
         }
         
         /// <summary>
@@ -1077,11 +1077,11 @@ namespace Branelor.CMOS.GuiTools
                 }
                 else if(selectionMode == enSelectionMode.SensorArray)
                 {
-                    Pen blackPen = new Pen(Color.Blue, 2.0f);
-                    blackPen.DashStyle = DashStyle.Dash;
-                    g.DrawRectangle(blackPen, rubberBandRectangle);
+                    Pen bluePen = new Pen(Color.Blue, 2.0f);
+                    bluePen.DashStyle = DashStyle.Dash;
+                    g.DrawRectangle(bluePen, rubberBandRectangle);
                     g.FillRectangle(new SolidBrush(Color.FromArgb(80, Color.LightBlue)), rubberBandRectangle);    
-                    blackPen.Dispose();
+                    bluePen.Dispose();
                 }
             }
 
