@@ -474,14 +474,14 @@ namespace Branelor.CMOS.GuiTools
                 return;
             }
             // Converts the value from signal units into colour-map units. For example, a
-            // signal exponent of -6 and a colour-map exponent of -3 give f = 10^-3, so 5000
+            // signal exponent of -6 and a colour-map exponent of -3 give scale = 10^-3, so 5000
             // becomes 5. Scaled values outside the spinner's Minimum..Maximum are dropped without
             // an error, so the displayed range stays unchanged.
-            decimal f = (decimal)Math.Pow(10, SignalUnit.Exponent - colorMapUnit.Exponent);
-            if (f * value >= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum &&
-              f * value <= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Maximum)
+            decimal scale = (decimal)Math.Pow(10, SignalUnit.Exponent - colorMapUnit.Exponent);
+            if (scale * value >= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum &&
+              scale * value <= toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Maximum)
             {
-                toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Value = f * value;
+                toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Value = scale * value;
             }
         }
         public void SetLegend(string labelMin, string labelMax, List<Color> colorPalette)
@@ -512,19 +512,19 @@ namespace Branelor.CMOS.GuiTools
             }
 
             // The step and the lower bound follow the number of decimal places. For example,
-            // places = 2 gives d = 0.01, and places = 0 gives d = 1, which matches the
+            // places = 2 gives step = 0.01, and places = 0 gives step = 1, which matches the
             // constructor's minimum of 1.
             toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.DecimalPlaces = places;
-            // The loop divides in decimal, so d is exact, for example 0.001 for three places. A
-            // negative count leaves d at 1.
-            decimal d = 1;
+            // The loop divides in decimal, so step is exact, for example 0.001 for three places. A
+            // negative count leaves step at 1.
+            decimal step = 1;
             for (int i = 0; i < places; ++i)
             {
-                d /= 10;
+                step /= 10;
             }
-            toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Increment = d;
-            // A minimum of d keeps the range above zero at every precision.
-            toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum = d;
+            toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Increment = step;
+            // A minimum of step keeps the range above zero at every precision.
+            toolStripNumericUpDownColorMapMinMax.NumericUpDownControl.Minimum = step;
         }
 
         #endregion
@@ -536,86 +536,86 @@ namespace Branelor.CMOS.GuiTools
         /// <summary>
         /// Control Events
         /// </summary>
-        private void OnMeaFieldEvtChipRegion(MeaField.ChipRegionEventArgs obj)
+        private void OnMeaFieldEvtChipRegion(MeaField.ChipRegionEventArgs e)
         {
             // Each forward is raised only when the host has subscribed, so an event with no
             // subscribers is not an error.
             if (EvtChipRegion != null)
             {
-                EvtChipRegion(obj);
+                EvtChipRegion(e);
             }
         }
-        private void OnMeaFieldEvtMousePosition(MeaField.MousePositionEventArgs obj)
+        private void OnMeaFieldEvtMousePosition(MeaField.MousePositionEventArgs e)
         {
-            SetToolStripElementPositionLabel(obj.Position);
+            SetToolStripElementPositionLabel(e.Position);
         }
 
-        private void OnMeaFieldEvtROICursorSize(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorSize(MeaField.RoiCursorEventArgs e)
         {
             if (EvtRoiCursorSize != null)
             {
-                EvtRoiCursorSize(obj);
+                EvtRoiCursorSize(e);
             }
         }
 
-        private void OnMeaFieldEvtExploreMousePosition(MeaField.MousePositionEventArgs obj)
+        private void OnMeaFieldEvtExploreMousePosition(MeaField.MousePositionEventArgs e)
         {
             if (EvtExploreMousePosition != null)
             {
-                EvtExploreMousePosition(obj);
+                EvtExploreMousePosition(e);
             }
         }
-        private void OnMeaFieldEvtROICursorSelect(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorSelect(MeaField.RoiCursorEventArgs e)
         {
             // The selected region is remembered here so that a later position event can report it
             // as the previous region.
-            selectedSensorRegion = obj.SensorRegion;
-            SetToolStripROICursorLabel(obj.ID, obj.SensorRegion);
+            selectedSensorRegion = e.SensorRegion;
+            SetToolStripROICursorLabel(e.ID, e.SensorRegion);
         }
-        private void OnMeaFieldEvtROICursorMove(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorMove(MeaField.RoiCursorEventArgs e)
         {
-            SetToolStripROICursorLabel(obj.ID, obj.SensorRegion);
+            SetToolStripROICursorLabel(e.ID, e.SensorRegion);
         }
-        private void OnMeaFieldEvtROICursorPos(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorPos(MeaField.RoiCursorEventArgs e)
         {
-            SetToolStripROICursorLabel(obj.ID, obj.SensorRegion);
+            SetToolStripROICursorLabel(e.ID, e.SensorRegion);
 
             if (EvtRoiCursorPos != null)
             {
                 // PreviousSensorRegion is the region captured at the last select event, not at the
                 // last move. Before any select it is the empty Roi created at construction.
-                EvtRoiCursorPos(new RoiCursorPosEventArgs(obj.ID, selectedSensorRegion, obj.SensorRegion));
+                EvtRoiCursorPos(new RoiCursorPosEventArgs(e.ID, selectedSensorRegion, e.SensorRegion));
             }
         }
-        private void OnMeaFieldEvtROICursorRemoved(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorRemoved(MeaField.RoiCursorEventArgs e)
         {
             if (EvtRoiCursorRemove != null)
             {
-                EvtRoiCursorRemove(obj);
+                EvtRoiCursorRemove(e);
             }
         }
-        private void OnMeaFieldEvtROICursorAdded(MeaField.RoiCursorEventArgs obj)
+        private void OnMeaFieldEvtROICursorAdded(MeaField.RoiCursorEventArgs e)
         {
             // This clears the pending-add highlight set in OnToolStripButtonAddROICursorClick.
             toolStripButtonAddROICursor.BackColor = SystemColors.Control;
-            SetToolStripROICursorLabel(obj.ID, obj.SensorRegion);
+            SetToolStripROICursorLabel(e.ID, e.SensorRegion);
 
             if (EvtRoiCursorAdd != null)
             {
-                EvtRoiCursorAdd(obj);
+                EvtRoiCursorAdd(e);
             }
         }
 
-        private void OnMeaFieldEvtSetRois(SettingsRois.SetRoisEventArgs obj)
+        private void OnMeaFieldEvtSetRois(SettingsRois.SetRoisEventArgs e)
         {
             if (EvtSetRois != null)
-                EvtSetRois(obj);
+                EvtSetRois(e);
         }
 
-        private void OnMeaFieldEvtRemoveRois(SettingsRois.RemoveRoisEventArgs obj)
+        private void OnMeaFieldEvtRemoveRois(SettingsRois.RemoveRoisEventArgs e)
         {
             if (EvtRemoveRois != null)
-                EvtRemoveRois(obj);
+                EvtRemoveRois(e);
         }
 
         private void OnToolStripButtonSelectSensorsOnOffClick(object sender, EventArgs e)
