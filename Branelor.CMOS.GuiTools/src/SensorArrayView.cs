@@ -47,7 +47,7 @@ namespace Branelor.CMOS.GuiTools
             // factor runs from 0.0 to 99.0 in steps of 0.1.
             toolStripNumericUpDownActivityThreshold.NumericUpDownControl.DecimalPlaces = 1;
             toolStripNumericUpDownActivityThreshold.NumericUpDownControl.
-                Increment = (decimal)Math.Pow(10, -(1));
+                Increment = (decimal)Math.Pow(10, -1);
             toolStripNumericUpDownActivityThreshold.NumericUpDownControl.Minimum = 0.0m;
             toolStripNumericUpDownActivityThreshold.NumericUpDownControl.Maximum = 99.0m;
             toolStripNumericUpDownActivityThreshold.NumericUpDownControl.TextAlign = HorizontalAlignment.Right;
