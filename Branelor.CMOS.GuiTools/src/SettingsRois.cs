@@ -168,8 +168,8 @@ namespace Branelor.CMOS.GuiTools
                 {
                     if ("Rois" == reader.Name)
                     {
-                        int Count = int.Parse(reader.GetAttribute("Count"));
-                        for (int i = 0; i < Count; i++)
+                        int count = int.Parse(reader.GetAttribute("Count"));
+                        for (int i = 0; i < count; i++)
                         {
                             SettingsRoi roi = new SettingsRoi();
                             roi.Read(reader);
@@ -279,10 +279,10 @@ namespace Branelor.CMOS.GuiTools
             RemoveRois(true);
 
             // add new with no eventing
-            foreach(var i in items)
+            foreach(var item in items)
             {
-                var type = i.Item1;
-                var region = i.Item2;
+                var type = item.Item1;
+                var region = item.Item2;
 
                 int id = 1;
                 while (id < 1000)
@@ -352,12 +352,12 @@ namespace Branelor.CMOS.GuiTools
 
         #region - (private methods) ------------------------------------------
 
-        private void OnRoiEvtSettings(SettingsRoi.ResetEventArgs obj)
+        private void OnRoiEvtSettings(SettingsRoi.ResetEventArgs e)
         {
             if (Notify)
             {
                 if(EvtRoiChanged!=null)
-                    EvtRoiChanged(new SettingsRoi.ResetEventArgs(obj.Settings));
+                    EvtRoiChanged(new SettingsRoi.ResetEventArgs(e.Settings));
             }
         }
 
