@@ -198,9 +198,9 @@ namespace Branelor.CMOS.GuiTools
             reader.IsStartElement();
             if (ID.Type == reader.Name)
             {
-                string v = reader.GetAttribute("Version");
-                if (v != null)
-                    int.Parse(v);
+                string attrVersion = reader.GetAttribute("Version");
+                if (attrVersion != null)
+                    int.Parse(attrVersion);
             }
             else
             {
