@@ -253,9 +253,9 @@ namespace Branelor.CMOS.GuiTools
             reader.IsStartElement();
             if (ID.Type == reader.Name)
             {
-                string v = reader.GetAttribute("Version");
-                if (v != null)
-                    version = int.Parse(v);
+                string attrVersion = reader.GetAttribute("Version");
+                if (attrVersion != null)
+                    version = int.Parse(attrVersion);
             }
             else
             {
@@ -290,14 +290,14 @@ namespace Branelor.CMOS.GuiTools
                     }
                     else if ("Type" == reader.Name)
                     {
-                        string v = reader.ReadString();
+                        string colorMapName = reader.ReadString();
                         if (version == 1)
                         {
-                            if (v == "Red")
-                                v = "WhiteRed";
+                            if (colorMapName == "Red")
+                                colorMapName = "WhiteRed";
                         }
 
-                        ColorMap = (enColorMap)Enum.Parse(typeof(enColorMap), v);
+                        ColorMap = (enColorMap)Enum.Parse(typeof(enColorMap), colorMapName);
                     }
                     else if ("Interpolation" == reader.Name)
                     {
