@@ -199,33 +199,33 @@ namespace Branelor.CMOS.GuiTools
         public override byte[] ToArray()
         {
             MemoryStream ms = new MemoryStream();
-            BinaryWriter b = new BinaryWriter(ms);
+            BinaryWriter bw = new BinaryWriter(ms);
 
-            b.Write(Marshal.StringToHGlobalAnsi(Codec.ToString().Trim()).ToInt64());                  //  0
-            b.Write(Marshal.StringToHGlobalAnsi(Format.ToString().Trim()).ToInt64());                 //  8
-            b.Write(FrameSize.Width);                                                                 // 16
-            b.Write(FrameSize.Height);                                                                // 20
-            b.Write(InputFrameRate);                                                                  // 24
-            b.Write(outputFrameRate);                                                                 // 28
-            b.Write(PlaybackSpeedFactor);                                                             // 32
-            b.Write(Marshal.StringToHGlobalAnsi(ShowTimestamp.ToString().Trim()).ToInt64());          // 36
+            bw.Write(Marshal.StringToHGlobalAnsi(Codec.ToString().Trim()).ToInt64());                  //  0
+            bw.Write(Marshal.StringToHGlobalAnsi(Format.ToString().Trim()).ToInt64());                 //  8
+            bw.Write(FrameSize.Width);                                                                 // 16
+            bw.Write(FrameSize.Height);                                                                // 20
+            bw.Write(InputFrameRate);                                                                  // 24
+            bw.Write(outputFrameRate);                                                                 // 28
+            bw.Write(PlaybackSpeedFactor);                                                             // 32
+            bw.Write(Marshal.StringToHGlobalAnsi(ShowTimestamp.ToString().Trim()).ToInt64());          // 36
 
             return ms.ToArray();
         }
 
         public override void ToObject(byte[] buffer, int version)
         {
-            BinaryReader b = new BinaryReader(new MemoryStream(buffer));
+            BinaryReader br = new BinaryReader(new MemoryStream(buffer));
 
-            Codec = (enCodec)Enum.Parse(typeof(enCodec), Marshal.PtrToStringAnsi(new IntPtr(b.ReadInt64())));
-            Format = (enFormat)Enum.Parse(typeof(enFormat), Marshal.PtrToStringAnsi(new IntPtr(b.ReadInt64())));
-            int width = b.ReadInt32();
-            int height = b.ReadInt32();
+            Codec = (enCodec)Enum.Parse(typeof(enCodec), Marshal.PtrToStringAnsi(new IntPtr(br.ReadInt64())));
+            Format = (enFormat)Enum.Parse(typeof(enFormat), Marshal.PtrToStringAnsi(new IntPtr(br.ReadInt64())));
+            int width = br.ReadInt32();
+            int height = br.ReadInt32();
             FrameSize = new System.Drawing.Size(width, height);
-            InputFrameRate = b.ReadInt32();
-            OutputFrameRate = b.ReadInt32();
-            PlaybackSpeedFactor = b.ReadInt32();
-            ShowTimestamp = bool.Parse(Marshal.PtrToStringAnsi(new IntPtr(b.ReadInt64())));
+            InputFrameRate = br.ReadInt32();
+            OutputFrameRate = br.ReadInt32();
+            PlaybackSpeedFactor = br.ReadInt32();
+            ShowTimestamp = bool.Parse(Marshal.PtrToStringAnsi(new IntPtr(br.ReadInt64())));
         }
 
         public override List<Tuple<string, enRawDataType>> GetH5DataType()
