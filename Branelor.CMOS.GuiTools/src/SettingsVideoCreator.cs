@@ -230,7 +230,7 @@ namespace Branelor.CMOS.GuiTools
 
         public override List<Tuple<string, enRawDataType>> GetH5DataType()
         {
-            List<Tuple<string, enRawDataType>> elements = new List<Tuple<string, enRawDataType>>
+            return new List<Tuple<string, enRawDataType>>
             {
                 new Tuple<string, enRawDataType>("Codec", enRawDataType.Char),
                 new Tuple<string, enRawDataType>("Format", enRawDataType.Char),
@@ -241,7 +241,6 @@ namespace Branelor.CMOS.GuiTools
                 new Tuple<string, enRawDataType>("PlaybackSpeedFactor", enRawDataType.Int),
                 new Tuple<string, enRawDataType>("ShowTimestamp", enRawDataType.Char)
             };
-            return elements;
         }
 
         #endregion
