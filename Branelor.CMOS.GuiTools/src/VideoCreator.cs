@@ -187,10 +187,10 @@ namespace Branelor.CMOS.GuiTools
 
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
-            SizeF format = g.MeasureString(timestamp, font);
+            SizeF textSize = g.MeasureString(timestamp, font);
 
-            float left = bitmapLeft + (bitmapWidth - format.Width) / 2;
-            float top = settings.FrameSize.Height - ((30 + format.Height) / 2);
+            float left = bitmapLeft + (bitmapWidth - textSize.Width) / 2;
+            float top = settings.FrameSize.Height - ((30 + textSize.Height) / 2);
 
             using (System.Drawing.SolidBrush b = new System.Drawing.SolidBrush(Color.Black))
                 g.DrawString(timestamp, font, b, new PointF(left, top));
