@@ -190,7 +190,7 @@ namespace Branelor.CMOS.GuiTools
             SizeF textSize = g.MeasureString(timestamp, font);
 
             float left = bitmapLeft + (bitmapWidth - textSize.Width) / 2;
-            float top = settings.FrameSize.Height - ((30 + textSize.Height) / 2);
+            float top = settings.FrameSize.Height - ((timeStampHeight + textSize.Height) / 2);
 
             using (System.Drawing.SolidBrush b = new System.Drawing.SolidBrush(Color.Black))
                 g.DrawString(timestamp, font, b, new PointF(left, top));
