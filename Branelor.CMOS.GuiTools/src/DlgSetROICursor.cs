@@ -61,10 +61,10 @@ namespace Branelor.CMOS.GuiTools
         private NumericUpDown AddRow(string name, string label, int row, int value)
         {
             Controls.Add(new Label() { Text = label, Location = new Point(20, 12 + row * 27), Size = new Size(70, 20) });
-            NumericUpDown n = new NumericUpDown() { Name = name, Minimum = 1, Maximum = sensorCount, Location = new Point(100, 10 + row * 27), Size = new Size(80, 20) };
-            n.Value = Math.Max(1, Math.Min(sensorCount, value));
-            Controls.Add(n);
-            return n;
+            NumericUpDown upDown = new NumericUpDown() { Name = name, Minimum = 1, Maximum = sensorCount, Location = new Point(100, 10 + row * 27), Size = new Size(80, 20) };
+            upDown.Value = Math.Max(1, Math.Min(sensorCount, value));
+            Controls.Add(upDown);
+            return upDown;
         }
 
         private void OnButtonOKClick(object sender, EventArgs e)
