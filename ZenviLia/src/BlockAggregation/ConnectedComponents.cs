@@ -82,21 +82,18 @@ namespace ZenviLia.BlockAggregation
 
             for (int time = 0; time < source.Dims[0]; time++)
             {
-                for (int col = 0; col < source.Dims[2]; col++)
+                for (int row = 0; row < source.Dims[2]; row++)
                 {
-                    for (int row = 0; row < source.Dims[1]; row++)
+                    for (int col = 0; col < source.Dims[1]; col++)
                     {
-                        // Flat index of (time, row, col); for dims {2,3,4}, sample (1,2,3) is
+                        // Flat index of (time, col, row); for dims {2,3,4}, sample (1,2,3) is
                         // 4*(3*1+2)+3 = 23.
-                        if (!source.Data[source.Dims[2]*(source.Dims[1]*time + row) + col])
+                        if (!source.Data[source.Dims[2]*(source.Dims[1]*time + col) + row])
                         {
                             continue;
                         }
                         
-                        // The lambdas name their parameters (time, col, row) but receive (time,
-                        // row, col) here, so their "col" is dims[1] and "row" is dims[2], matching
-                        // the flat index dims[2]*(dims[1]*time + row) + col.
-                        List<int> neighbors = _getNeighborIndexes(time, row, col, source.Dims);
+                        List<int> neighbors = _getNeighborIndexes(time, col, row, source.Dims);
                         // Only neighbours already visited are offered (previous column, previous
                         // row, previous frame), so every detected neighbour already has a Node in
                         // labels.
@@ -106,7 +103,7 @@ namespace ZenviLia.BlockAggregation
                         {
                             // No detected neighbour: start a new set with the next label number.
                             var x = new Node();
-                            labels[source.Dims[2] * (source.Dims[1] * time + row) + col] = x;
+                            labels[source.Dims[2] * (source.Dims[1] * time + col) + row] = x;
                             MakeSet(x);
                             sets.Add(x);
                             x.value = label;
@@ -117,7 +114,7 @@ namespace ZenviLia.BlockAggregation
                         IEnumerable<Node> nodes = neighborhood.Select(item => labels[item]);
                         // The pixel joins the neighbour node with the smallest value; the final
                         // label still comes from Find in the second pass.
-                        labels[source.Dims[2] * (source.Dims[1] * time + row) + col] = nodes.Min();
+                        labels[source.Dims[2] * (source.Dims[1] * time + col) + row] = nodes.Min();
 
                         foreach(Node innerNode in nodes)
                         {
@@ -137,14 +134,14 @@ namespace ZenviLia.BlockAggregation
 
             for (int time = 0; time < source.Dims[0]; time++)
             {
-                for (int col = 0; col < source.Dims[2]; col++)
+                for (int row = 0; row < source.Dims[2]; row++)
                 {
-                    for (int row = 0; row < source.Dims[1]; row++)
+                    for (int col = 0; col < source.Dims[1]; col++)
                     {
                         // Undetected samples are left unset in the output block; only detected
                         // ones receive the label of their set root.
-                        if(source.Data[source.Dims[2]*(source.Dims[1]*time + row) + col])
-                            block.Set(time, row, col, Find(labels[source.Dims[2]*(source.Dims[1]*time + row) + col]).value);
+                        if(source.Data[source.Dims[2]*(source.Dims[1]*time + col) + row])
+                            block.Set(time, col, row, Find(labels[source.Dims[2]*(source.Dims[1]*time + col) + row]).value);
                     }
                 }
             }
