@@ -51,10 +51,10 @@ namespace ZenviLia
         /// <returns>sum of all elements in the array</returns>
         public static double Sum(double[] array)
         {
-            var num = array.Length;
+            var length = array.Length;
             var sum = 0.0;
             // An empty array returns 0, which makes Mean divide 0 by 0 and yield NaN.
-            for(var i = 0; i < num; i++) sum += array[i];
+            for(var i = 0; i < length; i++) sum += array[i];
             return sum;
         }
 
@@ -65,9 +65,9 @@ namespace ZenviLia
         /// <returns>sum of all elements in the array</returns>
         public static double Sum(short[] array)
         {
-            var num = array.Length;
+            var length = array.Length;
             double sum = 0;
-            for (var i = 0; i < num; i++) sum += array[i];
+            for (var i = 0; i < length; i++) sum += array[i];
             return sum;
         }
 
@@ -78,11 +78,11 @@ namespace ZenviLia
         /// <returns>number of elements set to true</returns>
         public static double Sum(bool[] array)
         {
-            var num = array.Length;
+            var length = array.Length;
             double sum = 0;
             // Returns a double count so it can feed straight into double aggregations such as
             // TimeSum.
-            for (var i = 0; i < num; i++) sum += array[i] ? 1 : 0;
+            for (var i = 0; i < length; i++) sum += array[i] ? 1 : 0;
             return sum;
         }
 
