@@ -227,21 +227,18 @@ namespace ZenviLia
             // for each ElementAt call.
             var listOrdered = list.OrderBy(numbers => numbers);
             int mid;
-            double median;
             if(list.Count % 2 == 0)
             {
                 mid = list.Count / 2;
                 // Even count averages the two middle values: {1,2,3,4} gives mid=2 and (2+3)/2 =
                 // 2.5. An empty list throws here because ElementAt(-1) is out of range.
-                median = (listOrdered.ElementAt(mid - 1) + listOrdered.ElementAt(mid)) / 2;
-                return median;
+                return (listOrdered.ElementAt(mid - 1) + listOrdered.ElementAt(mid)) / 2;
             }
             var midPoint = list.Count / 2.0;
             // Odd count: 5/2.0 = 2.5 rounds away from zero to 3, so the index is 2, the centre
             // element.
             midPoint = Math.Round(midPoint, MidpointRounding.AwayFromZero);
-            median = listOrdered.ElementAt((int)(midPoint - 1));
-            return median;
+            return listOrdered.ElementAt((int)(midPoint - 1));
         }
 
         /// <summary>
@@ -972,10 +969,9 @@ namespace ZenviLia
                 return maxima;
 
             // Pad with zeros
-            var dataPad = data;
             // The zero padding makes positive edge values count as peaks against the border.
             // Negative data never gives edge peaks.
-            dataPad = new double[dim0 + 2, dim1 + 2];
+            var dataPad = new double[dim0 + 2, dim1 + 2];
             for (var i = 0; i < dim0; i++)
                 for (var j = 0; j < dim1; j++)
                     dataPad[i + 1, j + 1] = data[i, j];
