@@ -208,9 +208,8 @@ namespace ZenviLia
                 // Axis 2: rows are contiguous, so a block copy replaces the strided gather.
                 // Example: dims 4x3x2, column 1 of frame 0 starts at 2.
                 case 2:
-                    var rowLength = dim2;
                     Parallel.For(0, dim1,
-                        () => { return new T[rowLength]; },
+                        () => { return new T[dim2]; },
                         (i1, loop, tempSourceData) =>
                         {
                             var i = i1 * dim2;
@@ -437,9 +436,8 @@ namespace ZenviLia
                     break;
                 case 2:
                     result = new TOut[dim0, dim1];
-                    var rowLength = dim2;
                     Parallel.For(0, dim1,
-                        () => { return new T[rowLength]; },
+                        () => { return new T[dim2]; },
                         (i1, loop, tempSourceData) =>
                         {
                             var i = i1 * dim2;
