@@ -40,7 +40,7 @@ namespace ZenviLia.TimeFilter
             {
                 dim1 = source.Dims[1];
                 dim2 = source.Dims[2];
-                param.SampleRate = 1e6 / (double)source.Meta.Tick;
+                param.SampleRate = 1e6 / source.Meta.Tick;
 
                 updateFilterList();
             }
