@@ -26,11 +26,11 @@ namespace ZenviLia
             Apply(source, null);
         }
 
-        public void Apply(DataBlock<double> source, IProgress<int> process)
+        public void Apply(DataBlock<double> source, IProgress<int> progress)
         {
             // Pads by half the kernel width so that Convolve1D returns a line of the original
             // length, which is then written back along Axis.
-            source.ApplyAlongAxis(x => FilterMath.Convolve1D(FilterMath.ExtendBorders(x, BorderHandling, Kernel.Length / 2), Kernel), Axis, process);
+            source.ApplyAlongAxis(x => FilterMath.Convolve1D(FilterMath.ExtendBorders(x, BorderHandling, Kernel.Length / 2), Kernel), Axis, progress);
         }
     }
 }
