@@ -75,15 +75,15 @@ namespace ZenviLia
             var lut = new int[length];
             for (var i = 0; i < length; i++)
             {
-                var indizes = new int[3];
-                indizes[0] = i / (dims[2] * dims[1]);
-                indizes[1] = (i / dims[2]) % dims[1];
+                var indices = new int[3];
+                indices[0] = i / (dims[2] * dims[1]);
+                indices[1] = (i / dims[2]) % dims[1];
                 // Same as i % dims[2], because dims[2] divides dims[1]*dims[2].
-                indizes[2] = (i % (dims[2] * dims[1])) % dims[2];
+                indices[2] = (i % (dims[2] * dims[1])) % dims[2];
 
                 // Example: dims {4,3,2}, perm {0,2,1}, i = 11 (indices 1,2,1) gives 3*(2*1+1)+2 =
                 // 11.
-                lut[i] = dims[perm[2]] * (dims[perm[1]] * indizes[perm[0]] + indizes[perm[1]]) + indizes[perm[2]];
+                lut[i] = dims[perm[2]] * (dims[perm[1]] * indices[perm[0]] + indices[perm[1]]) + indices[perm[2]];
             }
             return lut;
         }
