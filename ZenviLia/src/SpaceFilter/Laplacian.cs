@@ -15,12 +15,12 @@ namespace ZenviLia.SpaceFilter
         public void Apply(DataBlock<double> source, IProgress<int> progress)
         {
             // Keeps the unsmoothed data, because gaussian.Apply overwrites source.
-            var temp = new DataBlock<double>(source);
+            var unsmoothed = new DataBlock<double>(source);
             
             gaussian.Apply(source);
             // The result is original minus smoothed, a high-pass in space; the progress argument
             // is not used.
-            source.ApplyToAll((x, i) => temp.Data[i] - x, null);
+            source.ApplyToAll((x, i) => unsmoothed.Data[i] - x, null);
         }
 
         public void Apply(DataBlock<double> source)
