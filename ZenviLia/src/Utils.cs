@@ -15,10 +15,10 @@ namespace ZenviLia
 
             for (var k = 0; k < dim2; k++)
             {
-                var am = baselineNoise * System.Math.Sin(2 * System.Math.PI * k / (1.0 * dim1)) + 1;
+                var amplitude = baselineNoise * System.Math.Sin(2 * System.Math.PI * k / (1.0 * dim1)) + 1;
                 for (var j = 0; j < dim1; j++)
                     for (var i = 0; i < dim0; i++)
-                        data[i * dim1 * dim2 + j * dim2 + k] += am * System.Math.Sin(2 * System.Math.PI * (i / (1.0 * dim0) + j / (1.0 * dim1))) + 1;
+                        data[i * dim1 * dim2 + j * dim2 + k] += amplitude * System.Math.Sin(2 * System.Math.PI * (i / (1.0 * dim0) + j / (1.0 * dim1))) + 1;
             }
 
             var kernel = FilterMath.GenerateGaussianKernel2D(1);
