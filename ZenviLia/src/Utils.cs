@@ -27,9 +27,7 @@ namespace ZenviLia
                     for (var k = 0; k < dim0; k++)
                         data[k * dim1 * dim2 + (i + 5) * dim2 + (j + 5)] += 10 * kernel[i, j] * baselineNoise;
 
-            var source = new DataBlock<double>(ref data, new[] { dim0, dim1, dim2 }, new DataBlockMeta {Tick = 40});
-
-            return source;
+            return new DataBlock<double>(ref data, new[] { dim0, dim1, dim2 }, new DataBlockMeta {Tick = 40});
         }
     }
 }
