@@ -120,11 +120,11 @@ namespace Branelor.DataTypes
             reader.Read();
             reader.IsStartElement();
             if ( name != reader.Name ) throw new FieldAccessException( "Cannot read " + name );
-            string id = reader.GetAttribute( "Version" );
+            string version = reader.GetAttribute( "Version" );
             // The version is parsed only to reject a malformed value; the result does not change
             // how fields are read.
-            if ( id != null )
-                Int32.Parse( id );
+            if ( version != null )
+                Int32.Parse( version );
             while ( reader.Read() ) {
                 // Stops at this item's own end tag so the caller's loop continues with the next
                 // item.
