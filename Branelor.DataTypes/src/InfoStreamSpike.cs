@@ -75,9 +75,9 @@ namespace Branelor.DataTypes
             reader.Read();
             reader.IsStartElement();
             if ( name != reader.Name ) throw new FieldAccessException( "Cannot read " + name );
-            string val = reader.GetAttribute( "Version" );
-            if ( val != null )
-                Int32.Parse( val );
+            string version = reader.GetAttribute( "Version" );
+            if ( version != null )
+                Int32.Parse( version );
             while ( reader.Read() ) {
                 if ( reader.NodeType == XmlNodeType.EndElement && reader.Name == name )
                     break;
@@ -127,12 +127,12 @@ namespace Branelor.DataTypes
             // Label.ToString() throws when Label is null.
             writer.WriteElementString( "Label", Label.ToString() );
             writer.WriteStartElement( "Items" );
-            var tmp = Entities.GetItems();
+            var items = Entities.GetItems();
             // Count is written before the items, because Read uses it to know how many items to
             // read.
-            writer.WriteAttributeString( "Count", tmp.Count.ToString() );
-            foreach ( var el in tmp.Values ) {
-                el.Write( writer );
+            writer.WriteAttributeString( "Count", items.Count.ToString() );
+            foreach ( var entity in items.Values ) {
+                entity.Write( writer );
             }
             writer.WriteEndElement();
             writer.WriteEndElement();
