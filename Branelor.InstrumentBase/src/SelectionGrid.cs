@@ -299,8 +299,8 @@ namespace Branelor.InstrumentBase
             {
                 // One extra column and row of cells hold the headers, plus the gap and 1 pixel.
                 // For example, 10 columns of 10 px with gap 5 gives 1 + 5 + 110 = 116 px.
-                Width = (int)(1 + InteractiveBorderGap + (Columns+1) * ElementSize.Width);
-                Height = (int)(1 + InteractiveBorderGap + (Rows+1) * ElementSize.Height);
+                Width = 1 + InteractiveBorderGap + (Columns+1) * ElementSize.Width;
+                Height = 1 + InteractiveBorderGap + (Rows+1) * ElementSize.Height;
                 Element element = new Element();
 
 
@@ -315,7 +315,7 @@ namespace Branelor.InstrumentBase
                     element.Color = this.UnselectedElementColor;
 
                     left = 0;
-                    top = (int)(InteractiveBorderGap + row * ElementSize.Height);
+                    top = InteractiveBorderGap + row * ElementSize.Height;
 
                     element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
                     visibleElements.Add(new Point(0, row), element);
@@ -328,7 +328,7 @@ namespace Branelor.InstrumentBase
                     element.Type = enType.ColumnElement;
                     element.Color = this.UnselectedElementColor;
 
-                    left = (int)(InteractiveBorderGap + column * ElementSize.Width);
+                    left = InteractiveBorderGap + column * ElementSize.Width;
                     top = 0;
 
                     element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
@@ -350,15 +350,15 @@ namespace Branelor.InstrumentBase
                 {
                     // Headers take index 0, so grid column 1 starts one cell plus the gap to the
                     // right. The 1-pixel offset matches the header border.
-                    left = (int)(1 + InteractiveBorderGap + temp.X * ElementSize.Width);
-                    top = (int)(1 + InteractiveBorderGap + temp.Y * ElementSize.Height);
+                    left = 1 + InteractiveBorderGap + temp.X * ElementSize.Width;
+                    top = 1 + InteractiveBorderGap + temp.Y * ElementSize.Height;
                 }
                 else
                 {
                     // Convert 1-based coordinates to pixels with a 1-pixel margin. For example,
                     // column 3 at 10 px gives left = 1 + 20 = 21.
-                    left = (int)(1 + (temp.X - 1) * ElementSize.Width);
-                    top = (int)(1 + (temp.Y - 1) * ElementSize.Height);
+                    left = 1 + (temp.X - 1) * ElementSize.Width;
+                    top = 1 + (temp.Y - 1) * ElementSize.Height;
                 }
 
                 element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
@@ -382,13 +382,13 @@ namespace Branelor.InstrumentBase
 
                         if (InteractiveBorder)
                         {
-                            left = (int)(1 + InteractiveBorderGap + (column) * ElementSize.Width);
-                            top = (int)(1 + InteractiveBorderGap + (row) * ElementSize.Height);
+                            left = 1 + InteractiveBorderGap + (column) * ElementSize.Width;
+                            top = 1 + InteractiveBorderGap + (row) * ElementSize.Height;
                         }
                         else
                         {
-                            left = (int)(1 + (column - 1) * ElementSize.Width);
-                            top = (int)(1 + (row - 1) * ElementSize.Height);
+                            left = 1 + (column - 1) * ElementSize.Width;
+                            top = 1 + (row - 1) * ElementSize.Height;
                         }
 
                         element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
