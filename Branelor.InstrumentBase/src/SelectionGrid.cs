@@ -169,18 +169,18 @@ namespace Branelor.InstrumentBase
         /// </summary>
         public void CreateGrid(List<Point> gridElements, Size elementSize, enStyle style)
         {
-            int csgrid_x = 0;
-            int csgrid_y = 0;
-            foreach (Point temp in gridElements)
+            int maxX = 0;
+            int maxY = 0;
+            foreach (Point gridPoint in gridElements)
             {
-                if (temp.X > csgrid_x)
-                    csgrid_x = temp.X;
-                if (temp.Y > csgrid_y)
-                    csgrid_y = temp.Y;
+                if (gridPoint.X > maxX)
+                    maxX = gridPoint.X;
+                if (gridPoint.Y > maxY)
+                    maxY = gridPoint.Y;
             }
 
-            Columns = csgrid_x;
-            Rows = csgrid_y;
+            Columns = maxX;
+            Rows = maxY;
 
             ElementSize = elementSize;
             Style = style;
@@ -337,7 +337,7 @@ namespace Branelor.InstrumentBase
             }
 
             // grid elements
-            foreach (Point temp in gridElements)
+            foreach (Point gridPoint in gridElements)
             {
                 Element element = new Element();
                 element.Type = enType.GridElement;
@@ -350,19 +350,19 @@ namespace Branelor.InstrumentBase
                 {
                     // Headers take index 0, so grid column 1 starts one cell plus the gap to the
                     // right. The 1-pixel offset matches the header border.
-                    left = 1 + InteractiveBorderGap + temp.X * ElementSize.Width;
-                    top = 1 + InteractiveBorderGap + temp.Y * ElementSize.Height;
+                    left = 1 + InteractiveBorderGap + gridPoint.X * ElementSize.Width;
+                    top = 1 + InteractiveBorderGap + gridPoint.Y * ElementSize.Height;
                 }
                 else
                 {
                     // Convert 1-based coordinates to pixels with a 1-pixel margin. For example,
                     // column 3 at 10 px gives left = 1 + 20 = 21.
-                    left = 1 + (temp.X - 1) * ElementSize.Width;
-                    top = 1 + (temp.Y - 1) * ElementSize.Height;
+                    left = 1 + (gridPoint.X - 1) * ElementSize.Width;
+                    top = 1 + (gridPoint.Y - 1) * ElementSize.Height;
                 }
 
                 element.Rectangle = new Rectangle(left, top, ElementSize.Width, ElementSize.Height);
-                visibleElements.Add(new Point(temp.X, temp.Y), element);
+                visibleElements.Add(new Point(gridPoint.X, gridPoint.Y), element);
             }
 
             // fill add placeholder elements
