@@ -303,11 +303,11 @@ namespace Branelor.InstrumentBase
             }
             else if (parts[1] == "ms")
             {
-                numValue *= 1000;
+                numValue *= ms2µs;
             }
             else if (parts[1] == "s")
             {
-                numValue *= 1000000;
+                numValue *= s2µs;
             }
             else if (parts[1] == "min")
             {
@@ -409,12 +409,12 @@ namespace Branelor.InstrumentBase
             else if (unit == "ms")
             {
                 // Integer division truncates toward zero; 1999 µs gives "1 ms".
-                value /= 1000;
+                value /= ms2µs;
                 valueString = value.ToString() + " ms";
             }
             else if (unit == "s")
             {
-                value /= 1000000;
+                value /= s2µs;
                 valueString = value.ToString() + " s";
             }
             else if (unit == "min")
@@ -462,17 +462,17 @@ namespace Branelor.InstrumentBase
             }
             else if (parts[1] == "µV")
             {
-                numValue *= 1000;
+                numValue *= µV2nV;
             }
             else if (parts[1] == "mV")
             {
-                numValue *= 1000000;
+                numValue *= mV2nV;
             }
             else if (parts[1] == "V")
             {
                 // The long operand makes this a long multiply; it is still unchecked if the parsed
                 // value is very large.
-                numValue *= 1000000000;
+                numValue *= V2nV;
             }
             else
             {
@@ -545,17 +545,17 @@ namespace Branelor.InstrumentBase
             else if (unit == "µV")
             {
                 // Truncating division toward zero; precision below the target unit is dropped.
-                voltage /= 1000;
+                voltage /= µV2nV;
                 valueString = voltage.ToString() + " µV";
             }
             else if (unit == "mV")
             {
-                voltage /= 1000000;
+                voltage /= mV2nV;
                 valueString = voltage.ToString() + " mV";
             }
             else if (unit == "V")
             {
-                voltage /= 1000000000;
+                voltage /= V2nV;
                 valueString = voltage.ToString() + " V";
             }
             else
@@ -595,15 +595,15 @@ namespace Branelor.InstrumentBase
             }
             else if (parts[1] == "µA")
             {
-                numValue *= 1000;
+                numValue *= µA2nA;
             }
             else if (parts[1] == "mA")
             {
-                numValue *= 1000000;
+                numValue *= mA2nA;
             }
             else if (parts[1] == "A")
             {
-                numValue *= 1000000000;
+                numValue *= A2nA;
             }
             else
             {
@@ -671,17 +671,17 @@ namespace Branelor.InstrumentBase
             else if (unit == "µA")
             {
                 // Truncating division toward zero; sub-unit precision is dropped.
-                current /= 1000;
+                current /= µA2nA;
                 valueString = current.ToString() + " µA";
             }
             else if (unit == "mA")
             {
-                current /= 1000000;
+                current /= mA2nA;
                 valueString = current.ToString() + " mA";
             }
             else if (unit == "A")
             {
-                current /= 1000000000;
+                current /= A2nA;
                 valueString = current.ToString() + " A";
             }
             else
