@@ -250,13 +250,13 @@ namespace Branelor.InstrumentBase
             if (EvtState != null)
             {
                 // Downstream task starts
-                if (e.State == enDataQueueState.started)
+                if (e.State == enDataQueueState.Started)
                 {
                     EvtState(this, new StateEventArgs(e.TimeStamp, this.ID, Name, enState.DataQueueStarted));
                 }
 
                 // Downstream task finished
-                if (e.State == enDataQueueState.finished)
+                if (e.State == enDataQueueState.Finished)
                 {
                     EvtState(this, new StateEventArgs(e.TimeStamp, this.ID, Name, enState.DataQueueFinished));
                 }
