@@ -424,7 +424,6 @@ namespace Branelor.TChart.FastLine
 
 		Dictionary<int, MarkerEntity> markers = new Dictionary<int, MarkerEntity>();
 		Dictionary<int, int> markerIdToTraceId = new Dictionary<int, int>();
-		Dictionary<int, Line> lines = new Dictionary<int, Line>();
 
 		System.Threading.Mutex paintRemoveMutex;
 
@@ -442,8 +441,6 @@ namespace Branelor.TChart.FastLine
 		/// </summary>
 		public void AddNewMarkerEntity(int markerID, List<int> sourceChannelIDs)
 		{
-			var res = markers.ContainsKey(markerID);
-
 			paintRemoveMutex.WaitOne();
 			if (markers.ContainsKey(markerID))
 			{
@@ -458,7 +455,6 @@ namespace Branelor.TChart.FastLine
 		public void AddNewDurationEntity(int entityID, List<int> sourceChannelIDs)
 		{
 			bool channelExists = sourceChannelIDs.Any(x => fastLine.Traces.ContainsKey(x));
-			var res = lines.ContainsKey(entityID);
 			paintRemoveMutex.WaitOne();
 			if (markers.ContainsKey(entityID))
 			{
@@ -501,7 +497,6 @@ namespace Branelor.TChart.FastLine
 		/// </summary>
 		public void SetMarkerEntityColor(int markerID, Color? color = null)
 		{
-			var res = markers.ContainsKey(markerID);
 			paintRemoveMutex.WaitOne();
 			if (!color.HasValue)
 			{
@@ -519,13 +514,11 @@ namespace Branelor.TChart.FastLine
 		/// </summary>
 		public void SetMarkerEntityPosition(int markerID, enMarkerPos position)
 		{
-			var res = markers.ContainsKey(markerID);
 			markers[markerID].SetPosition(position);
 		}
 
 		public void SetMarkerEntityPointer(int markerID, enPointerStyle style, Size s)
 		{
-			var res = markers.ContainsKey(markerID);
 			paintRemoveMutex.WaitOne();
 			markers[markerID].SetGeometry(style, s);
 			paintRemoveMutex.ReleaseMutex();
@@ -533,7 +526,6 @@ namespace Branelor.TChart.FastLine
 
 		public void SetMarkerEntityTitle(int markerID, string title)
 		{
-			var res = markers.ContainsKey(markerID);
 			paintRemoveMutex.WaitOne();
 			markers[markerID].Series.Title = title;
 			paintRemoveMutex.ReleaseMutex();
@@ -565,8 +557,6 @@ namespace Branelor.TChart.FastLine
 		/// </summary>
 		void AddMarkerInternal<T>(int markerID, long timestamp, T y, bool converted) where T:IConvertible
 		{
-			var present = markers.ContainsKey(markerID);
-
 			if (fastLine.Pause)
 				return;
 
@@ -651,8 +641,6 @@ namespace Branelor.TChart.FastLine
 
 		public void ClearMarker(int markerID)
 		{
-			var present = markers.ContainsKey(markerID);
-
 			markers[markerID].Clear();
 		}
 
@@ -670,7 +658,6 @@ namespace Branelor.TChart.FastLine
         /// </summary>
         public void RemoveMarkerEntity(int markerID)
 		{
-			var res = markers.ContainsKey(markerID);
 			paintRemoveMutex.WaitOne();
 			fastLine.tChart.Series.Remove(markers[markerID].Series);
             automaticColors.ResetUsedColor(markers[markerID].Color);
