@@ -560,16 +560,16 @@ namespace Branelor.TChart.FastLine
 			if (fastLine.Pause)
 				return;
 
-			double timeStamp = timestamp * fastLine.Settings.XAxisUnitFactor;
+			double chartX = timestamp * fastLine.Settings.XAxisUnitFactor;
 
-			double yy = 0;
+			double chartY = 0;
 			if (fastLine.Style == FastLine.enStyle.Raster && markerIdToTraceId.ContainsKey(markerID))
 			{
 				var sequence = new List<int>(((RasterTrace)fastLine.Traces).TraceSequence);
 				if (sequence.Contains(markerIdToTraceId[markerID]))
 				{
-					yy = sequence.IndexOf(markerIdToTraceId[markerID]);
-					yy += ((SettingsRasterTrace)fastLine.Settings).TraceDistance / 2;
+					chartY = sequence.IndexOf(markerIdToTraceId[markerID]);
+					chartY += ((SettingsRasterTrace)fastLine.Settings).TraceDistance / 2;
 				}
 			}
 			else
@@ -588,15 +588,15 @@ namespace Branelor.TChart.FastLine
 							break;
 						}
 					}
-					yy = y.ToDouble(System.Globalization.CultureInfo.InvariantCulture) * convFactor * fastLine.Settings.YAxisUnitFactor;
+					chartY = y.ToDouble(System.Globalization.CultureInfo.InvariantCulture) * convFactor * fastLine.Settings.YAxisUnitFactor;
 				}
 				else
 				{
-					yy = y.ToDouble(System.Globalization.CultureInfo.InvariantCulture) * fastLine.Settings.YAxisUnitFactor;
+					chartY = y.ToDouble(System.Globalization.CultureInfo.InvariantCulture) * fastLine.Settings.YAxisUnitFactor;
 				}
 			}
 			
-			markers[markerID].Add(timeStamp, yy);
+			markers[markerID].Add(chartX, chartY);
 		}
 		/// <summary>
 		/// Only duration entities can be extended. Other or unknown IDs are ignored silently. This
@@ -614,9 +614,9 @@ namespace Branelor.TChart.FastLine
 			if (!(markers.ContainsKey(markerID) && markers[markerID] is DurationMarkerEntity))
 				return;
 
-			double timeStampMs = timeStamp * fastLine.Settings.XAxisUnitFactor;
+			double chartX = timeStamp * fastLine.Settings.XAxisUnitFactor;
 
-			double yy = 0;
+			double chartY = 0;
 			if (!converted)
 			{
 				long convFactor = 1;
@@ -629,14 +629,14 @@ namespace Branelor.TChart.FastLine
 						break;
 					}
 				}
-				yy = (double)y * convFactor * fastLine.Settings.YAxisUnitFactor;
+				chartY = (double)y * convFactor * fastLine.Settings.YAxisUnitFactor;
 			}
 			else
 			{
-				yy = y * fastLine.Settings.YAxisUnitFactor;
+				chartY = y * fastLine.Settings.YAxisUnitFactor;
 			}
 
-			((DurationMarkerEntity)markers[markerID]).Extend(timeStampMs, yy);
+			((DurationMarkerEntity)markers[markerID]).Extend(chartX, chartY);
 		}
 
 		public void ClearMarker(int markerID)
@@ -834,9 +834,9 @@ namespace Branelor.TChart.FastLine
 			if (!(markers.ContainsKey(markerID) && markers[markerID] is TimeStampMarkerEntity))
 				return;
 
-			double timeStamp = timestamp * fastLine.Settings.XAxisUnitFactor;
+			double chartX = timestamp * fastLine.Settings.XAxisUnitFactor;
 
-			double yy = 0;
+			double chartY = 0;
 			if (!converted)
 			{
 				long convFactor = 1;
@@ -849,13 +849,13 @@ namespace Branelor.TChart.FastLine
 						break;
 					}
 				}
-				yy = (double)y * convFactor * fastLine.Settings.YAxisUnitFactor;
+				chartY = (double)y * convFactor * fastLine.Settings.YAxisUnitFactor;
 			}
 			else
 			{
-				yy = y * fastLine.Settings.YAxisUnitFactor;
+				chartY = y * fastLine.Settings.YAxisUnitFactor;
 			}
-			((TimeStampMarkerEntity)markers[markerID]).SetMarkerPosition(index, timeStamp, yy);
+			((TimeStampMarkerEntity)markers[markerID]).SetMarkerPosition(index, chartX, chartY);
 		}
 
 		/// <summary>
@@ -892,13 +892,13 @@ namespace Branelor.TChart.FastLine
 				List<int> sequence = new List<int>(((RasterTrace)fastLine.Traces).TraceSequence);
 				foreach (KeyValuePair<int, int> pair in markerIdToTraceId)
 				{
-					double yy = 0;
+					double chartY = 0;
 					if (sequence.Contains(pair.Value))
 					{
-						yy = sequence.IndexOf(pair.Value);
-						yy += ((SettingsRasterTrace)fastLine.Settings).TraceDistance / 2;
+						chartY = sequence.IndexOf(pair.Value);
+						chartY += ((SettingsRasterTrace)fastLine.Settings).TraceDistance / 2;
 					}
-					markers[pair.Key].Series.YValues.Value = Array.ConvertAll(markers[pair.Key].Series.YValues.Value, x => { return yy; });
+					markers[pair.Key].Series.YValues.Value = Array.ConvertAll(markers[pair.Key].Series.YValues.Value, x => { return chartY; });
 				}
 			}
 		}
