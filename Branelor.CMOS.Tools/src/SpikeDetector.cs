@@ -76,7 +76,7 @@ namespace Branelor.CMOS.Tools
 
 				bool extractWaveform = Settings.ExtractWaveform;
 				var spikeDetectionMethod = Settings.SpikeDetectionMethod;
-				double thresh = (double)Settings.Threshold;
+				double thresh = Settings.Threshold;
 				var pol = Settings.Polarity;
 				var align = Settings.SpikeAlignment;
 				enNoiseMeasure noiseMeasure = Settings.NoiseMeasure;
@@ -126,7 +126,7 @@ namespace Branelor.CMOS.Tools
 								conditionMatched = trace[t] < -thresh * noise;
 								break;
 							case enSpikePolarity.Absolute:
-								conditionMatched = Math.Abs((double)trace[t]) > thresh * noise;
+								conditionMatched = Math.Abs(trace[t]) > thresh * noise;
 								break;
 							default:
 								conditionMatched = false;
@@ -172,7 +172,7 @@ namespace Branelor.CMOS.Tools
 									// The window holds extractWfPre samples before the aligned
 									// sample and extractWfPost samples from it onwards.
 									var waveform = new double[extractWfPost + extractWfPre];
-									Array.Copy(trace, (long)((timeStamp - from) / tick) - extractWfPre, waveform, 0, extractWfPre + extractWfPost);
+									Array.Copy(trace, (timeStamp - from) / tick - extractWfPre, waveform, 0, extractWfPre + extractWfPost);
 									detected.Add(new Spike(sensorID, timeStamp, waveform));
 								}
 								else
