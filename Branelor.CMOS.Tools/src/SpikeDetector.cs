@@ -81,7 +81,7 @@ namespace Branelor.CMOS.Tools
 				var align = Settings.SpikeAlignment;
 				enNoiseMeasure noiseMeasure = Settings.NoiseMeasure;
 				object peakListLock = new object();
-				Progress<int> progress2 = new Progress<int>();
+				Progress<int> axisProgress = new Progress<int>();
 				// Trace count is Dims[1] * Dims[2], so progress goes up to 100 once per ROI.
 				int traces = sensorData[roiID].Dims[1] * sensorData[roiID].Dims[2];
 				int traceCounter = 0;
@@ -194,7 +194,7 @@ namespace Branelor.CMOS.Tools
 						if (detected.Count > 0)
 							detectedEvents[sensorID] = detected;
 					}
-				}, 0, progress2);
+				}, 0, axisProgress);
 			}
 			return detectedEvents;
 		}
