@@ -174,12 +174,12 @@ namespace Branelor.CMOS.Tools
 
         }        
 
-        void OnFrameActivityExtractorEvtData(ActivityExtractorWorker.DataEventArgs obj)
+        void OnFrameActivityExtractorEvtData(ActivityExtractorWorker.DataEventArgs e)
         {
             // Add throws if a region delivers a second window before all other regions have
             // delivered one, since the set is only reset when it is complete.
-            results.Add(obj.FrameID, obj.Packet);
-            frameResultExists[obj.FrameID] = true;
+            results.Add(e.FrameID, e.Packet);
+            frameResultExists[e.FrameID] = true;
             if (FrameCompleted())
             {
                 if (EvtData != null)
@@ -200,7 +200,7 @@ namespace Branelor.CMOS.Tools
         /// Adds each region's per-frame sums element by element; all regions are expected to give
         /// arrays of the same length, and a longer later array overruns the first one.
         /// </summary>
-        private void OnFrameActivityExtractorEvtSumActivity(ActivityExtractorWorker.SumActivityEventArgs obj)
+        private void OnFrameActivityExtractorEvtSumActivity(ActivityExtractorWorker.SumActivityEventArgs e)
         {
             if (EvtSumActivity != null)
             {
@@ -208,26 +208,26 @@ namespace Branelor.CMOS.Tools
                 // a round.
                 if (sumFrames.Length == 0)
                 {
-                    this.sumFrames = new int[obj.SumActivity.Length];
-                    for (int i = 0; i < obj.SumActivity.Length; i++)
+                    this.sumFrames = new int[e.SumActivity.Length];
+                    for (int i = 0; i < e.SumActivity.Length; i++)
                     {
-                        sumFrames[i] += obj.SumActivity[i];
+                        sumFrames[i] += e.SumActivity[i];
                     }
                 }
                 else
                 {                    
-                    for (int i = 0; i < obj.SumActivity.Length; i++)
+                    for (int i = 0; i < e.SumActivity.Length; i++)
                     {
-                        sumFrames[i] += obj.SumActivity[i];
+                        sumFrames[i] += e.SumActivity[i];
                     }
                 }
                 // Nothing is accumulated or marked when no one subscribes to EvtSumActivity.
-                sumFrameResultExists[obj.FrameID] = true;
+                sumFrameResultExists[e.FrameID] = true;
                 if (SumCompleted())
                 {
                     // The From and To of the region that completes the round are reported for the
                     // whole sum.
-                    EvtSumActivity(new SumActivityEventArgs(obj.From, obj.To, sumFrames));
+                    EvtSumActivity(new SumActivityEventArgs(e.From, e.To, sumFrames));
                     // Reset to empty so that the next round resizes from its first contribution.
                     sumFrames = new int[0];
                     foreach (int id in new List<int>(sumFrameResultExists.Keys))

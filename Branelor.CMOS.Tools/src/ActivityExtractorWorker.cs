@@ -145,7 +145,7 @@ namespace Branelor.CMOS.Tools
             UpdateWindow = settings.UpdateWindow;
         }
 
-        private void OnSettingsEvtSettings(SettingsActivityExtractor.SettingsEventArgs obj)
+        private void OnSettingsEvtSettings(SettingsActivityExtractor.SettingsEventArgs e)
         {
             lock (updateSettings)
             {
@@ -153,7 +153,7 @@ namespace Branelor.CMOS.Tools
             }
         }
 
-        private void OnSettingsEvtThresholdFactor(SettingsActivityExtractor.SettingsEventArgs obj)
+        private void OnSettingsEvtThresholdFactor(SettingsActivityExtractor.SettingsEventArgs e)
         {
             lock (updateSettings)
             { 
