@@ -35,7 +35,7 @@ namespace Branelor.CMOS.Tools
 
         private long accumulateWindow;
 
-        private long measureVarianceWindow;
+        private long measureStdDevWindow;
 
         private decimal activityThresholdFactor;
 
@@ -123,12 +123,12 @@ namespace Branelor.CMOS.Tools
         {
             get
             {
-                return measureVarianceWindow;
+                return measureStdDevWindow;
             }
 
             set
             {
-                measureVarianceWindow = value;
+                measureStdDevWindow = value;
 
                 if (Notify && EvtSettings != null)
                 {
