@@ -46,10 +46,10 @@ namespace Branelor.MeaTrace
                 // Maximum number of data points to show
                 int nPoints = (int)(AxisXSpan / Tick / samplesPerPixel);
                 // Process all new samples
-                foreach (T str in data)
+                foreach (T sample in data)
                 {
                     sampleCounter += 1;
-                    long value = Convert.ToInt64(str);
+                    long value = Convert.ToInt64(sample);
                     if (value > currentYMax)
                     {
                         currentYMax = value;
@@ -96,10 +96,10 @@ namespace Branelor.MeaTrace
                 // Maximum number of data points to show
                 int nPoints = (int)(AxisXSpan / Tick / samplesPerPixel);
                 // Process all new samples
-                foreach (T str in data)
+                foreach (T sample in data)
                 {
                     sampleCounter += 1;
-                    long value = Convert.ToInt64(str);
+                    long value = Convert.ToInt64(sample);
                     if (value > currentYMax)
                     {
                         currentYMax = value;
@@ -272,12 +272,12 @@ namespace Branelor.MeaTrace
                     // Create trace.
                     foreach (PlotPoint p in yData)
                     {
-                        int v1 = PointToPixel(p.Min);
-                        int v2 = PointToPixel(p.Max);
+                        int y1 = PointToPixel(p.Min);
+                        int y2 = PointToPixel(p.Max);
                         // Two points at the same x draw a vertical min to max stroke for each
                         // column.
-                        trace.Add(new Point(x, v1));
-                        trace.Add(new Point(x, v2));
+                        trace.Add(new Point(x, y1));
+                        trace.Add(new Point(x, y2));
                         x += pixelIncrement;
                         // Save actual min and max values
                         convertedYMin = Math.Min((long)p.Min, convertedYMin);
@@ -337,28 +337,28 @@ namespace Branelor.MeaTrace
 
                 // By default the bar covers the whole visible range: it starts at column 0 if the
                 // start is earlier than the data, and runs to Count if no end is found.
-                Point visibile = new Point(0, yData.Count);
+                Point visible = new Point(0, yData.Count);
                 // Search for start
                 for (int pos = 0; pos < yData.Count; ++pos)
                 {
                     if (yData[pos].Timestamp >= segment.Key)
                     {
-                        visibile.X = pos;
+                        visible.X = pos;
                         break;
                     }
                 }
                 // Search for end
-                for (int pos = visibile.X; pos < yData.Count; ++pos)
+                for (int pos = visible.X; pos < yData.Count; ++pos)
                 {
                     if (yData[pos].Timestamp >= segment.Value)
                     {
                         // The bar ends on the first column at or after the end time.
-                        visibile.Y = pos;
+                        visible.Y = pos;
                         break;
                     }
                 }
                 // Placed as the markers are: Offset plus column index times pixelIncrement.
-                durationPixel.Add(new Point(Offset + visibile.X * pixelIncrement, Offset + visibile.Y * pixelIncrement));
+                durationPixel.Add(new Point(Offset + visible.X * pixelIncrement, Offset + visible.Y * pixelIncrement));
             }
         }
 
