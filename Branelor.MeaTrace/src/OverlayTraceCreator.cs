@@ -113,8 +113,8 @@ namespace Branelor.MeaTrace
         /// <param name="convertData"></param>
         public void AddCutoutList<T>(IEnumerable<T[]> data, long timeStamp, Color? color, bool convertData) where T : struct
         {
-            foreach (T[] s in data)
-                AddCutoutInternal(s, timeStamp, color ?? penColor, convertData);
+            foreach (T[] cutout in data)
+                AddCutoutInternal(cutout, timeStamp, color ?? penColor, convertData);
             ScaleY();
         }
 
@@ -146,15 +146,15 @@ namespace Branelor.MeaTrace
                 // Each cutout restarts its time at its own timestamp and moves forward by Tick per
                 // sample.
                 currentTime = timeStamp;
-                List<PlotPoint> lst = new List<PlotPoint>();
-                foreach (T val in data)
+                List<PlotPoint> points = new List<PlotPoint>();
+                foreach (T sample in data)
                 {
                     sampleCounter++;
-                    long v = Convert.ToInt64(val);
-                    if (v > currentYMax)
-                        currentYMax = v;
-                    if (v < currentYMin)
-                        currentYMin = v;
+                    long value = Convert.ToInt64(sample);
+                    if (value > currentYMax)
+                        currentYMax = value;
+                    if (value < currentYMin)
+                        currentYMin = value;
                     // Every samplesPerPixel samples become one point holding their min and max;
                     // e.g. with 4 samples per pixel, 10 samples give 2 points and the last 2
                     // samples carry into the next cutout.
@@ -170,15 +170,15 @@ namespace Branelor.MeaTrace
 							currentYMax = (long)(currentYMax * ConversionFactor);
 						}
 
-                        lst.Add(new PlotPoint(CurrentTime, currentYMin, currentYMax));
+                        points.Add(new PlotPoint(CurrentTime, currentYMin, currentYMax));
                         currentYMax = Int64.MinValue;
                         currentYMin = Int64.MaxValue;
                     }
                     currentTime += Tick;
                 }
                 // A cutout shorter than one pixel bin adds no points and is not stored.
-                if (lst.Count > 0)
-                    yData.Enqueue(new CutoutInfo(timeStamp, lst, color));
+                if (points.Count > 0)
+                    yData.Enqueue(new CutoutInfo(timeStamp, points, color));
                 while (yData.Count > 0 && (timeStamp - yData.Peek().Timestamp) > OverlayBufferTime)
                     yData.Dequeue();
 
@@ -222,8 +222,8 @@ namespace Branelor.MeaTrace
                     {
                         if (cutout.YData.Count == 0)
                             continue;
-                        List<Point> lst = new List<Point>();
-                        int upp = samplesPerPixel > 1? 1: GetPixelsPerSample();
+                        List<Point> points = new List<Point>();
+                        int pixelIncrement = samplesPerPixel > 1? 1: GetPixelsPerSample();
                         Rectangle area = GetDrawArea(cutout.YData.Count);
 
                         int x = area.Left;
@@ -233,17 +233,17 @@ namespace Branelor.MeaTrace
                             {
                                 int y1 = PointToPixel(point.Min);
                                 int y2 = PointToPixel(point.Max);
-                                lst.Add(new Point(x, y1));
+                                points.Add(new Point(x, y1));
                                 // Each point gives a vertical min-to-max stroke at x, so DrawLines
                                 // joins the columns into one polyline.
-                                lst.Add(new Point(x, y2));
-                                x += upp;
+                                points.Add(new Point(x, y2));
+                                x += pixelIncrement;
                                 convertedYMin = Math.Min((long)point.Min, convertedYMin);
                                 convertedYMax = Math.Max((long)point.Max, convertedYMax);
                             }
                         }
-                        if (lst.Count > 0)
-                            traces.Add(new TraceInfo(lst.ToArray(), cutout.Color));
+                        if (points.Count > 0)
+                            traces.Add(new TraceInfo(points.ToArray(), cutout.Color));
                     }
                 }
             }
