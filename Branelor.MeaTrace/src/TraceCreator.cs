@@ -194,11 +194,11 @@ namespace Branelor.MeaTrace
     {
       // Y axis points down: axisYMax maps to pixel 0 and axisYMin to height. Example: min 0, span
       // 10, height 200 gives scale 20, so value 2.5 lands at (10-2.5)*20 = 150.
-      double ret = (axisYMax - point) * scaleFactorY;
+      double pixel = (axisYMax - point) * scaleFactorY;
 
       // The clamp keeps far out-of-range values from producing pixel coordinates too large for the
       // drawing calls; the clamp runs before the cast to int, so the cast cannot overflow.
-      return (int)Math.Min(absoluteLimitForYPosition, Math.Max(-absoluteLimitForYPosition, ret));
+      return (int)Math.Min(absoluteLimitForYPosition, Math.Max(-absoluteLimitForYPosition, pixel));
     }
 
     public void UpdateDisplay()
