@@ -166,8 +166,8 @@ namespace Branelor.MeaTrace
 						// which value is the larger.
 						if(convertData)
 						{
-							currentYMin = (long)(currentYMin * ConversionFactor);
-							currentYMax = (long)(currentYMax * ConversionFactor);
+							currentYMin = currentYMin * ConversionFactor;
+							currentYMax = currentYMax * ConversionFactor;
 						}
 
                         points.Add(new PlotPoint(CurrentTime, currentYMin, currentYMax));
