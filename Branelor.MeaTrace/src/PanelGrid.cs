@@ -103,7 +103,7 @@ namespace Branelor.MeaTrace
 		/// Sets the size and position of a plot to the correct grid position based on the electrode id.
 		/// </summary>
 		/// <param name="p"></param>
-		public void SetRelativePlotPosition(Plots p, int electrodeX, int electrodY)
+		public void SetRelativePlotPosition(Plots p, int electrodeX, int electrodeY)
 		{
 			// Before a layout is set, plots keep their current position.
 			if (gridColumns == 0 || gridRows == 0)
@@ -115,7 +115,7 @@ namespace Branelor.MeaTrace
 				p.RelativeLeft = (double)electrodeX / (double)gridWidth - (double)electrodeX / (double)gridWidth * p.RelativeWidth;
 			p.RelativeTop = 0;
 			if (gridHeight != 0)
-				p.RelativeTop = (double)electrodY / (double)gridHeight - (double)electrodY / (double)gridHeight * p.RelativeHeight;
+				p.RelativeTop = (double)electrodeY / (double)gridHeight - (double)electrodeY / (double)gridHeight * p.RelativeHeight;
 		}
 
 		/// <summary>
@@ -140,21 +140,21 @@ namespace Branelor.MeaTrace
 			Grid.SuspendLayout();
 			if (forceSquareGrid)
 			{
-				int a = 0; int x = 0; int y = 0;
+				int side = 0; int x = 0; int y = 0;
 				if (Width < Height)
 				{
-					a = Width;
+					side = Width;
 					// Centres the square on the longer side; e.g. a 300x200 panel gives a 200
 					// square at x=50.
-					y = (Height - a) / 2;
+					y = (Height - side) / 2;
 				}
 				else
 				{
-					a = Height;
-					x = (Width - a) / 2;
+					side = Height;
+					x = (Width - side) / 2;
 				}
 				Grid.Location = new Point(x+PaddingControls.Left, y+PaddingControls.Top);
-				Grid.Size = new Size(a-PaddingControls.Left-PaddingControls.Right, a-PaddingControls.Top-PaddingControls.Bottom);
+				Grid.Size = new Size(side-PaddingControls.Left-PaddingControls.Right, side-PaddingControls.Top-PaddingControls.Bottom);
 			}
 			else
 			{
