@@ -171,11 +171,11 @@ namespace Branelor.MeaTrace
                 return;
             }
             this.BackgroundImage = image;
-            foreach (KeyValuePair<int, Plots> v in this.plots)
+            foreach (KeyValuePair<int, Plots> entry in this.plots)
             {
                 // The plots are made transparent so the new background image shows through them.
                 // Plots added later keep their own BackColor.
-                v.Value.BackColor = Color.Transparent;
+                entry.Value.BackColor = Color.Transparent;
             }
         }
 
