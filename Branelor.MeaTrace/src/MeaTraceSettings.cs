@@ -262,7 +262,7 @@ namespace Branelor.MeaTrace
 		/// One flag per entry of plotTraceColors, in the same order; a color counts as taken while
 		/// its flag is set.
 		/// </summary>
-		bool[] usedColor = new bool[14];
+		bool[] usedColor = new bool[plotTraceColors.Length];
 		#endregion
 
 		/// <summary>
