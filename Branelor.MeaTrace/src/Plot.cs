@@ -79,9 +79,6 @@ namespace Branelor.MeaTrace
             }
             set
             {
-                // Selected and Excluded both write BackColor, so whichever of the two was set last
-                // decides the color; clearing either one restores DefaultColor even while the
-                // other flag is still set.
                 labelCentered = value;
                 if (labelCentered)
                 {
