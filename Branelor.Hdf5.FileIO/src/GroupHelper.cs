@@ -85,12 +85,12 @@ namespace Branelor.Hdf5.FileIO
 		/// </summary>
 		public static object GetObject(long _fileId, Hdf5Object _parent, string _objectName)
 		{
-			Hdf5Path childObjecPath = _parent.Path.Append(_objectName);
+			Hdf5Path childObjectPath = _parent.Path.Append(_objectName);
 			object newObject = null;
 
-			if(childObjecPath != null)
+			if(childObjectPath != null)
 			{
-				string fullPath = childObjecPath.FullPath;
+				string fullPath = childObjectPath.FullPath;
 
 				// retrieve info about the object
 				H5O.info_t info = new H5O.info_t();
