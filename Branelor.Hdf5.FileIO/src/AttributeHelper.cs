@@ -34,12 +34,12 @@ namespace Branelor.Hdf5.FileIO
         /// Fills the list with the attributes its parent has in the file. A parent not yet in the
         /// file (a dataset before Initialize) has none.
         /// </summary>
-        public static void LoadAttributes(Hdf5Attributes list)
+        public static void LoadAttributes(Hdf5Attributes attributes)
         {
             // Missing paths are probed here and by the callers; no error stack is printed for them.
             H5E.set_auto(H5E.DEFAULT, null, IntPtr.Zero);
 
-            Hdf5Object parent = list.ParentObject;
+            Hdf5Object parent = attributes.ParentObject;
             bool isRoot = parent.Id == parent.FileId;
             long objId = isRoot ? parent.Id : H5O.open(parent.FileId, parent.Path.FullPath);
             if (objId <= 0)
@@ -59,7 +59,7 @@ namespace Branelor.Hdf5.FileIO
             foreach (string name in names)
             {
                 long attrId = H5A.open(objId, name);
-                list.Add(new Hdf5Attribute() { Name = name, Value = Read(attrId) });
+                attributes.Add(new Hdf5Attribute() { Name = name, Value = Read(attrId) });
                 H5A.close(attrId);
             }
 
@@ -69,7 +69,7 @@ namespace Branelor.Hdf5.FileIO
             }
         }
 
-        public static Hdf5Attribute CreateAttributeAddToList<T>(long objId, Hdf5Attributes list, string name, T value)
+        public static Hdf5Attribute CreateAttributeAddToList<T>(long objId, Hdf5Attributes attributes, string name, T value)
         {
             if (!Create(objId, name, value))
             {
@@ -77,7 +77,7 @@ namespace Branelor.Hdf5.FileIO
             }
 
             var attribute = new Hdf5Attribute() { Name = name, Value = value };
-            list.Add(attribute);
+            attributes.Add(attribute);
             return attribute;
         }
 
