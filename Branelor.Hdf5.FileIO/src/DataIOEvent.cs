@@ -120,20 +120,20 @@ namespace Branelor.Hdf5.FileIO
         /// </summary>
         private byte[] ToArray<T>(int eventID, long timeStamp, long duration, T[] info = null) where T :struct
 		{
-			var list = new List<byte>();
-            list.AddRange(System.BitConverter.GetBytes(eventID));
-            list.AddRange(System.BitConverter.GetBytes(timeStamp));
-            list.AddRange(System.BitConverter.GetBytes(duration));
+			var record = new List<byte>();
+            record.AddRange(System.BitConverter.GetBytes(eventID));
+            record.AddRange(System.BitConverter.GetBytes(timeStamp));
+            record.AddRange(System.BitConverter.GetBytes(duration));
             if (info != null)
             {
                 // Info byte count uses the RawDataBytes of this eventID, so eventID must be a key
                 // in Meta or this throws.
                 byte[] infoBuffer = new byte[info.Length*Meta[eventID].RawDataBytes];
                 System.Buffer.BlockCopy(info, 0, infoBuffer, 0, infoBuffer.Length); // first part is of mandatory bytes, the rest of eventdata which can vary in length for each event
-                list.AddRange(infoBuffer);
+                record.AddRange(infoBuffer);
             }
 
-            return list.ToArray();
+            return record.ToArray();
 		}
     }
 }

@@ -107,14 +107,14 @@ namespace Branelor.Hdf5.FileIO
 		/// </summary>
 		private byte[] ToArray<T>(Branelor.DataStream.DataSegment<T> segment, int sizeT) where T : struct
         {
-            var list = new List<byte>();
-			list.AddRange(System.BitConverter.GetBytes(segment.TimeStamp));
+            var record = new List<byte>();
+			record.AddRange(System.BitConverter.GetBytes(segment.TimeStamp));
             
             //by specification, the channelIDs shall be stored segment.Segments dictionary keys in the same order as the order defined in the dataset creation specification in _dataprepoerties
 
 			foreach (int channelID in segment.Segments.Keys)
             {
-                list.AddRange(System.BitConverter.GetBytes(channelID));
+                record.AddRange(System.BitConverter.GetBytes(channelID));
                 if (segment.Segments[channelID] != null)
                 {
 	                int bytesSegment = segment.Segments[channelID].Length * sizeT;
@@ -122,33 +122,33 @@ namespace Branelor.Hdf5.FileIO
                     {
                         byte[] byteSegment = new byte[bytesSegment];
                         Buffer.BlockCopy(segment.Segments[channelID], 0, byteSegment, 0, bytesSegment);
-                        list.AddRange(byteSegment);
+                        record.AddRange(byteSegment);
                     }
                 }
             }
 
-			return list.ToArray();
+			return record.ToArray();
 		}
 
 		/// <summary>
 		/// Reading must step through the same layout as ToArray, using one fixed snippet length for
 		/// every channel.
 		/// </summary>
-		private Branelor.DataStream.DataSegment<T> ToSegment<T>(byte[] array, int segmentSize, int sizeT) where T : struct
+		private Branelor.DataStream.DataSegment<T> ToSegment<T>(byte[] record, int segmentSize, int sizeT) where T : struct
 		{
             // warning, all the pointers shall be inline with the way of writing the array, otherwise the data will be larger or lower
 			int p = 0;
-            long ts = System.BitConverter.ToInt64(array, p);
+            long ts = System.BitConverter.ToInt64(record, p);
             p += 8;
 
 			Dictionary<int, T[]> segments = new Dictionary<int, T[]>();
             // One ID and one snippet per channel until the end of the element.
-            while (p < array.Length)
+            while (p < record.Length)
             {
-                int signalID = System.BitConverter.ToInt32(array, p);
+                int signalID = System.BitConverter.ToInt32(record, p);
                 p += 4;
                 T[] data = new T[(segmentSize/ sizeT)];
-                Buffer.BlockCopy(array, p, data, 0, segmentSize);
+                Buffer.BlockCopy(record, p, data, 0, segmentSize);
                 p += segmentSize;
                 segments.Add(signalID, data);
             }
