@@ -206,27 +206,27 @@ namespace Branelor.Hdf5.FileIO
             else if (entity.TypeID == TypeIDSensorStream)
             {
 
-                var _newEntity = RetrieveSensorStream(group);
+                var sensorStream = RetrieveSensorStream(group);
                 // This needs File.Acquisition to be set already; a stream group found before any
                 // acquisition group throws here.
-                File.Acquisition.SensorData.Add(entity.InstanceID, _newEntity);
+                File.Acquisition.SensorData.Add(entity.InstanceID, sensorStream);
 
             }
             else if (entity.TypeID == TypeIDChannelStream)
             {
-                var _newEntity = RetrieveChannelStream(group);
-                File.Acquisition.ChannelData.Add(entity.InstanceID, _newEntity);
+                var channelStream = RetrieveChannelStream(group);
+                File.Acquisition.ChannelData.Add(entity.InstanceID, channelStream);
 
             }
             else if (entity.TypeID == TypeIDEventStream)
             {
-                var _newEntity = RetrieveEventStream(group);
-                File.Acquisition.EventData.Add(entity.InstanceID, _newEntity);
+                var eventStream = RetrieveEventStream(group);
+                File.Acquisition.EventData.Add(entity.InstanceID, eventStream);
             }
             else if (entity.TypeID == TypeIDSpikeStream)
             {
-                var _newEntity = RetrieveSpikeStream(group);
-                File.Acquisition.SpikeData.Add(entity.InstanceID, _newEntity);
+                var spikeStream = RetrieveSpikeStream(group);
+                File.Acquisition.SpikeData.Add(entity.InstanceID, spikeStream);
 
             }
             else if (entity.TypeID == TypeIDSegmentStream)
