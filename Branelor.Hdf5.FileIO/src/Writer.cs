@@ -313,14 +313,14 @@ namespace Branelor.Hdf5.FileIO
         /// </summary>
         public void WriteChannel<T>(Guid stream, long timeStamp, RawDataPacket<T> packet) where T : struct
         {
-            int id = currentDataChunkID[stream];
-            File.Acquisition.ChannelData[stream].DataIO[id].Write(timeStamp, packet.Data);
+            int dataChunkID = currentDataChunkID[stream];
+            File.Acquisition.ChannelData[stream].DataIO[dataChunkID].Write(timeStamp, packet.Data);
         }
 
         public void WriteChannel<T>(Guid stream, long timeStamp, Dictionary<int, T[]> data) where T : struct
         {
-            int id = currentDataChunkID[stream];
-            File.Acquisition.ChannelData[stream].DataIO[id].Write(timeStamp, data);
+            int dataChunkID = currentDataChunkID[stream];
+            File.Acquisition.ChannelData[stream].DataIO[dataChunkID].Write(timeStamp, data);
         }
 
         public void WriteEvent<T>(Guid stream, DataEvent<T> evt) where T : struct
