@@ -109,11 +109,11 @@ namespace Branelor.Hdf5.FileIO
             dataset.Attributes.Add("Version", version);
 
             var records = new List<byte[]>();
-            foreach (var item in entities.Keys)
+            foreach (var entityID in entities.Keys)
             {
-                records.Add(entities[item].ToArray());
+                records.Add(entities[entityID].ToArray());
                 dataset.WriteToBuffer(records[records.Count - 1], 1);
-                version = entities[item].Version;
+                version = entities[entityID].Version;
             }
             dataset.Close();
             // The file holds its own copies of the strings now, so the native ones made by ToArray
