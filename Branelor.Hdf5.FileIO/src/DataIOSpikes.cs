@@ -23,7 +23,7 @@ namespace Branelor.Hdf5.FileIO
         {
             var maxDims = new ulong[] {UInt64.MaxValue };
             var chunkDims = new ulong[] { 1000 };
-            var blockLengths = new ulong[] { (ulong)1000};
+            var blockLengths = new ulong[] { 1000};
 
             identifier = new Identifier()
             {
