@@ -159,7 +159,7 @@ namespace Branelor.Hdf5.FileIO
             for (int i = 0; i < dataset.DataType.CompoundTypes.Count; i++)
             {
                 if (dataset.DataType.CompoundTypes[i].CompoundMemberName.Contains("Sample"))
-                    return (int)(dataset.DataType.CompoundTypes[i].Size);
+                    return dataset.DataType.CompoundTypes[i].Size;
             }
             // Thrown when no compound member name contains "Sample".
             throw new ArgumentOutOfRangeException("_datatype", "Unknown type");
