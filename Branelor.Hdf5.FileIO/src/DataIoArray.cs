@@ -154,9 +154,9 @@ namespace Branelor.Hdf5.FileIO
 						SensorID = new int[region.Width, region.Height],
 
 					};
-					for (var i = 0; i < (int)meta.Region.Width; i++)
+					for (var i = 0; i < meta.Region.Width; i++)
 					{
-						for (var j = 0; j < (int)meta.Region.Height; j++)
+						for (var j = 0; j < meta.Region.Height; j++)
 						{
 							meta.ConversionFactor[i, j] = Meta.GetSensorConversionFactor(region.Left + i, region.Top + j);
 							meta.SensorID[i, j] = (region.Left + i - 1) * Meta.ReferenceFrame.Height + region.Top + j;
@@ -218,9 +218,9 @@ namespace Branelor.Hdf5.FileIO
 						SensorID = new int[region.Width, region.Height],
 
 					};
-					for (var i = 0; i < (int)meta.Region.Width; i++)
+					for (var i = 0; i < meta.Region.Width; i++)
 					{
-						for (var j = 0; j < (int)meta.Region.Height; j++)
+						for (var j = 0; j < meta.Region.Height; j++)
 						{
 							meta.ConversionFactor[i, j] = Meta.GetSensorConversionFactor(region.Left + i, region.Top + j);
 							meta.SensorID[i, j] = (region.Left + i - 1) * Meta.ReferenceFrame.Height + region.Top + j;
