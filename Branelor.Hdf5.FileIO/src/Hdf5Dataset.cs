@@ -757,8 +757,7 @@ namespace Branelor.Hdf5.FileIO
 
             // dapl holds H5P.DEFAULT, so the H5P.close call below is given the default list rather
             // than a list created here.
-            long dapl = new long();
-            dapl = H5P.DEFAULT;
+            long dapl = H5P.DEFAULT;
             // create dataset
             long did = H5D.create(FileId, Path.FullPath, tid, sid, H5P.DEFAULT, pl, dapl);
 
