@@ -113,14 +113,12 @@ namespace Branelor.DataStream
     }
 
     /// <summary>
-    /// State of a data queue. started and finished are the same values as Started and Finished.
+    /// State of a data queue.
     /// </summary>
     public enum enDataQueueState
     {
         Started,
-        Finished,
-        started = Started,
-        finished = Finished
+        Finished
     }
 
     /// <summary>

@@ -692,7 +692,7 @@ namespace Branelor.RawDataFileIO
 				while (!timeStampChunk.Last);
 			}
 
-			// dataMaxAmp is null here when the loop ran out of chunks, not only when nothing was
+			// timeStampChunk is null here when the loop ran out of chunks, not only when nothing was
 			// read, so collected data still counts.
 			if (timeStampChunk == null)
 			{
