@@ -311,14 +311,12 @@ namespace Branelor.InstrumentBase
             }
             else if (parts[1] == "min")
             {
-                // 60 * 1000000 is computed as int (60000000), which fits, and then widens to long.
-                numValue *= 60 * 1000000;
+                numValue *= 60 * s2µs;
             }
             else if (parts[1] == "h")
             {
-                // The cast to long keeps 3600000000 from overflowing int before it is multiplied
-                // in.
-                numValue *= 60 * 60 * (long)1000000;
+                // s2µs is a long, so 3600000000 does not overflow int before it is multiplied in.
+                numValue *= 60 * 60 * s2µs;
             }
             else
             {
